@@ -1,0 +1,15 @@
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Controls.Shapes;
+using Parallax.HypertuneView;
+using Parallax.IxravoHiveView;
+using static System.Net.Mime.MediaTypeNames;
+
+
+namespace Parallax.Views
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class GaugeView : ContentView
+    {
+
+    }
+}

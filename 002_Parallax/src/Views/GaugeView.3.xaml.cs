@@ -1,0 +1,22 @@
+using Parallax.Utility;
+using Parallax.Views;
+using System.Timers;
+using SkiaSharp.Extended.UI.Controls;
+using SkiaSharp;
+using Microsoft.Maui.Controls;
+using Parallax.Facades;
+
+namespace Parallax.Views;
+
+public partial class GaugeView : ContentView
+{
+	private sealed partial class ct
+	{
+		/// <summary>
+		/// Parameterless constructor sets no state, so new instances hold only field defaults.
+		/// </summary>
+		public ct()
+		{
+		}
+	}
+}

@@ -1,0 +1,17 @@
+using DSoft.MAUI.SegmentedControl.Core;
+using Parallax.Controls;
+using Parallax.Server.Interfaces;
+using Parallax.ViewModels;
+using Parallax.Views.Tiles;
+
+namespace Parallax.Views
+{
+    public partial class LightingOptionsView : ContentView
+    {
+        /// <summary>
+        /// Public settable so the view or its binding context can swap the handler.
+        /// </summary>
+        public Command ButtonTappedCommand { get; set; }
+
+    }
+}

@@ -1,0 +1,14 @@
+using Parallax.ViewModels;
+
+namespace Parallax.Views;
+
+public partial class ThrottleSensitivityContainerView : ContentView
+{
+    /// <summary>
+    /// The view model comes from the XAML BindingContext, so this constructor assigns none.
+    /// </summary>
+    public ThrottleSensitivityContainerView()
+    {
+        InitializeComponent();
+    }
+}

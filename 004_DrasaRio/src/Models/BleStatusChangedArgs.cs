@@ -1,0 +1,11 @@
+namespace DrasaRio.Models;
+
+public class BleStatusChangedArgs : EventArgs
+{
+    public string Status { get; }
+
+    public BleStatusChangedArgs(string status)
+    {
+        Status = status;
+    }
+}
