@@ -106,3 +106,8 @@ public sealed class BitFieldNumberOfBitsAttribute : Attribute
 
     public byte BitCount { get; private set; }
 }
+
+// Marks a struct whose [BitFieldInfo] properties pack into one uint.
+public interface IBitField
+{
+}

@@ -1,9 +1,4 @@
 using System.Threading.Tasks;
-using Shiny;
-using Shiny.BluetoothLE;
-using Shiny.BluetoothLE.Hosting;
-using Shiny.Stores;
-using Android.Widget;
 
 namespace DrasaRio
 {

@@ -4,10 +4,6 @@ using System;
 using System.IO.Compression;
 using System.IO;
 using System.Threading.Tasks;
-using Shiny;
-using Shiny.BluetoothLE;
-
-using CRC32 = Java.Util.Zip.CRC32;
 
 namespace DrasaRio
 {

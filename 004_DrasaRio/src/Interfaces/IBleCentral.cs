@@ -43,7 +43,7 @@ public interface IBleCentral
 	bool SendReceiveWriteNotify(Func<ValueMessage, int> callback, ValueMessage sendMessage, int timeout_ms = 0, bool blockUntilCallback = true);
 	Task<ValueMessage> ReadSeedCharacteristic();
 	Task<bool> WriteKeyCharacteristic(ValueMessage sendMessage);
-	void StartFilteredData(Action<byte[]> callback, int filterStartIndex, byte[] filter);
+	void StartFilteredData(Action<byte[]> callback, int filterStartIndex = 0, byte[] filter = null);
 	void StopFilteredData();
 	void ReceiveCANMessages(Action<CANMessage> callback);
 	Task<bool> StartPID(Action<PIDMessage> callback, PIDMessage sendMessage);

@@ -8,15 +8,15 @@ public interface IVehicle
     ZeusEsp32Message.CommandTypes CanSpeed { get; }
     /// <summary>
     /// Each step returns the next commandIndex, which the following step takes as input; the
-    /// initialization step also returns the CAN bitrate.
+    /// initialization step also returns the command whose jump target is patched (255 = none).
     /// </summary>
-    Task<(bool Success, byte CommandIndex, byte CanBitrate)> CreateStartupConfigurationInitialization(List<ZeusEsp32Message> commandList, byte commandIndex);
-    Task<(bool Success, byte CommandIndex)> CreateStartupConfigurationAfterInitializtion(List<ZeusEsp32Message> commandList, byte commandIndex);
+    Task<(bool success, byte commandIndex, byte fixUpCommandIndex)> CreateStartupConfigurationInitialization(List<ZeusEsp32Message> commandList, byte commandIndex);
+    Task<(bool success, byte commandIndex)> CreateStartupConfigurationAfterInitializtion(List<ZeusEsp32Message> commandList, byte commandIndex);
     /// <summary>
     /// saeM and saeB are passed with the data type and request id to set up a PID on the given
     /// port.
     /// </summary>
-    Task<(bool Success, byte CommandIndex)> CreateStartupConfigurationRunning(List<ZeusEsp32Message> commandList, byte commandIndex, string pidName, uint saeCanTxId, uint saeCanRxId, byte saeRequestId, byte saeDataType, float saeM, float saeB, int port, int alternatePidIndex = 0);
+    Task<(bool success, byte commandIndex)> CreateStartupConfigurationRunning(List<ZeusEsp32Message> commandList, byte commandIndex, string pidName, uint saeCanTxId, uint saeCanRxId, byte saeRequestId, byte saeDataType, float saeM, float saeB, int port, int alternatePidIndex = 0);
     /// <summary>
     /// responsePacketCount defaults to one packet.
     /// </summary>

@@ -83,7 +83,7 @@ public class CANMessage
         }
     }
 
-    public bool Compare(int id, byte[] compareTo)
+    public bool Compare(int id, params byte[] compareTo)
     {
         bool result = false;
 

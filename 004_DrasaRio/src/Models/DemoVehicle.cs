@@ -1,9 +1,7 @@
 using System.Collections.Generic;
 using System;
 using System.Threading.Tasks;
-using ZeusDevice;
-using CANInterfaces;
-using DrasaRio.Classes;
+using static DrasaRio.Models.ZeusDevice;
 using DrasaRio.Interfaces;
 using DrasaRio.Models;
 namespace DrasaRio.Models;
@@ -53,24 +51,24 @@ public class DemoVehicle : IVehicle
     /// Reports finished on the first call and returns the caller's commandIndex unchanged, so the
     /// command list is never touched.
     /// </summary>
-    public async Task<(bool finished, byte commandIndex, byte indexResendCounter)> CreateStartupConfigurationInitialization(List<ZeusEsp32Message> commandList, byte commandIndex)
+    public async Task<(bool success, byte commandIndex, byte fixUpCommandIndex)> CreateStartupConfigurationInitialization(List<ZeusEsp32Message> commandList, byte commandIndex)
     {
         return (true, commandIndex, 0xFF);
     }
 
-    public async Task<(bool finished, byte commandIndex)> CreateStartupConfigurationAfterInitializtion(List<ZeusEsp32Message> commandList, byte commandIndex)
+    public async Task<(bool success, byte commandIndex)> CreateStartupConfigurationAfterInitializtion(List<ZeusEsp32Message> commandList, byte commandIndex)
     {
         return (true, commandIndex);
     }
 
-    public async Task<(bool finished, byte commandIndex)> CreateStartupConfigurationRunning(List<ZeusEsp32Message> commandList, byte commandIndex, string pidName, uint saeCanTxId, uint saeCanRxId, byte saeRequestId, byte saeDataType, float saeM, float saeB, int port, int alternatePidIndex = 0)
+    public async Task<(bool success, byte commandIndex)> CreateStartupConfigurationRunning(List<ZeusEsp32Message> commandList, byte commandIndex, string pidName, uint saeCanTxId, uint saeCanRxId, byte saeRequestId, byte saeDataType, float saeM, float saeB, int port, int alternatePidIndex = 0)
     {
         return (true, commandIndex);
     }
    
     public Task<CANMessage> SendReceiveAsync(CANMessage sendMessage, int timeout_ms = 0, bool blockUntilCallback = true, int responsePacketCount = 1)
     {
-        return null!;
+        return Task.FromResult<CANMessage>(null);
     }
 
     /// <summary>

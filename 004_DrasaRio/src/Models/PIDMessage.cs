@@ -9,7 +9,7 @@ namespace DrasaRio.Models
         /// Data must start with ID as four big-endian bytes followed by compareTo; extra trailing
         /// bytes in Data are ignored.
         /// </summary>
-        public bool Compare(int ID, byte[] compareTo)
+        public bool Compare(int ID, params byte[] compareTo)
         {
             // Returns false rather than throwing when Data is too short to hold the ID plus the
             // comparison bytes.

@@ -232,8 +232,9 @@ namespace DrasaRio.Models
 
         public bool Write(byte[] data, bool wait = true)
         {
-            // The callback treats 0xFF in byte 3 of the reply as acknowledgement.
-            return _central.SendReceive((Message) => { return Message.Data[3] == 0xFF ? 0 : -1; }, new CANMessage()
+            // The callback treats 0xFF in byte 3 of the reply as acknowledgement; a timeout reply
+            // has no data.
+            return _central.SendReceive((Message) => { return Message.Data != null && Message.Data[3] == 0xFF ? 0 : -1; }, new CANMessage()
             {
                 Data = data
             }, 10000, false);

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
-using static Microsoft.Maui.ApplicationModel.Permissions;
 
 namespace DrasaRio.Models
 {
@@ -214,7 +213,7 @@ namespace DrasaRio.Models
             return (pid != null);
         }
 
-        public async Task<(bool success, byte commandIndex, byte muteCanOnCommandIndex)> CreateStartupConfigurationInitialization(List<ZeusEsp32Message> commandList, byte commandIndex)
+        public async Task<(bool success, byte commandIndex, byte fixUpCommandIndex)> CreateStartupConfigurationInitialization(List<ZeusEsp32Message> commandList, byte commandIndex)
 		{
 			bool success = true;
 			byte muteCanOnCommandIndex;
@@ -336,7 +335,7 @@ namespace DrasaRio.Models
 
         public Task<CANMessage> SendReceiveAsync(CANMessage sendMessage, int timeout_ms = 0, bool blockUntilCallback = true, int responsePacketCount = 1)
 		{
-			return null;
+			return Task.FromResult<CANMessage>(null);
 		}
 
 		public class PritatiaPID

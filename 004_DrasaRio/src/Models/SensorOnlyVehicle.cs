@@ -64,11 +64,11 @@ namespace DrasaRio.Models
         }
 
         /// <summary>
-        /// Returns a null Task rather than a completed one, so awaiting this result throws.
+        /// Sends nothing; the task completes with no reply.
         /// </summary>
         public Task<CANMessage> SendReceiveAsync(CANMessage sendMessage, int timeout_ms = 0, bool blockUntilCallback = true, int responsePacketCount = 1)
         {
-            return null;
+            return Task.FromResult<CANMessage>(null);
         }
         /// <summary>
         /// Starts nothing and never invokes onData, so callers receive no PID data in this mode.

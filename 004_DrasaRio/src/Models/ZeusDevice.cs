@@ -472,7 +472,7 @@ namespace DrasaRio.Models
 			flushStopWatch.Start();
 			_bleCentral.StartFilteredData((bytes) =>
 			{
-				flushStopWatch.Reset();
+				flushStopWatch.Restart();
 				_bleCentral.StatusMessage = $"******************** flushing CAN {BitConverter.ToString(bytes)} stopwatch {flushStopWatch.ElapsedMilliseconds}";
 			});
 			while (flushStopWatch.ElapsedMilliseconds < 500)

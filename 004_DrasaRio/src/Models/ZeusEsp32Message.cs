@@ -29,7 +29,10 @@ namespace DrasaRio.Models
         public enum CANFilterOptions
         {
             Clear = 0x00,
-            Overwrite = 0x01
+            Overwrite = 0x01,
+            ClearAllCurrentFilters = Clear,
+            SetUnderCount = Overwrite,
+            DoNotEraseIfExisting = Overwrite
         }
 
         public enum CANFilterTypes
@@ -358,7 +361,7 @@ namespace DrasaRio.Models
             return message;
         }
 
-        public static ZeusEsp32Message WriteFlash(WriteFlashOperations writeFlashOperation, byte flashIndexToRead)
+        public static ZeusEsp32Message WriteFlash(WriteFlashOperations writeFlashOperation, byte flashIndexToRead = 0)
         {
             var message = new ZeusEsp32Message()
             {
