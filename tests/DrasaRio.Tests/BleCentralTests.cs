@@ -1,0 +1,162 @@
+using DrasaRio.Models;
+using DrasaRio.Services;
+using PlxDevice;
+using Shiny.BluetoothLE;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace DrasaRio.Tests;
+
+// The app's BLE central over the in-process radio, talking to the stand-in PLX device.
+public class BleCentralTests : IDisposable
+{
+    readonly BleCentral central = new() { BleManager = new BleManager() };
+    readonly PlxPeripheral plx = new();
+    readonly List<string> statuses = new();
+
+    public BleCentralTests()
+    {
+        BleRadio.Clear();
+        central.Initialize(new ParallaxUUIDValues());
+        central.ProximityScanDistance = -60;
+        central.OnConnectionStatusChanged += (_, e) => { lock (statuses) statuses.Add(e.Status); };
+    }
+
+    public void Dispose()
+    {
+        central.Disconnect(true);
+        BleRadio.Clear();
+    }
+
+    async Task<IPeripheral> Search(int timeout_ms = 3000)
+    {
+        var until = DateTime.UtcNow.AddMilliseconds(timeout_ms);
+        return await central.GetConnectedDevice(null, _ => DateTime.UtcNow < until);
+    }
+
+    // Sends one raw CAN request and collects the callback's messages until it returns -1.
+    static async Task<List<CANMessage>> SendReceive(BleCentral central, CANMessage request, Func<CANMessage, int> callback, int timeout_ms = 2000)
+    {
+        var received = new List<CANMessage>();
+        var done = new TaskCompletionSource();
+        Assert.True(central.SendReceive(message =>
+        {
+            received.Add(message);
+            int result = message.Error != null ? -1 : callback(message);
+            if (result == -1)
+                done.TrySetResult();
+            return result;
+        }, request, timeout_ms, false));
+        await done.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        return received;
+    }
+
+    [Fact]
+    public async Task FindsTheNearDeviceConnectsAndCanSendCommands()
+    {
+        BleRadio.PutInRange(new PlxPeripheral("00000001"), -80);
+        BleRadio.PutInRange(plx, -50);
+
+        var found = await Search();
+
+        Assert.Equal("PLX11241966", found?.Name);
+        Assert.True(central.Connected && central.CanSendCommands);
+        Assert.Equal(new[] { "Connected", "CanSendCommands" }, statuses);
+    }
+
+    [Fact]
+    public async Task ADeviceFartherThanTheProximityDistanceIsNotFound()
+    {
+        BleRadio.PutInRange(plx, -70);
+
+        Assert.Null(await Search(500));
+        Assert.False(central.Connected);
+    }
+
+    [Fact]
+    public async Task MultiFrameReplyReachesTheCallbackUntilItReturnsDone()
+    {
+        BleRadio.PutInRange(plx, -50);
+        await Search();
+
+        // DID F011 from the body ECU: first frame (callback keeps listening), then the
+        // consecutive frame (done).
+        var replies = await SendReceive(central, new CANMessage { ID = 0x620, Data = new byte[] { 0x03, 0x22, 0xF0, 0x11, 0, 0, 0, 0, 0x01 } },
+            m => m.Compare(0x504, 0x10, 0x0B, 0x62, 0xF0, 0x11) ? 0 : m.Compare(0x504, 0x21) ? -1 : 0);
+
+        Assert.Equal(2, replies.Count);
+        Assert.Equal(0x04, replies[0].Data[6] & 0x04);
+    }
+
+    [Fact]
+    public async Task AnUnansweredRequestGetsTheNoReplyFrame()
+    {
+        BleRadio.PutInRange(plx, -50);
+        await Search();
+        plx.Vehicle.KeyOn = false;
+
+        var replies = await SendReceive(central, new CANMessage { ID = 0x7E0, Data = new byte[] { 0x02, 0x01, 0x42, 0, 0, 0, 0, 0, 0x01 } },
+            m => m.Compare(0x7E8, 0x7F, 0x02, 0x01, 0x42) ? -1 : 0);
+
+        Assert.Null(replies.Single().Error);
+    }
+
+    [Fact]
+    public async Task TimeoutDeliversAMessageWithError()
+    {
+        BleRadio.PutInRange(plx, -50);
+        await Search();
+
+        // Command 7: the bridge does not wait, so a silent ECU leaves the request to time out.
+        var replies = await SendReceive(central, new CANMessage { ID = 0x7E0, Data = new byte[] { 0x01, 0x04, 0, 0, 0, 0, 0, 0, 0x07 } },
+            m => 0, 200);
+
+        Assert.NotNull(replies.Single().Error);
+    }
+
+    [Fact]
+    public async Task SpeedPIDRepeatsUntilStopped()
+    {
+        BleRadio.PutInRange(plx, -50);
+        await Search();
+        plx.Vehicle.VehicleSpeed = 88;
+        var speeds = new List<int>();
+        byte[] start = { 0x00, 0x00, 0x07, 0xE0, 0x02, 0x01, 0x0D, 0x00, 0x00, 0x00, 0x00, 0x00, 0x06 };
+        byte[] stop = start.ToArray();
+        stop[12] = 0x04;
+
+        Assert.True(await central.StartPID(m => { if (m.Compare(2024, 3, 65, 13)) lock (speeds) speeds.Add(m.Data[7]); }, new PIDMessage { Data = start }));
+        await Task.Delay(350);
+        Assert.True(await central.StopPID(new PIDMessage { Data = stop }));
+        await Task.Delay(100);
+        int count = speeds.Count;
+        await Task.Delay(300);
+
+        Assert.True(count >= 2);
+        Assert.Equal(count, speeds.Count);
+        Assert.All(speeds, s => Assert.Equal(88, s));
+    }
+
+    [Fact]
+    public async Task ForceDisconnectDropsTheLinkFailsPendingRequestsAndStartsASearch()
+    {
+        BleRadio.PutInRange(plx, -50);
+        await Search();
+        var searching = new TaskCompletionSource();
+        central.OnStartSearching += (_, _) => searching.TrySetResult();
+
+        // CommandDisconnect listens (non-blocking, 10 s) for a reply that never comes.
+        string error = null;
+        var failed = new TaskCompletionSource();
+        Assert.True(central.SendReceive(m => { error = m.Error; if (error != null) failed.TrySetResult(); return 0; },
+            new CANMessage { ID = 0x7E0, Data = new byte[] { 0x01, 0x04, 0, 0, 0, 0, 0, 0, 0x07 } }, 10000, false));
+        Assert.True(new ParallaxDevice(central).CommandDisconnect());
+
+        await searching.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        await failed.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.False(central.Connected || central.CanSendCommands);
+        Assert.Equal("Disconnected", statuses.Last());
+        Assert.False(central.SendReceive(m => -1, new CANMessage { ID = 0x7E0, Data = new byte[9] }));
+    }
+}
