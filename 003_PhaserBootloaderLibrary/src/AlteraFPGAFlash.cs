@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 
-using AppHeaderLibraryCS;
-
 namespace PhaserBootloaderLibrary
 {
     /// <summary>
@@ -22,7 +20,8 @@ namespace PhaserBootloaderLibrary
         {
             Flash4k,
             Flash8k,
-            Flash16k
+            Flash16k,
+            FLASH_SIZE_64MB
         }
 
 
@@ -53,7 +52,7 @@ namespace PhaserBootloaderLibrary
         #region Constructors
 
         /// <summary>
-        /// A size outside the three enum values leaves Sectors empty, so SectorSpan then always
+        /// Any other size (FLASH_SIZE_64MB included) leaves Sectors empty, so SectorSpan then always
         /// returns false and Image.Read reads nothing.
         /// </summary>
         public AlteraFPGAFlash(FlashSize flashSize)

@@ -116,12 +116,12 @@ namespace PhaserBootloaderLibrary
 
         /// <summary>
         /// Reads the length stored in the header of segment 1 and uses it to size sector 2. Segment
-        /// 1 must already have been filled by the read callback for the 0x3200 sector.
+        /// 1 must already have been filled by the read callback for the 0x3330 sector (the header).
         /// </summary>
         public bool KeepReading(Image image, Sector sector)
         {
             // Figure out how big the 3rd sector on the dsPIC should be
-            if (sector.Address.Equals(0x3200u))
+            if (sector.Address.Equals(0x3330u))
             {
                 // Takes the 4 useful bytes out of the padded 8-byte layout: bytes 0 and 1, then 4
                 // and 5. This is the reverse of EntrePadByteList.

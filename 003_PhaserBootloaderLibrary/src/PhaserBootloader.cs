@@ -375,8 +375,8 @@ namespace PhaserBootloaderLibrary
 										if (await CANDevice.ProgramBlocks(bytes, newBlockSizeX, newBlockSizeY, useSalsa, !useLegacySetMTA))
 										{
 											ret = true;
+											continue;
 										}
-										continue;
 									}
 
 									retries--;
