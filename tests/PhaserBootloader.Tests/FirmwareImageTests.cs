@@ -12,7 +12,7 @@ namespace PhaserBootloader.Tests;
 /// </summary>
 public class FirmwareImageTests
 {
-    private static Image Parse(IFlash flash, string text)
+    internal static Image Parse(IFlash flash, string text)
     {
         var image = new Image(flash, (byte)LocationType.Main);
         Assert.True(image.Parse(Encoding.ASCII.GetBytes(text)));
