@@ -20,7 +20,8 @@ namespace CANDeviceLibrary
      *     to every frame, and a reply carries at least 4 data bytes, as ParallaxDevice reads byte 3.)
      * Multi-byte numbers in parameters are big-endian; addresses are in the unit of their address
      * extension (bytes for Main, FPGA and the LDPC targets; 4-byte words for EEPROM, Template,
-     * WiFi_Socket and PCP_Dyno_Command). Ints in memory are little-endian, floats big-endian.
+     * WiFi_Socket and PCP_Dyno_Command). Ints and floats in memory are little-endian; the
+     * command bank's staged value is big-endian and its results little-endian.
      *
      * Commands (p = parameters, d = reply data):
      *   CONNECT          01  p0 station (CAN id)
@@ -353,7 +354,7 @@ namespace CANDeviceLibrary
             return Locked(async () =>
             {
                 var word = await ShortUpload(extension, address);
-                return word == null ? -1 : BitConverter.ToSingle(word.Reverse().ToArray());
+                return word == null ? -1 : BitConverter.ToSingle(word);
             });
         }
 
@@ -366,7 +367,7 @@ namespace CANDeviceLibrary
         public async Task<List<float>> UploadFloatList(ext extension, int address, int count)
         {
             var bytes = await UploadLargeBlocks(extension, (uint)address, count * 4);
-            return bytes?.Chunk(4).Select(word => BitConverter.ToSingle(word.Reverse().ToArray())).ToList();
+            return bytes?.Chunk(4).Select(word => BitConverter.ToSingle(word)).ToList();
         }
 
         /// <summary>
@@ -409,9 +410,13 @@ namespace CANDeviceLibrary
             return Download(extension, address, BitConverter.GetBytes(value));
         }
 
+        /// <summary>
+        /// Big-endian when staged for the command bank, as WriteInt stages ints; else a memory word.
+        /// </summary>
         public Task<bool> Download(ext extension, int address, float value)
         {
-            return Download(extension, address, BitConverter.GetBytes(value).Reverse().ToArray());
+            var bytes = BitConverter.GetBytes(value);
+            return Download(extension, address, extension == ext.PCP_Dyno_Command ? bytes.Reverse().ToArray() : bytes);
         }
 
         /// <summary>

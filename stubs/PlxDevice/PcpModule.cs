@@ -1,0 +1,219 @@
+// Stand-in for the PCP side of the PLX module: the tuner processors (main, and aux when fitted)
+// that the app reaches through the BLE bridge with PCP frames, in the format described at the top
+// of CANDeviceLibrary's PCPDevice. It holds the module's state (memory per address extension,
+// device information, the feature command bank, DTCs, error log, DAQ values, ignition) and computes
+// every reply from it, so writes change what later reads return.
+using System.Text;
+using CANDeviceLibrary;
+using CANDeviceLibrary.Interfaces;
+using static CANDeviceLibrary.PCPDevice;
+
+namespace PlxDevice;
+
+public class PcpModule
+{
+    public const uint MainId = 1;
+    public const uint AuxId = 16;
+
+    // Feature command ids with their own behaviour (a template names them in its "interfaces"
+    // entries). Every other id is a plain value: a write id (bit 7 set) keeps the staged bytes in
+    // the slot of id & 0x7F, the read id of that slot returns them reversed (little-endian).
+    public const byte DtcReadId = 0x10;
+    public const byte DtcClearId = 0x91;
+    public const byte DaqStartId = 0x92;
+    public const byte DaqStopId = 0x93;
+
+    // Command bank words on PCP_Dyno_Command: status, trigger, staged value, value slots.
+    public const uint StatusWord = 0;
+    public const uint TriggerWord = 1;
+    public const uint StagedWord = 3;
+    public const uint ValueSlotWord = 0x100;
+
+    readonly object _lock = new();
+
+    public PcpModule(int serialNumber = 11241966, bool hasAux = false)
+    {
+        Main = new PcpStation(this, new PCPDeviceInfo()
+        {
+            SerialNumber = serialNumber,
+            Type = "32710",
+            HardwareVersion = 2,
+            BootloaderVersion = 3,
+            FirmwareVersion = new[] { 6, 0 },
+            FPGAVersion = new[] { 3, 0 },
+            CalibrationVersion = new[] { 12, 0 },
+            FPGAType = 3,
+            HasDSPIC1 = true,
+            dsPIC1Version = 5,
+            dsPIC1BootloaderVersion = 1
+        });
+        if (hasAux)
+        {
+            Aux = new PcpStation(this, new PCPDeviceInfo()
+            {
+                SerialNumber = serialNumber,
+                Type = "32710",
+                HardwareVersion = 2,
+                BootloaderVersion = 3,
+                FirmwareVersion = new[] { 0, 4 },
+                FPGAVersion = new[] { 0, 2 },
+                CalibrationVersion = new[] { 0, 7 }
+            });
+        }
+        SetMemory(Phaser_Types.ext.EXT_VIN_FIRST_EDITION, 0, Encoding.ASCII.GetBytes("1M8GDM9AXKP042788"));
+    }
+
+    public PcpStation Main { get; }
+    public PcpStation Aux { get; }
+
+    /// <summary>
+    /// The power switch: with the ignition off the module is unpowered and answers nothing.
+    /// </summary>
+    public bool IgnitionOn { get; set; } = true;
+
+    /// <summary>
+    /// Stored trouble codes, SAE J2012 two-byte form (0x012D = P012D).
+    /// </summary>
+    public List<ushort> DTCs { get; } = new() { 0x0128, 0x0420 };
+
+    public string ErrorLog { get; set; } = "0001 Boost pressure sensor out of range\r\n0002 Injection timing limit reached\r\n";
+
+    /// <summary>
+    /// What the DAQ reports for each vehicle PID.
+    /// </summary>
+    public Dictionary<byte, float> PidValues { get; } = new() { { 0x05, 90f }, { 0x0C, 750f }, { 0x0D, 0f } };
+
+    /// <summary>
+    /// PIDs of the running DAQ list (set by a DaqStartId write).
+    /// </summary>
+    public List<byte> DaqPids { get; } = new();
+
+    /// <summary>
+    /// The command bank's last result, fetched by INTERFACE_UPLOAD.
+    /// </summary>
+    internal byte[] Result { get; set; } = Array.Empty<byte>();
+
+    /// <summary>
+    /// One BLE write whose first byte is a ParallaxDevice command; the notifications to send back.
+    /// </summary>
+    public List<byte[]> Handle(byte[] write)
+    {
+        var replies = new List<byte[]>();
+        if (write.Length < 6 || !IgnitionOn)
+        {
+            return replies;
+        }
+        uint id = (uint)((write[1] << 24) | (write[2] << 16) | (write[3] << 8) | write[4]);
+        PcpStation station = id == MainId ? Main : id == AuxId ? Aux : null;
+        if (station == null)
+        {
+            return replies;
+        }
+        byte[] payload = write[6..];
+        lock (_lock)
+        {
+            switch (write[0])
+            {
+                case 4:
+                    replies.Add(Notification(4, id, station.Command(payload)));
+                    break;
+                case 5:
+                    replies.Add(Notification(5, id, station.FirstFrame(payload)));
+                    break;
+                case 6:
+                    replies.Add(Notification(5, id, station.ConsecutiveFrame(payload)));
+                    break;
+                case 7:
+                    byte[] block = station.NextBlock(payload[1]);
+                    replies.Add(block == null
+                        ? Notification(4, id, PcpStation.Reply(Errors.Syntax, 0))
+                        : Notification(7, id, block.Length >= 4 ? block : block.Concat(new byte[4 - block.Length]).ToArray(), false));
+                    break;
+            }
+        }
+        return replies;
+    }
+
+    public void SetMemory(Phaser_Types.ext extension, uint address, byte[] data)
+    {
+        lock (_lock)
+        {
+            Main.Memory(extension).Write(address * PcpStation.Unit(extension), data);
+        }
+    }
+
+    public byte[] GetMemory(Phaser_Types.ext extension, uint address, int count)
+    {
+        lock (_lock)
+        {
+            return Main.Memory(extension).Read(address * PcpStation.Unit(extension), count);
+        }
+    }
+
+    /// <summary>
+    /// Runs the command whose id was just written to the trigger word, and sets the status word.
+    /// </summary>
+    internal void RunCommand(PcpMemory bank, int stagedLength)
+    {
+        byte[] trigger = bank.Read(TriggerWord * 4, 4);
+        byte id = trigger[3];
+        var status = Phaser_Types.interface_status.Command_Success;
+        if (id == 0 || trigger[0] != 0 || trigger[1] != 0 || trigger[2] != 0)
+        {
+            status = Phaser_Types.interface_status.Unknown_Command;
+        }
+        else if ((id & 0x80) != 0)
+        {
+            byte[] staged = bank.Read(StagedWord * 4, stagedLength);
+            switch (id)
+            {
+                case DtcClearId:
+                    DTCs.Clear();
+                    break;
+                case DaqStartId:
+                    DaqPids.Clear();
+                    DaqPids.AddRange(staged.Chunk(4).Select(pid => pid[^1]));
+                    break;
+                case DaqStopId:
+                    DaqPids.Clear();
+                    break;
+                default:
+                    bank.Write((ValueSlotWord + (uint)(id & 0x7F)) * 4, staged.Take(4).ToArray());
+                    break;
+            }
+            status = Phaser_Types.interface_status.Write_Success;
+        }
+        else if (id == DtcReadId)
+        {
+            Result = DTCs.SelectMany(code => new[] { (byte)(code >> 8), (byte)code }).ToArray();
+        }
+        else
+        {
+            Result = bank.Read((ValueSlotWord + id) * 4, 4).Reverse().ToArray();
+        }
+        bank.Write(StatusWord * 4, BitConverter.GetBytes((int)status));
+    }
+
+    /// <summary>
+    /// count bytes of DAQ data: the value of each listed PID as a little-endian float.
+    /// </summary>
+    internal byte[] DaqBlock(int count)
+    {
+        var block = new byte[count];
+        for (int i = 0; i < DaqPids.Count && 4 * i + 4 <= count; i++)
+        {
+            BitConverter.GetBytes(PidValues.GetValueOrDefault(DaqPids[i])).CopyTo(block, 4 * i);
+        }
+        return block;
+    }
+
+    /// <summary>
+    /// [command &lt;&lt; 24 | id][data]: a CRM goes out as [8][error][CRM].
+    /// </summary>
+    static byte[] Notification(byte command, uint id, byte[] data, bool isReply = true)
+    {
+        uint replyId = ((uint)command << 24) | id;
+        var header = new byte[] { (byte)(replyId >> 24), (byte)(replyId >> 16), (byte)(replyId >> 8), (byte)replyId };
+        return isReply ? header.Concat(new byte[] { 8, data[1] }).Concat(data).ToArray() : header.Concat(data).ToArray();
+    }
+}

@@ -1,0 +1,178 @@
+using System.Text;
+using CANDeviceLibrary.Interfaces;
+using PhaserBootloaderLibrary;
+using PlxDevice;
+using static CANDeviceLibrary.Phaser_Types;
+using Image = PhaserBootloaderLibrary.Image;
+
+namespace CANDeviceLibrary.Tests;
+
+/// <summary>
+/// PCPDevice speaking PCP to the stand-in module, set up as MainPageViewModel sets it up.
+/// </summary>
+public class PCPDeviceTests
+{
+    static async Task<(PCPDevice pcp, PcpModule module)> Connect(bool hasAux = false)
+    {
+        var module = new PcpModule(hasAux: hasAux);
+        var pcp = new PCPDevice();
+        pcp.ClearTxAddresses();
+        pcp.ClearRxAddresses();
+        pcp.AddTxAddress(PcpModule.MainId);
+        pcp.AddTxAddress(PcpModule.AuxId);
+        pcp.AddRxAddress(PcpModule.MainId);
+        pcp.AddRxAddress(PcpModule.AuxId);
+        await pcp.InitializeAsync("", new ModuleLink(module), null);
+        pcp.Timeout = 1000;
+        return (pcp, module);
+    }
+
+    static Image Parse(IFlash flash, string text)
+    {
+        var image = new Image(flash, (byte)LocationType.Main);
+        Assert.True(image.Parse(Encoding.ASCII.GetBytes(text)));
+        image.FillAppHeader();
+        return image;
+    }
+
+    [Fact]
+    public async Task WordWritten_IsReadBack()
+    {
+        var (pcp, module) = await Connect();
+
+        Assert.True(await pcp.Download(ext.WiFi_Socket, 0x21, 2632));
+
+        Assert.Equal(2632, await pcp.UploadInt(ext.WiFi_Socket, 0x21));
+        Assert.Equal(BitConverter.GetBytes(2632), module.GetMemory(ext.WiFi_Socket, 0x21, 4));
+    }
+
+    [Fact]
+    public async Task DeviceInformation_OfMainAndAux_ThroughTheBootloader()
+    {
+        var (pcp, _) = await Connect(hasAux: true);
+
+        PCPDeviceInfo info = await new PhaserBootloader(pcp).GetDeviceInfo();
+
+        Assert.Equal(11241966, info.SerialNumber);
+        Assert.Equal("32710", info.Type);
+        Assert.Equal(new[] { 6, 4 }, info.FirmwareVersion);
+        Assert.Equal(new[] { 12, 7 }, info.CalibrationVersion);
+        Assert.True(info.HasAux);
+        Assert.True(info.HasDSPIC1);
+        Assert.Equal(5, info.dsPIC1Version);
+    }
+
+    [Fact]
+    public async Task NoAux_AnswersNothing()
+    {
+        var (pcp, _) = await Connect();
+
+        Assert.Null(pcp.SwitchDevice((int)PCPDevice.DeviceIndex.Aux));
+
+        Assert.Null(await pcp.GetDeviceInformation());
+    }
+
+    [Fact]
+    public async Task CommandBank_ValueWrittenAsFeatureDoes_IsReadBack()
+    {
+        var (pcp, _) = await Connect();
+        const byte readId = 0x05, writeId = 0x85;
+
+        // Feature.WriteInt: the value staged big-endian, then the write command.
+        Assert.True(await pcp.Download(ext.PCP_Dyno_Command, 3, BitConverter.GetBytes(10240).Reverse().ToArray()));
+        Assert.True(await pcp.Download(ext.PCP_Dyno_Command, 1, new byte[] { 0, 0, 0, writeId }));
+        Assert.True(await pcp.WaitForComponent(1000));
+        Assert.Equal((int)interface_status.Write_Success, await pcp.UploadInt(ext.PCP_Dyno_Command, 0));
+        // Feature.ReadInt: the read command, then the result little-endian.
+        Assert.True(await pcp.Download(ext.PCP_Dyno_Command, 1, new byte[] { 0, 0, 0, readId }));
+        Assert.Equal((int)interface_status.Command_Success, await pcp.UploadInt(ext.PCP_Dyno_Command, 0));
+        (byte[] bytes, bool success) = await pcp.InterfaceUpload(1000);
+
+        Assert.True(success);
+        Assert.Equal(10240, BitConverter.ToInt32(bytes));
+    }
+
+    [Fact]
+    public async Task CommandBank_UnknownCommand_ReadsAsAnErrorStatusWithText()
+    {
+        var (pcp, _) = await Connect();
+
+        Assert.True(await pcp.Download(ext.PCP_Dyno_Command, 1, new byte[] { 0, 0, 0, 0 }));
+        int status = await pcp.UploadInt(ext.PCP_Dyno_Command, 0);
+
+        Assert.Equal((int)interface_status.Unknown_Command, status);
+        Assert.True(pcp.InterfaceErrors.ContainsKey(status));
+        // Feature.DisplayError then clears the status.
+        Assert.True(await pcp.Download(ext.PCP_Dyno_Command, 0, 0));
+        Assert.Equal((int)interface_status.Command_Success, await pcp.UploadInt(ext.PCP_Dyno_Command, 0));
+    }
+
+    [Fact]
+    public async Task IgnitionOff_ModuleStopsAnswering_UntilOnAgain()
+    {
+        var (pcp, module) = await Connect();
+        var bootloader = new PhaserBootloader(pcp);
+
+        module.IgnitionOn = false;
+        await bootloader.WaitForShutdown();
+        Assert.Equal(-1, await pcp.UploadInt(ext.PCP_Dyno_Command, 0));
+        Assert.True(pcp.InterfaceErrors.ContainsKey(-1));
+
+        var startup = bootloader.WaitForStartup();
+        module.IgnitionOn = true;
+        Assert.Same(startup, await Task.WhenAny(startup, Task.Delay(5000)));
+    }
+
+    [Fact]
+    public async Task Template_LongerThanOneBlock_UploadsWhole()
+    {
+        var (pcp, module) = await Connect();
+        var body = Enumerable.Range(0, 300).Select(i => (byte)(i * 7)).ToArray();
+        module.SetMemory(ext.Template, 0, new byte[] { 0x01, 0x34, 0x00, 0x02, 1, 2, 3, 4 }.Concat(body).ToArray());
+
+        byte[] header = await pcp.Upload(ext.Template, 0, 4);
+        byte[] data = await pcp.UploadLargeBlocks(ext.Template, 2, ((header[0] << 8) | header[1]) - 8);
+
+        Assert.Equal(16, header.Length);
+        Assert.Equal(body, data);
+    }
+
+    [Fact]
+    public async Task XmcImage_ProgrammedEncrypted_PassesTheModulesCrcCheck()
+    {
+        var (pcp, module) = await Connect();
+        var app = string.Join(" ", Enumerable.Range(0, 300).Select(i => (i % 251).ToString("X2")));
+        var image = Parse(new XMCFlash(), "X6.4.0\n@08004000\n01 02 03 04 05 06 07 08 09 0A\n@08004200\n" +
+            "00 00 00 00 00 00 00 00 00 00 00 00 " + app + "\nq\n");
+        var messages = new List<string>();
+
+        Assert.True(await new PhaserBootloader(pcp).Program(image, true, true, null, messages.Add, true, 0, true));
+
+        Assert.Contains("Main validated", messages);
+        Assert.Equal(image.SegmentList[1].Data, module.GetMemory(ext.Main, 0x08004200, image.SegmentList[1].Data.Length));
+    }
+
+    [Fact]
+    public async Task CalibrationImage_ChangedAfterItsHeaderWasFilled_FailsVerify()
+    {
+        var (pcp, _) = await Connect();
+        var image = Parse(new EEPROM(true), "E12\n@0x00000000\n01 02 03\n@0x00000024\n00 00 00 00\n@0x00000028\n00 00 00 00\n" +
+            "@0x00000040\n31 32 33 34 35 36 37 38\nq\n");
+        image.SegmentList[3].Data[0] ^= 0xFF;
+
+        Assert.False(await new PhaserBootloader(pcp).ProgramEEProm(image, true, false, null, _ => { }, true, true));
+    }
+
+    [Fact]
+    public async Task FpgaImage_ProgrammedInBlocks_LandsDecryptedInFpgaFlash()
+    {
+        var (pcp, module) = await Connect();
+        var bitstream = string.Join(" ", Enumerable.Range(0, 5000).Select(i => (i % 253).ToString("X2")));
+        var image = Parse(new AlteraFPGAFlash(AlteraFPGAFlash.FlashSize.FLASH_SIZE_64MB), "F3\n@00001000\n" + bitstream + "\n@00003000\nBB BB BB BB\nq\n");
+
+        Assert.True(await new PhaserBootloader(pcp).ProgramFPGA(image, true, true, null, _ => { }));
+
+        Assert.Equal(image.SegmentList[0].Data, module.GetMemory(ext.FPGA, 0x1000, 5000));
+        Assert.Equal(new byte[] { 0xBB, 0xBB, 0xBB, 0xBB }, module.GetMemory(ext.FPGA, 0x3000, 4));
+    }
+}
