@@ -16,8 +16,10 @@ namespace CANDeviceLibrary
      *     [command][counter][p0 .. p5]                 counter: +1 per command, echoed in the reply
      * Reply (CRM), the 8 bytes ICANDevice.Read returns:
      *     [0xFF][error][counter][d0 .. d4]             error 0 = acknowledge, else an Errors code
-     *     (on the wire the reply is [id: command << 24 | CAN id][8][error][CRM]; the module replies
-     *     to every frame, and a reply carries at least 4 data bytes, as ParallaxDevice reads byte 3.)
+     *     On the wire a reply is [command << 24 | CAN id, u32][8][error][CRM], command being that of
+     *     the frame answered (5 for every block download frame, so ParallaxDevice keeps the CRM);
+     *     every frame gets one reply, of 4 data bytes at least (ParallaxDevice reads byte 3).
+     *     No reply at all: the module is unpowered (ignition off) or absent (no aux).
      * Multi-byte numbers in parameters are big-endian; addresses are in the unit of their address
      * extension (bytes for Main, FPGA and the LDPC targets; 4-byte words for EEPROM, Template,
      * WiFi_Socket and PCP_Dyno_Command). Ints and floats in memory are little-endian; the
@@ -51,11 +53,14 @@ namespace CANDeviceLibrary
      *     frames (N_PCI_CF) of raw data, 8 bytes each, or MaxBlockBytes when DownloadLargeByteBlocks
      *     (all but the last a multiple of 8), UseProgram set for PROGRAM. Each frame gets a CRM with
      *     the first frame's counter; the one to the last frame tells how the write went.
+     *     ProgramBlocks sends blocks of X frames of Y bytes (TRANSFER_SIZE), each a block download.
      * Block upload: after the CRM that readied the data, flow-control frames (N_PCI_FC)
      *     [0x30][n] each fetch the next n (<= MaxBlockBytes) bytes, returned by ReadBlocks
      *     (padded with zeros to 4 bytes at least).
      * Feature command bank (ext PCP_Dyno_Command, words): word 0 status (interface_status), word 1
      *     trigger {0,0,0,ID}, word 3 on the staged value; writing the trigger runs command ID.
+     * Timeouts: each reply is awaited Timeout ms (the caller raises it for erasing); calls report
+     *     failure as false, null or -1, and the reason through IncludeTextMessage.
      */
     /// <summary>
     /// The module's protocol client: every call becomes PCP commands and replies through an
@@ -197,7 +202,7 @@ namespace CANDeviceLibrary
 
         public bool CommandDisconnect()
         {
-            return _device.CommandDisconnect();
+            return _device?.CommandDisconnect() ?? false;
         }
 
         /// <summary>
