@@ -14,7 +14,7 @@ using Shiny.BluetoothLE;
 
 namespace PlxDevice;
 
-public partial class PlxPeripheral : IPeripheral
+public class PlxPeripheral : IPeripheral
 {
     public const string ServiceUuid = "A4290000-7AB8-400B-955E-524251E9B8EA";
     public const string CharacteristicUuid = "A4290001-7AB8-400B-955E-524251E9B8EA";
@@ -36,21 +36,23 @@ public partial class PlxPeripheral : IPeripheral
     // Writes are handled, and replies notified, one after another on this chain.
     Task _air = Task.CompletedTask;
 
-    public PlxPeripheral(string serial = "11241966")
+    public PlxPeripheral(string serial = "11241966", bool hasAux = false)
     {
         Name = "PLX" + serial;
         Uuid = "00000000-0000-0000-0000-" + serial.PadLeft(12, '0');
         _characteristic = new BleCharacteristicInfo(_service, CharacteristicUuid, false, CharacteristicProperties.Write | CharacteristicProperties.Notify);
-        CreateModule(serial);
+        Module = new PcpModule(int.Parse(serial), hasAux);
     }
-
-    partial void CreateModule(string serial);
-    partial void HandlePcp(byte[] write, List<byte[]> replies);
 
     /// <summary>
     /// The raw CAN side: plain held values.
     /// </summary>
     public Vehicle Vehicle { get; } = new();
+
+    /// <summary>
+    /// The PCP side: the module's processors and memory.
+    /// </summary>
+    public PcpModule Module { get; }
 
     public string Uuid { get; }
     public string Name { get; }
@@ -162,9 +164,7 @@ public partial class PlxPeripheral : IPeripheral
         }
         else
         {
-            var replies = new List<byte[]>();
-            HandlePcp(write, replies);
-            Notify(replies);
+            Notify(Module.Handle(write));
         }
     }
 
