@@ -518,7 +518,8 @@ public class BleCentral : IBleCentral
                 if (!_working)
                 {
                     _working = true;
-                    Task.Run(Work);
+                    int generation = _generation;
+                    Task.Run(() => Work(generation));
                 }
             }
             return true;
@@ -535,21 +536,24 @@ public class BleCentral : IBleCentral
             }
         }
 
-        private async Task Work()
+        // generation: Fail empties the queue and starts a new one; a worker of an older one stops.
+        private async Task Work(int generation)
         {
             while (true)
             {
                 SendReceiveQueueItem<T> item;
-                int generation;
                 lock (_queue)
                 {
+                    if (generation != _generation)
+                    {
+                        return;
+                    }
                     if (_queue.Count == 0)
                     {
                         _working = false;
                         return;
                     }
                     item = _queue.Dequeue();
-                    generation = _generation;
                 }
 
                 Listener listener = null;
@@ -581,15 +585,6 @@ public class BleCentral : IBleCentral
                 if (listener != null && item.BlockUntilCallback)
                 {
                     await listener.Done.Task;
-                }
-                lock (_queue)
-                {
-                    // Fail emptied the queue while this item was out: the worker it started
-                    // carries on.
-                    if (generation != _generation)
-                    {
-                        return;
-                    }
                 }
             }
         }
