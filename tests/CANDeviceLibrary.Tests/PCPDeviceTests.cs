@@ -1,30 +1,50 @@
 using System.Text;
 using CANDeviceLibrary.Interfaces;
+using DrasaRio.Models;
+using DrasaRio.Services;
 using PhaserBootloaderLibrary;
 using PlxDevice;
+using Shiny.BluetoothLE;
 using static CANDeviceLibrary.Phaser_Types;
 using Image = PhaserBootloaderLibrary.Image;
 
 namespace CANDeviceLibrary.Tests;
 
 /// <summary>
-/// PCPDevice speaking PCP to the stand-in module, set up as MainPageViewModel sets it up.
+/// PCPDevice speaking PCP through the whole chain: PCPDevice -> ParallaxDevice -> BleCentral ->
+/// the stand-in PLX peripheral -> its PcpModule, set up as MainPageViewModel sets it up.
 /// </summary>
-public class PCPDeviceTests
+public class PCPDeviceTests : IDisposable
 {
-    static async Task<(PCPDevice pcp, PcpModule module)> Connect(bool hasAux = false)
+    readonly BleCentral central = new() { BleManager = new BleManager() };
+
+    public void Dispose()
     {
-        var module = new PcpModule(hasAux: hasAux);
+        central.Disconnect(true);
+        BleRadio.Clear();
+    }
+
+    async Task<(PCPDevice pcp, PcpModule module)> Connect(bool hasAux = false)
+    {
+        var plx = new PlxPeripheral(hasAux: hasAux);
+        BleRadio.Clear();
+        BleRadio.PutInRange(plx, -50);
+        await central.Initialize(new ParallaxUUIDValues());
+        central.ProximityScanDistance = -60;
+        var until = DateTime.UtcNow.AddSeconds(3);
+        Assert.NotNull(await central.GetConnectedDevice(null, _ => DateTime.UtcNow < until));
+
+        var xt = new ParallaxDevice(central);
         var pcp = new PCPDevice();
         pcp.ClearTxAddresses();
         pcp.ClearRxAddresses();
-        pcp.AddTxAddress(PcpModule.MainId);
-        pcp.AddTxAddress(PcpModule.AuxId);
-        pcp.AddRxAddress(PcpModule.MainId);
-        pcp.AddRxAddress(PcpModule.AuxId);
-        await pcp.InitializeAsync("", new ModuleLink(module), null);
+        pcp.AddTxAddress((uint)xt.MainIDs[(int)PCPDevice.AddressIndex.Request]);
+        pcp.AddTxAddress((uint)xt.AuxIDs[(int)PCPDevice.AddressIndex.Request]);
+        pcp.AddRxAddress((uint)xt.MainIDs[(int)PCPDevice.AddressIndex.Response]);
+        pcp.AddRxAddress((uint)xt.AuxIDs[(int)PCPDevice.AddressIndex.Response]);
+        await pcp.InitializeAsync("", xt, null);
         pcp.Timeout = 1000;
-        return (pcp, module);
+        return (pcp, plx.Module);
     }
 
     static Image Parse(IFlash flash, string text)
