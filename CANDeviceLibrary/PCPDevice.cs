@@ -29,7 +29,6 @@ namespace CANDeviceLibrary
      *   CONNECT          01  p0 station (CAN id)
      *   SET_MTA          02  p0 0, p1 ext, p2..5 address         sets the memory transfer address
      *   DNLOAD           03  p0 n (1..5), p1.. data              writes at the MTA, MTA += n
-     *   UPLOAD           04  p0 n (1..5)  -> d0.. data           reads at the MTA, MTA += n
      *   BUILD_CHKSUM     0E  p0..3 CRC-32 of the bytes programmed since CLEAR_MEMORY (0: check the
      *                        application at the MTA by its own header, as VERIFY_EXTENSION)
      *   SHORT_UP         0F  p0 n, p1 ext, p2..5 address -> d0.. data   (MTA unchanged)
@@ -85,7 +84,6 @@ namespace CANDeviceLibrary
             CONNECT = 0x01,
             SET_MTA = 0x02,
             DNLOAD = 0x03,
-            UPLOAD = 0x04,
             BUILD_CHKSUM = 0x0E,
             SHORT_UP = 0x0F,
             CLEAR_MEMORY = 0x10,
@@ -318,28 +316,11 @@ namespace CANDeviceLibrary
         }
 
         /// <summary>
-        /// count elements of elementSize bytes from address, one UPLOAD each; null on failure.
+        /// count elements of elementSize bytes from address; null on failure.
         /// </summary>
         public Task<byte[]> Upload(ext extension, uint address, uint count, int elementSize = 4)
         {
-            return Locked(async () =>
-            {
-                if (!await SetMTACore(extension, address))
-                {
-                    return null;
-                }
-                var result = new List<byte>();
-                for (uint i = 0; i < count; i++)
-                {
-                    var crm = await Command(Commands.UPLOAD, Timeout, (byte)elementSize);
-                    if (crm == null)
-                    {
-                        return null;
-                    }
-                    result.AddRange(crm.Skip(3).Take(elementSize));
-                }
-                return result.ToArray();
-            });
+            return UploadLargeBlocks(extension, address, (int)count * elementSize);
         }
 
         /// <summary>

@@ -16,6 +16,8 @@ public class PcpStation
     // The module's flash key and IV (the bootloader decrypts program data with them).
     static readonly byte[] Key = Encoding.UTF8.GetBytes("SALSA20_KEY_PLACEHOLDER_32BYTES!");
     static readonly byte[] IV = Encoding.UTF8.GetBytes("IV_PLACE");
+    // Largest image a header may claim (the size of the XMC's flash).
+    const int MaxImage = 0x1000000;
 
     readonly PcpModule _module;
     readonly Dictionary<ext, PcpMemory> _memories = new();
@@ -108,10 +110,6 @@ public class PcpStation
                 Write(p[1..(1 + p[0])]);
                 Written(_mta - p[0], p[0]);
                 break;
-            case Commands.UPLOAD:
-                var data = Memory(_mtaExtension).Read(_mta, p[0]);
-                _mta += p[0];
-                return Reply(Errors.Acknowledge, counter, data);
             case Commands.SHORT_UP:
                 var extension = (ext)p[1];
                 return Reply(Errors.Acknowledge, counter, Memory(extension).Read(BigEndian(p, 2) * Unit(extension), p[0]));
@@ -293,12 +291,12 @@ public class PcpStation
         {
             case ext.Main:
                 int length = BitConverter.ToInt32(memory.Read(_mta + 512, 4));
-                return length >= 12 &&
+                return length >= 12 && length <= MaxImage &&
                     Crc32(memory.Read(_mta, 512)) == BitConverter.ToUInt32(memory.Read(_mta + 516, 4)) &&
                     Crc32(memory.Read(_mta + 524, length - 12)) == BitConverter.ToUInt32(memory.Read(_mta + 520, 4));
             case ext.EEPROM:
                 int count = BitConverter.ToInt32(memory.Read(40, 4));
-                return count >= 0 && Crc32(memory.Read(_mta, count)) == BitConverter.ToUInt32(memory.Read(36, 4));
+                return count >= 0 && count <= MaxImage && Crc32(memory.Read(_mta, count)) == BitConverter.ToUInt32(memory.Read(36, 4));
             default:
                 return memory.Programmed.Count == memory.ErasedSize;
         }
