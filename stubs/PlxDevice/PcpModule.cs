@@ -16,14 +16,16 @@ public class PcpModule
     public const uint AuxId = 16;
 
     // Feature command ids with their own behaviour (a template names them in its "interfaces"
-    // entries). Every other id is a plain value: a write id (bit 7 set) keeps the staged bytes in
-    // the slot of id & 0x7F, the read id of that slot returns them reversed (little-endian).
+    // entries). Every other id is a plain value: a write id (bit 7 set) keeps the staged
+    // (big-endian) value in the slot of id & 0x7F as a little-endian word, which the read id of
+    // that slot returns.
     public const byte DtcReadId = 0x10;
     public const byte DtcClearId = 0x91;
     public const byte DaqStartId = 0x92;
     public const byte DaqStopId = 0x93;
 
-    // Command bank words on PCP_Dyno_Command: status, trigger, staged value, value slots.
+    // Command bank words on PCP_Dyno_Command: status, trigger, staged value, value slots
+    // (slot n at word ValueSlotWord + n; SetMemory there presets what read id n returns).
     public const uint StatusWord = 0;
     public const uint TriggerWord = 1;
     public const uint StagedWord = 3;
@@ -178,7 +180,7 @@ public class PcpModule
                     DaqPids.Clear();
                     break;
                 default:
-                    bank.Write((ValueSlotWord + (uint)(id & 0x7F)) * 4, staged.Take(4).ToArray());
+                    bank.Write((ValueSlotWord + (uint)(id & 0x7F)) * 4, staged.Take(4).Reverse().ToArray());
                     break;
             }
             status = Phaser_Types.interface_status.Write_Success;
@@ -189,7 +191,7 @@ public class PcpModule
         }
         else
         {
-            Result = bank.Read((ValueSlotWord + id) * 4, 4).Reverse().ToArray();
+            Result = bank.Read((ValueSlotWord + id) * 4, 4);
         }
         bank.Write(StatusWord * 4, BitConverter.GetBytes((int)status));
     }
