@@ -82,7 +82,7 @@ class FilePreferences : IPreferences
         return (T)(object)DateTimeOffset.Parse(text, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
       return (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
     }
-    catch (FormatException)
+    catch (Exception e) when (e is FormatException or InvalidCastException or OverflowException)
     {
       // Stored as another type: the default, as a read of a missing key gives.
       return defaultValue;
