@@ -60,9 +60,10 @@ public class AnalyticsTests : IDisposable
     Directory.Delete(_root, true);
   }
 
-  void Track(string eventName)
+  void Track(params string[] eventNames)
   {
-    Task task = _analytics.TrackEvent(eventName, new Dictionary<string, string> { { "k", "v" } });
+    // Callers fire events without awaiting them, so several may be under way at once.
+    Task task = Task.WhenAll(eventNames.Select(name => _analytics.TrackEvent(name, new Dictionary<string, string> { { "k", "v" } })));
     Assert.True(StandIns.Ui.RunUntil(() => task.IsCompleted, TimeSpan.FromSeconds(30)));
     task.GetAwaiter().GetResult();
   }
@@ -78,6 +79,16 @@ public class AnalyticsTests : IDisposable
 
     Assert.Equal(new[] { "Read DTCs" }, File.ReadAllLines(_eventsFile).Select(EventName));
     Assert.Empty(_posted);
+  }
+
+  [Fact]
+  public void EventsTrackedAtOnceAreAllBuffered()
+  {
+    StandIns.Network = NetworkAccess.None;
+
+    Track("Read DTCs", "Clear DTCs");
+
+    Assert.Equal(new[] { "Read DTCs", "Clear DTCs" }, File.ReadAllLines(_eventsFile).Select(EventName));
   }
 
   [Fact]
