@@ -2,6 +2,7 @@ using System;
 using System.Threading.Tasks;
 using CANDeviceLibrary.Interfaces;
 using PhaserBootloaderLibrary;
+using Image = PhaserBootloaderLibrary.Image;
 
 namespace DaldaLix.Extensions
 {
@@ -121,7 +122,7 @@ namespace DaldaLix.Extensions
 
 		public async static Task<string> ReadandClearErrorLog(this PhaserBootloader phaserBootloader)
 		{
-			return await phaserBootloader.ReadandClearErrorLog();
+			return await phaserBootloader.ReadandClearErrorLog(null);
 		}
 
 		public static byte EXT_ERROR_FW_VERSION_FAILURE = 0x05;

@@ -8,14 +8,11 @@ using System;
 using System.ComponentModel;
 using System.IO;
 using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Input;
-using CANDeviceLibrary.Phaser_Types;
-using HybridWebViewMobile;
+using static CANDeviceLibrary.Phaser_Types;
 using Microsoft.Maui.Devices;
-using static DaldaLix.ViewModels.IxravoUpdateViewModel;
 
 namespace DaldaLix.ViewModels
 {
@@ -809,7 +806,7 @@ namespace DaldaLix.ViewModels
                          while (!javascriptSetupCompleteExists && !_pageJustLoaded)
                          {
                              bool checkedForJavascriptSetupCompleteExists = false;
-                             await hybridWebView.EvaluateJS("(function() { if (window.javascriptSetupComplete !== null) return 'true'; else return 'false'; })();",
+                             await hybridWebView.EvaluateJS("(function() { if (window.javascriptSetupComplete != null) return 'true'; else return 'false'; })();",
                                  (message) =>
                                  {
                                      LogToUploadLogFile = message;
@@ -827,7 +824,7 @@ namespace DaldaLix.ViewModels
                          if (!_pageJustLoaded)
                          {
                              Console.WriteLine($"*********** executing javascriptSetupComplete");
-                             await hybridWebView.EvaluateJS($"if (window.javascriptSetupComplete !== null) window.javascriptSetupComplete('{page}'); else console.log('window.javascriptSetupComplete is null');",
+                             await hybridWebView.EvaluateJS($"if (window.javascriptSetupComplete != null) window.javascriptSetupComplete('{page}'); else console.log('window.javascriptSetupComplete is null');",
                              (message) =>
                              {
                                  LogToUploadLogFile = message;
