@@ -10,7 +10,6 @@ using System.Text.Json.Serialization;
 
 using DrasaRio.Models;
 
-using Parallax.Constants;
 using Parallax.Views;
 
 namespace Parallax.Models

@@ -3,6 +3,7 @@ using System.Xml.Serialization;
 using System.Text.Json.Serialization;
 using Microsoft.Maui.ApplicationModel;
 using Parallax.Helpers;
+using DrasaRio.Models;
 using System.ComponentModel;
 
 namespace Parallax.Models

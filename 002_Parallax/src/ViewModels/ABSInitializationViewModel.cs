@@ -1,4 +1,3 @@
-using Parallax.Contollers;
 using System.Windows.Input;
 
 namespace Parallax.ViewModels
@@ -46,7 +45,7 @@ namespace Parallax.ViewModels
             get
             {
                 // Each get builds a new Command, so bindings hold whatever instance they read.
-                return new Command(delegate
+                return new Command(delegate ()
                 {
                     MainPageViewModel.Instance.ExecuteBackCommand(null);
                 });
@@ -57,7 +56,7 @@ namespace Parallax.ViewModels
         {
             get
             {
-                return new Command(delegate
+                return new Command(delegate ()
                 {
                     // The busy indicator stays on for 2000 ms, then the in-progress panel replaces
                     // the confirm step.
@@ -75,7 +74,7 @@ namespace Parallax.ViewModels
         {
             get
             {
-                return new Command(delegate
+                return new Command(delegate ()
                 {
                     // This resets to the confirm step before navigating back, so a later visit
                     // does not open mid-process.
@@ -99,7 +98,7 @@ namespace Parallax.ViewModels
                 InitializingIsVisible = false;
                 if (MainPageViewModel.Instance != null)
                 {
-                    MainPageViewModel.Instance.InfoCommand = new Command(delegate { MainPageViewModel.Instance.ShowInformation(InfoHelpViewModel.Views.ABSInitialization); });
+                    MainPageViewModel.Instance.InfoCommand = new Command(delegate () { MainPageViewModel.Instance.ShowInformation(InfoHelpViewModel.Views.ABSInitialization); });
                 }
             }
         }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Xsl;
 using System.Windows.Input;
-using CommunityToolkit.Maui.Converters;
 using Microsoft.Maui.Devices.Sensors;
 using Parallax.Geolocation;
 using Parallax.Models;

@@ -143,7 +143,7 @@ namespace Parallax.ViewModels
             PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
         }
 
-         protected void SafePropertyChanged(string name)
+         protected void SafePropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string name = "")
         {
             // Raised on the main thread for bindings; the returned task is not awaited.
             MainThread.InvokeOnMainThreadAsync(() => { OnPropertyChanged(name); });
@@ -213,6 +213,10 @@ namespace Parallax.ViewModels
             if (BleCentral == null)
             {
                 BleCentral = Application.Current?.MainPage?.Handler?.MauiContext?.Services?.GetService<IBleCentral>();
+                // While the page has no handler yet (so always while MainPage's XAML builds its
+                // view models) the services can't be reached; the app's central is this one
+                // shared instance either way.
+                BleCentral ??= DrasaRio.Services.BleCentral.Instance;
             }
             // Without a central there is nothing to subscribe to or initialize.
             if (BleCentral == null) return;

@@ -53,7 +53,7 @@ namespace Parallax.ViewModels
                         });
                     };
 
-                    _startStop.ReadStartStop(result =>
+                    _startStop.ReadAutoStartStop(result =>
                     {
                         // Only Results.On counts as toggled; every other result shows as off.
                         StartStopDisabledIsToggled = (result == StartStop.Results.On);

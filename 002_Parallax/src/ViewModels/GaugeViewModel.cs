@@ -9,7 +9,6 @@ using Microsoft.Maui.Storage;
 using Parallax.Models;
 using DrasaRio.Models;
 using static Microsoft.Maui.Devices.DeviceDisplay;
-using static Parallax.ViewModels.GarageViewModel;
 using System.Diagnostics;
 using System;
 using System.Collections.Generic;
@@ -788,7 +787,7 @@ namespace Parallax.ViewModels
                 foreach (Gauge gauge in GaugeList)
                 {
 #if DEBUG
-                    System.Diagnostics.Trace.WriteLine("Gauge.ProcessMessage: PID Id " + pidMessage.PID);
+                    System.Diagnostics.Trace.WriteLine("Gauge.ProcessMessage: PID Id " + gauge.OBD_PID?.ID);
 #endif
                     gauge.ProcessMessage(pidMessage);
                 }

@@ -1,4 +1,3 @@
-using ParallaxMAUI.Views;
 using System.Windows.Input;
 
 namespace Parallax.ViewModels

@@ -1,6 +1,5 @@
 using Parallax.Models;
 using ParallaxMAUI;
-using ParallaxMAUI.Models;
 using DrasaRio;
 using System;
 using System.Windows.Input;
@@ -117,11 +116,11 @@ namespace Parallax.ViewModels
                 {
                     switch(TelviRen.Models.Temperature.FromString(value))
                     {
-                        case TelviRen.Models.Temperature.Types.Fahrenheit:
-                            MainPageViewModel.Instance.TemperatureSetting.CurrentType = TelviRen.Models.Temperature.Types.Fahrenheit;
+                        case TelviRen.Models.Temperature.Types.F:
+                            MainPageViewModel.Instance.TemperatureSetting.CurrentType = TelviRen.Models.Temperature.Types.F;
                             break;
-                        case TelviRen.Models.Temperature.Types.Celsius:
-                            MainPageViewModel.Instance.TemperatureSetting.CurrentType = TelviRen.Models.Temperature.Types.Celsius;
+                        case TelviRen.Models.Temperature.Types.C:
+                            MainPageViewModel.Instance.TemperatureSetting.CurrentType = TelviRen.Models.Temperature.Types.C;
                             break;
                     }
 
@@ -143,11 +142,11 @@ namespace Parallax.ViewModels
                 {
                     switch(TelviRen.Models.Distance.FromString(value))
                     {
-                        case TelviRen.Models.Distance.Types.Miles:
-                            MainPageViewModel.Instance.DistanceSetting.CurrentType = TelviRen.Models.Distance.Types.Miles;
+                        case TelviRen.Models.Distance.Types.MIFT:
+                            MainPageViewModel.Instance.DistanceSetting.CurrentType = TelviRen.Models.Distance.Types.MIFT;
                             break;
-                        case TelviRen.Models.Distance.Types.Kilometers:
-                            MainPageViewModel.Instance.DistanceSetting.CurrentType = TelviRen.Models.Distance.Types.Kilometers;
+                        case TelviRen.Models.Distance.Types.KMM:
+                            MainPageViewModel.Instance.DistanceSetting.CurrentType = TelviRen.Models.Distance.Types.KMM;
                             break;
                     }
 
@@ -195,11 +194,11 @@ namespace Parallax.ViewModels
                 {
                     switch (TelviRen.Models.Liquid.FromString(value))
                     {
-                        case TelviRen.Models.Liquid.Types.FL_OZ:
-                            MainPageViewModel.Instance.LiquidSetting.CurrentType = TelviRen.Models.Liquid.Types.FL_OZ;
+                        case TelviRen.Models.Liquid.Types.GALQT:
+                            MainPageViewModel.Instance.LiquidSetting.CurrentType = TelviRen.Models.Liquid.Types.GALQT;
                             break;
-                        case TelviRen.Models.Liquid.Types.L:
-                            MainPageViewModel.Instance.LiquidSetting.CurrentType = TelviRen.Models.Liquid.Types.L;
+                        case TelviRen.Models.Liquid.Types.LML:
+                            MainPageViewModel.Instance.LiquidSetting.CurrentType = TelviRen.Models.Liquid.Types.LML;
                             break;
                     }
 
@@ -294,40 +293,40 @@ namespace Parallax.ViewModels
             // bytes; otherwise the fields keep earlier values.
             if ((BaseViewModel.Parallax != null) && (BaseViewModel.Parallax.DeviceInfo != null) && (BaseViewModel.Parallax.DeviceInfo.Count > 0) && (BaseViewModel.Parallax.DeviceInfo[0].FirmwareVersion != null) && (BaseViewModel.Parallax.DeviceInfo[0].FirmwareVersion.Length >= 2))
             {
-                mainBootloaderVersion = BaseViewModel.Parallax.DeviceInfo[0].BootloaderVersion;
+                mainBootloaderVersion = (byte)BaseViewModel.Parallax.DeviceInfo[0].BootloaderVersion;
                 // The main module takes byte 0 of its firmware and calibration arrays, while the
                 // auxiliary module below takes byte 1.
-                mainVersion = BaseViewModel.Parallax.DeviceInfo[0].FirmwareVersion[0];
+                mainVersion = (byte)BaseViewModel.Parallax.DeviceInfo[0].FirmwareVersion[0];
 
                 if ((BaseViewModel.Parallax.DeviceInfo[0].CalibrationVersion != null) && (BaseViewModel.Parallax.DeviceInfo[0].CalibrationVersion.Length >= 2))
                 {
-                    mainCalVersion = BaseViewModel.Parallax.DeviceInfo[0].CalibrationVersion[0];
+                    mainCalVersion = (byte)BaseViewModel.Parallax.DeviceInfo[0].CalibrationVersion[0];
                 }
 
                 if (HasDSPIC)
                 {
-                    dspic1BootloaderVersion = BaseViewModel.Parallax.DeviceInfo[0].dsPIC1BootloaderVersion;
-                    dspic1Version = BaseViewModel.Parallax.DeviceInfo[0].dsPIC1Version;
-                    dspic2BootloaderVersion = BaseViewModel.Parallax.DeviceInfo[0].dsPIC2BootloaderVersion;
-                    dspic2Version = BaseViewModel.Parallax.DeviceInfo[0].dsPIC2Version;
+                    dspic1BootloaderVersion = (byte)BaseViewModel.Parallax.DeviceInfo[0].dsPIC1BootloaderVersion;
+                    dspic1Version = (byte)BaseViewModel.Parallax.DeviceInfo[0].dsPIC1Version;
+                    dspic2BootloaderVersion = (byte)BaseViewModel.Parallax.DeviceInfo[0].dsPIC2BootloaderVersion;
+                    dspic2Version = (byte)BaseViewModel.Parallax.DeviceInfo[0].dsPIC2Version;
                 }
 
                 if (HasAux)
                 {
-                    auxBootloaderVersion = BaseViewModel.Parallax.DeviceInfo[1].BootloaderVersion;
+                    auxBootloaderVersion = (byte)BaseViewModel.Parallax.DeviceInfo[1].BootloaderVersion;
                     // Only the entry's presence is checked here, not the length of its firmware
                     // array.
-                    auxVersion = BaseViewModel.Parallax.DeviceInfo[1].FirmwareVersion[1];
+                    auxVersion = (byte)BaseViewModel.Parallax.DeviceInfo[1].FirmwareVersion[1];
 
                     if ((BaseViewModel.Parallax.DeviceInfo[1].CalibrationVersion != null) && (BaseViewModel.Parallax.DeviceInfo[1].CalibrationVersion.Length >= 2))
                     {
-                        auxCalVersion = BaseViewModel.Parallax.DeviceInfo[1].CalibrationVersion[1];
+                        auxCalVersion = (byte)BaseViewModel.Parallax.DeviceInfo[1].CalibrationVersion[1];
                     }
                 }
             }
 
             if (BaseViewModel.BleCentral != null)
-                bleMajorVersion = BaseViewModel.BleCentral.BleVersion;
+                bleMajorVersion = (byte)BaseViewModel.BleCentral.BleVersion;
 
             // Raised even when nothing was read, so the screen always redraws with the current
             // field values.

@@ -269,7 +269,7 @@ public class MainPageViewModel : BaseViewModel
                         // after a DFU update has written a new template.
                         templatePresent = File.Exists(System.IO.Path.Combine(Microsoft.Maui.Storage.FileSystem.AppDataDirectory, XmlFileName));
                         BusyIndicator = true;
-                        var result = BaseViewModel.Parallax.InitializeAsync("", XT, (message) => { StatusMessage = message; }).ToString();
+                        var result = await BaseViewModel.Parallax.InitializeAsync("", XT, (message) => { StatusMessage = message; });
                         // The timeout and the main device index are set after InitializeAsync.
                         // This way every request that follows goes to the main module using these
                         // values.
@@ -1061,7 +1061,7 @@ public class MainPageViewModel : BaseViewModel
     /// An empty imageSource is still assigned, which leaves MessageBoxImageSource non-null through
     /// the implicit conversion. Titles default to red.
     /// </summary>
-    public void MessageBox(string title, string text, string button1, string button2, Action callbackButton1, Action callbackButton2, bool titleIsBold = false, Color messageBoxTitleColor = null, string imageSource = "")
+    public void MessageBox(string title, string text, string button1 = "", string button2 = "OK", Action callbackButton1 = null, Action callbackButton2 = null, bool titleIsBold = false, Color messageBoxTitleColor = null, string imageSource = "")
     {
         MessageBoxTitle = title;
         MessageBoxText = text;
@@ -1086,7 +1086,7 @@ public class MainPageViewModel : BaseViewModel
         ShowMessageBox = true;
     }
 
-    public async Task<bool> MessageBoxAsync(string title, string text, string button1, string button2, int timeout = 0, bool titleIsBold = false, Color messageBoxTitleColor = null,
+    public async Task<bool> MessageBoxAsync(string title, string text, string button1 = "", string button2 = "OK", int timeout = 0, bool titleIsBold = false, Color messageBoxTitleColor = null,
         string imageSource = null)
     {
         bool returnValue = false;
@@ -1144,6 +1144,14 @@ public class MainPageViewModel : BaseViewModel
         BusyIndicator = wasBusy;
 
         return returnValue;
+    }
+
+    /// <summary>
+    /// The colour callers name backgroundColor is the title bar colour.
+    /// </summary>
+    public Task<bool> MessageBoxAsync(string title, string text, string button1, string button2, Color backgroundColor)
+    {
+        return MessageBoxAsync(title, text, button1, button2, messageBoxTitleColor: backgroundColor);
     }
 
     public void CancelMessageBox()
@@ -1464,7 +1472,7 @@ public class MainPageViewModel : BaseViewModel
                 while (_stillSearching)
                 {
                     _keepSearching = false;
-                    Task.Delay(20);
+                    Task.Delay(20).Wait();
                 }
 
                 // Both flags are set before the timer task starts. A later call sees
@@ -1627,19 +1635,22 @@ public class MainPageViewModel : BaseViewModel
 
     public void AnalyticsTrackEvent(string eventName, IDictionary<string, string> properties = null)
     {
-        // The analytics client is fetched from the MAUI service container on first use. This needs
-        // Application.Current.MainPage and its handler to exist already.
+        // The analytics client is fetched from the MAUI service container on first use: through
+        // Application.Current.MainPage's handler, or the platform application's services while the
+        // page has no handler.
         if (_analytics == null)
         {
-            _analytics = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetService<IAnalytics>((Microsoft.Maui.Controls.Application.Current.MainPage.Handler as IElementHandler).MauiContext.Services);
+            IServiceProvider services = (Microsoft.Maui.Controls.Application.Current?.MainPage?.Handler as IElementHandler)?.MauiContext?.Services ?? IPlatformApplication.Current?.Services;
+            _analytics = services?.GetService(typeof(IAnalytics)) as IAnalytics;
             _analytics?.Initialize(ParallaxMAUI.App.Instance.BetaReleaseType, Path.Combine(Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "AnalyticsEvents.txt"), "https://analytics.example/api/AnalyticsUpload?code=YOUR_FUNCTION_KEY", DeviceDetails.GetDeviceId(), DeviceInfo.Current.Platform.ToString(), ParallaxMAUI.App.Instance.BrandType.ToString(), "YOUR_APP_ID");
 
         }
 
         MainThread.BeginInvokeOnMainThread(async () =>
         {
-            // If no IAnalytics service is registered, _analytics stays null when this runs.
-            await _analytics.TrackEvent(eventName ?? "", properties);
+            // If no IAnalytics service is registered, _analytics stays null and nothing is tracked.
+            if (_analytics != null)
+                await _analytics.TrackEvent(eventName ?? "", properties);
         });
     }
     #endregion

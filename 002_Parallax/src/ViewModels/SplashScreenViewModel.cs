@@ -1,7 +1,6 @@
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using Parallax.Models;
-using Parallax.Services;
 using Parallax.Views;
 using DrasaRio.Models;
 using System;

@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using CANDeviceLibrary;
-using CommunityToolkit.Maui.Core.Extensions;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Storage;
@@ -55,7 +54,7 @@ public class TPMSViewModel : BaseViewModel
                     case Pressure.Types.BAR:
                         // Display only: 32 PSI shows as 2.21 BAR; the stored value stays 32.
                         return PSItoBAR(_tpmsFront).ToString() + " BAR";
-                    case Pressure.Types.kPa:
+                    case Pressure.Types.KPA:
                         // Display only: 32 PSI shows as 221 kPa after rounding to a whole number.
                         return PSItoKPA(_tpmsFront).ToString() + " kPa";
                     default:
@@ -77,7 +76,7 @@ public class TPMSViewModel : BaseViewModel
                 {
                     case Pressure.Types.BAR:
                         return PSItoBAR(_tpmsRear).ToString() + " BAR";
-                    case Pressure.Types.kPa:
+                    case Pressure.Types.KPA:
                         return PSItoKPA(_tpmsRear).ToString() + " kPa";
                     default:
                         return _tpmsRear.ToString() + " PSI";
@@ -116,7 +115,7 @@ public class TPMSViewModel : BaseViewModel
             switch (Unit)
             {
                 case "KPA":
-                    return Pressure.Types.kPa;
+                    return Pressure.Types.KPA;
                 case "BAR":
                     return Pressure.Types.BAR;
                 default:
@@ -130,7 +129,7 @@ public class TPMSViewModel : BaseViewModel
                 case Pressure.Types.PSI:
                     Unit = "PSI";
                     break;
-                case Pressure.Types.kPa:
+                case Pressure.Types.KPA:
                     Unit = "KPA";
                     break;
                 case Pressure.Types.BAR:

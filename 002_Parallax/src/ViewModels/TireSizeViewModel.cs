@@ -4,7 +4,6 @@ using Microsoft.Maui.Storage;
 using Microsoft.Maui.Devices;
 using Parallax.Helpers;
 using Parallax.Models;
-using Parallax.Models.Log;
 using TelviRen.Models;
 using System;
 using System.Collections.Generic;
@@ -21,7 +20,7 @@ namespace Parallax.ViewModels
         {
             get
             {
-                if (_tireSizeCommunicator.TireUnits == Distance.Types.MM)
+                if (_tireSizeCommunicator.TireUnits == Distance.Types.KMM)
                     return "KMM";
                 else
                     return "MIFT";
@@ -30,7 +29,7 @@ namespace Parallax.ViewModels
             {
                 Distance.Types newTireUnits = Distance.FromString(value);
                 // If we are converting from KMM to MIFT, we need to round off to the nearest 0.25
-                if (_tireSizeCommunicator.TireUnits == Distance.Types.MM && newTireUnits == Distance.Types.INCHES)
+                if (_tireSizeCommunicator.TireUnits == Distance.Types.KMM && newTireUnits == Distance.Types.MIFT)
                 {
                     _stockTireSize = RoundingHelper.RoundToPoint25(_stockTireSize);
                     _modifiedTireSize = RoundingHelper.RoundToPoint25(_modifiedTireSize);
@@ -135,7 +134,7 @@ namespace Parallax.ViewModels
             get
             {
                 Distance.Types tireSizeUnits = _tireSizeCommunicator.TireUnits;
-                if (tireSizeUnits != Distance.Types.MM)
+                if (tireSizeUnits != Distance.Types.KMM)
                     return String.Format("{0:F1} in", StockTireSize);
                 else
                     return _tireSizeCommunicator.INtoMM(StockTireSize).ToString() + " mm";
@@ -168,7 +167,7 @@ namespace Parallax.ViewModels
             get
             {
                 Distance.Types tireSizeUnits = _tireSizeCommunicator.TireUnits;
-                if (tireSizeUnits != Distance.Types.MM)
+                if (tireSizeUnits != Distance.Types.KMM)
                     return String.Format("{0:F1} in", ModifiedTireSize);
                 else
                     return _tireSizeCommunicator.INtoMM(ModifiedTireSize).ToString() + " mm";
@@ -260,7 +259,7 @@ namespace Parallax.ViewModels
                             // if true returned: unit was written successfully
                             if (await _tireSizeCommunicator.WriteTireSize((float)ModifiedTireSize, (float)StockTireSize))
                             {
-                                await MainPageViewModel.Instance.MessageBoxAsync("SUCCESS", "Modification Was Successful", "", "OK", background: Colors.DarkOliveGreen);
+                                await MainPageViewModel.Instance.MessageBoxAsync("SUCCESS", "Modification Was Successful", "", "OK", backgroundColor: Colors.DarkOliveGreen);
                             }
                             else
                             {
@@ -272,7 +271,7 @@ namespace Parallax.ViewModels
                         else // DEMOMODE
                         {
                             // Demo mode reports success without writing anything to the vehicle.
-                            await MainPageViewModel.Instance.MessageBoxAsync("SUCCESS", "Modification Was Successful", "", "OK", background: Colors.DarkOliveGreen);
+                            await MainPageViewModel.Instance.MessageBoxAsync("SUCCESS", "Modification Was Successful", "", "OK", backgroundColor: Colors.DarkOliveGreen);
                         }
                     });
             }

@@ -1,15 +1,11 @@
 namespace Parallax.ViewModels;
 
-using LatestVersion.Resources;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.ApplicationModel;
 using TelviRen;
 using System.Threading.Tasks;
 using System.Windows.Input;
-using CommunityToolkit.Maui.Extensions;
-using CommunityToolkit.Maui.Views;
-using CommunityToolkit.Maui.Converters;
 
 /// <summary>
 /// A class for the user interface view model state
@@ -405,16 +401,16 @@ public class TurboTimerViewModel : BaseViewModel
 
                 // All four features must exist; otherwise nothing is loaded and the feature fields
                 // stay null, which disables UpdateCommand.
-                if ((Parallax.Models.Feature.FeatureList != null) && (
-                    Parallax.Models.Feature.FeatureList.ContainsKey("TTEGTEnable")) && 
-                    (Parallax.Models.Feature.FeatureList.ContainsKey("TTTimeEnable")) && 
-                    (Parallax.Models.Feature.FeatureList.ContainsKey("TTEGTThreshold")) && 
-                    (Parallax.Models.Feature.FeatureList.ContainsKey("TTTimeThreshold")))
+                if ((global::Parallax.Models.Feature.FeatureList != null) && (
+                    global::Parallax.Models.Feature.FeatureList.ContainsKey("TTEGTEnable")) && 
+                    (global::Parallax.Models.Feature.FeatureList.ContainsKey("TTTimeEnable")) && 
+                    (global::Parallax.Models.Feature.FeatureList.ContainsKey("TTEGTThreshold")) && 
+                    (global::Parallax.Models.Feature.FeatureList.ContainsKey("TTTimeThreshold")))
                 {
-                    _featureEGTEnable = Parallax.Models.Feature.FeatureList["TTEGTEnable"];
-                    _featureTimeEnable = Parallax.Models.Feature.FeatureList["TTTimeEnable"];
-                    _featureEGTThreshold = Parallax.Models.Feature.FeatureList["TTEGTThreshold"];
-                    _featureTimeThreshold = Parallax.Models.Feature.FeatureList["TTTimeThreshold"];
+                    _featureEGTEnable = global::Parallax.Models.Feature.FeatureList["TTEGTEnable"];
+                    _featureTimeEnable = global::Parallax.Models.Feature.FeatureList["TTTimeEnable"];
+                    _featureEGTThreshold = global::Parallax.Models.Feature.FeatureList["TTEGTThreshold"];
+                    _featureTimeThreshold = global::Parallax.Models.Feature.FeatureList["TTTimeThreshold"];
 
                     result = await _featureEGTEnable.ReadInt(true, 0);
 
@@ -605,10 +601,10 @@ public class TurboTimerViewModel : BaseViewModel
                 min = 2.0f;
                 max = 14.0f;
 
-                if ((Parallax.Models.Feature.FeatureList != null) && (Parallax.Models.Feature.FeatureList.ContainsKey("TTTimeThreshold")))
+                if ((global::Parallax.Models.Feature.FeatureList != null) && (global::Parallax.Models.Feature.FeatureList.ContainsKey("TTTimeThreshold")))
                             {
-                    min = Parallax.Models.Feature.FeatureList["TTTimeThreshold"].Minimum;
-                    max = Parallax.Models.Feature.FeatureList["TTTimeThreshold"].Maximum;
+                    min = global::Parallax.Models.Feature.FeatureList["TTTimeThreshold"].Minimum;
+                    max = global::Parallax.Models.Feature.FeatureList["TTTimeThreshold"].Maximum;
                 }
             }
             else if (name == "EGT Threshold")
@@ -618,10 +614,10 @@ public class TurboTimerViewModel : BaseViewModel
                 min = 249.0f;
                 max = 999.0f;
 
-                if ((Parallax.Models.Feature.FeatureList != null) && (Parallax.Models.Feature.FeatureList.ContainsKey("TTEGTThreshold")))
+                if ((global::Parallax.Models.Feature.FeatureList != null) && (global::Parallax.Models.Feature.FeatureList.ContainsKey("TTEGTThreshold")))
                             {
-                    min = Parallax.Models.Feature.FeatureList["TTEGTThreshold"].Minimum;
-                    max = Parallax.Models.Feature.FeatureList["TTEGTThreshold"].Maximum;
+                    min = global::Parallax.Models.Feature.FeatureList["TTEGTThreshold"].Minimum;
+                    max = global::Parallax.Models.Feature.FeatureList["TTEGTThreshold"].Maximum;
                 }
             }
 

@@ -72,13 +72,13 @@ public class WebHelpViewModel : BaseViewModel
                 {
                     case ParallaxMAUI.App.BrandTypes.EZX:
                         // The query text comes from VehicleType.Instance converted to a string.
-                        result = "https://www.brand-one.example/support/ezx_app_support/?brand=" + Parallax.Models.VehicleType.Instance;
+                        result = "https://www.brand-one.example/support/ezx_app_support/?brand=" + global::Parallax.Models.VehicleType.Instance;
                         break;
                     case ParallaxMAUI.App.BrandTypes.PulsarXT:
                         result = "https://www.vendor.example/support/tuners/pulsar_xt/";
                         break;
                     case ParallaxMAUI.App.BrandTypes.COMP:
-                        result = "https://www.brand-one.example/support/comp_app_support/?brand=" + Parallax.Models.VehicleType.Instance;
+                        result = "https://www.brand-one.example/support/comp_app_support/?brand=" + global::Parallax.Models.VehicleType.Instance;
                         break;
                     case ParallaxMAUI.App.BrandTypes.APRPCU:
                         result = "https://www.brand-two.example/support/";
