@@ -188,7 +188,7 @@ public partial class DiagnosticsFeatureView : ContentView
 				HorizontalTextAlignment = TextAlignment.Center,
 				VerticalTextAlignment = TextAlignment.Center
 			};
-			headerLabel.SetBinding(Label.TextProperty, "[KeyName]");
+			headerLabel.SetBinding(Label.TextProperty, "Heading");
 			return new ViewCell { View = headerLabel };
 		});
 		dtcListView.ItemTemplate = new DataTemplate(() =>
@@ -203,7 +203,7 @@ public partial class DiagnosticsFeatureView : ContentView
 				HorizontalTextAlignment = TextAlignment.Start,
 				VerticalTextAlignment = TextAlignment.Center
 			};
-			nameLabel.SetBinding(Label.TextProperty, "[Name]");
+			nameLabel.SetBinding(Label.TextProperty, "CodeDescription");
 			var root = new StackLayout();
 			root.Children.Add(nameLabel);
 			return new ViewCell { View = root };
@@ -356,7 +356,7 @@ public partial class DiagnosticsFeatureView : ContentView
 				HorizontalTextAlignment = TextAlignment.Start,
 				VerticalTextAlignment = TextAlignment.Center
 			};
-			nameLabel.SetBinding(Label.TextProperty, "[Name]");
+			nameLabel.SetBinding(Label.TextProperty, "Name");
 			var root = new StackLayout();
 			root.Children.Add(nameLabel);
 			return new ViewCell { View = root };

@@ -1,7 +1,5 @@
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Shapes;
-using Parallax.HypertuneView;
-using Parallax.IxravoHiveView;
 using static System.Net.Mime.MediaTypeNames;
 
 

@@ -1,10 +1,6 @@
-using Parallax.Utility;
 using Parallax.Views;
 using System.Timers;
-using SkiaSharp.Extended.UI.Controls;
-using SkiaSharp;
 using Microsoft.Maui.Controls;
-using Parallax.Facades;
 
 namespace Parallax.Views;
 

@@ -1,12 +1,7 @@
 namespace Parallax.Views
 {
-    using HybridWebViewMAUI.Messages;
-    using ParallaxAPI;
-    using Parallax.API;
     using CANDeviceLibrary;
     using Microsoft.Maui.Handlers;
-    using Parallax.Controls;
-    using Parallax.Resources;
     using Parallax.ViewModels;
 
     public partial class LightingOptionsView : ContentView
@@ -54,8 +49,9 @@ namespace Parallax.Views
             // DRL location selection
             var locationPicker = new Picker();
             locationPicker.SetBinding(IsVisibleProperty, nameof(LightingOptionsViewModel.DRLLocationVisible));
-            // Two-way, so a pick writes DRLSelection back to the view model. No ItemsSource is
-            // bound here, so the list of choices has to be supplied somewhere else.
+            // Two-way, so a pick writes DRLSelection back to the view model. The choices are the
+            // location texts of DRL, kept in the XAML resources.
+            locationPicker.ItemsSource = (System.Collections.IList)Resources["DRLLocations"];
             locationPicker.SetBinding(Picker.SelectedItemProperty, nameof(LightingOptionsViewModel.DRLSelection), BindingMode.TwoWay);
             Grid.SetRow(locationPicker, 1);
             grid.Children.Add(locationPicker);
@@ -66,19 +62,19 @@ namespace Parallax.Views
             turnSignalRow.Children.Add(CreateInfoButton(
                 nameof(LightingOptionsViewModel.DRLDropoutFeatureName),
                 nameof(LightingOptionsViewModel.DRLDropoutHasInfoMessage)));
-            // Both buttons of a pair share one command and differ only in the "Enabled" or
-            // "Disabled" parameter. The command decides the new state from that string, so the
+            // Both buttons of a pair share one command and differ only in the "ENABLED" or
+            // "DISABLED" parameter. The command decides the new state from that string, so the
             // literals must match what it checks.
             turnSignalRow.Children.Add(CreateToggleButton(
                 nameof(LightingOptionsViewModel.TurnSignalEnabledTextColor),
                 nameof(LightingOptionsViewModel.TurnSignalEnabledColor),
                 nameof(LightingOptionsViewModel.TurnSignalEnabledDisabledCommand),
-                "Enabled"));
+                "ENABLED"));
             turnSignalRow.Children.Add(CreateToggleButton(
                 nameof(LightingOptionsViewModel.TurnSignalDisabledTextColor),
                 nameof(LightingOptionsViewModel.TurnSignalDisabledColor),
                 nameof(LightingOptionsViewModel.TurnSignalEnabledDisabledCommand),
-                "Disabled"));
+                "DISABLED"));
             Grid.SetRow(turnSignalRow, 2);
             grid.Children.Add(turnSignalRow);
 
@@ -92,12 +88,12 @@ namespace Parallax.Views
                 nameof(LightingOptionsViewModel.LicensePlateEnabledTextColor),
                 nameof(LightingOptionsViewModel.LicensePlateEnabledColor),
                 nameof(LightingOptionsViewModel.LicensePlateEnabledDisabledCommand),
-                "Enabled"));
+                "ENABLED"));
             licensePlateRow.Children.Add(CreateToggleButton(
                 nameof(LightingOptionsViewModel.LicensePlateDisabledTextColor),
                 nameof(LightingOptionsViewModel.LicensePlateDisabledColor),
                 nameof(LightingOptionsViewModel.LicensePlateEnabledDisabledCommand),
-                "Disabled"));
+                "DISABLED"));
             Grid.SetRow(licensePlateRow, 3);
             grid.Children.Add(licensePlateRow);
 
@@ -111,12 +107,12 @@ namespace Parallax.Views
                 nameof(LightingOptionsViewModel.FogAndHighBeamsEnabledTextColor),
                 nameof(LightingOptionsViewModel.FogAndHighBeamsEnabledColor),
                 nameof(LightingOptionsViewModel.FogAndHighBeamsEnabledDisabledCommand),
-                "Enabled"));
+                "ENABLED"));
             fogRow.Children.Add(CreateToggleButton(
                 nameof(LightingOptionsViewModel.FogAndHighBeamsDisabledTextColor),
                 nameof(LightingOptionsViewModel.FogAndHighBeamsDisabledColor),
                 nameof(LightingOptionsViewModel.FogAndHighBeamsEnabledDisabledCommand),
-                "Disabled"));
+                "DISABLED"));
             Grid.SetRow(fogRow, 4);
             grid.Children.Add(fogRow);
 
@@ -153,9 +149,8 @@ namespace Parallax.Views
         /// </summary>
         private static Button CreateToggleButton(string textColorPath, string colorPath, string commandPath, object commandParameter)
         {
-            // The Text property is never set, so the label shown on the button has to come from a
-            // style or be set elsewhere.
-            var button = new Button { CommandParameter = commandParameter };
+            // The button shows the value it selects.
+            var button = new Button { CommandParameter = commandParameter, Text = commandParameter.ToString() };
             button.SetBinding(Button.TextColorProperty, textColorPath);
             button.SetBinding(BackgroundColorProperty, colorPath);
             button.SetBinding(Button.CommandProperty, commandPath);

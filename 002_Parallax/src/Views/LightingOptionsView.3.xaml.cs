@@ -1,8 +1,4 @@
-using DSoft.MAUI.SegmentedControl.Core;
-using Parallax.Controls;
-using Parallax.Server.Interfaces;
 using Parallax.ViewModels;
-using Parallax.Views.Tiles;
 
 namespace Parallax.Views
 {

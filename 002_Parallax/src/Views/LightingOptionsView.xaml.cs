@@ -1,8 +1,4 @@
-using CommunityToolkit.Maui.Views;
-using CommunityToolkit.Maui.Alerts;
 using Newtonsoft.Json;
-using Parallax.Components;
-using DSoft.MAUI.Controls;
 
 namespace Parallax.Views;
 
@@ -12,5 +8,8 @@ public partial class LightingOptionsView : ContentView
     {
         // Builds the XAML layout; named child controls are null until this runs.
         InitializeComponent();
+
+        // The XAML holds only the view model; the rows are built by the other parts of this class.
+        Content = new ScrollView { Content = new VerticalStackLayout { BuildOptionsGrid(), CreateLightingOptionsContent() } };
     }
 }

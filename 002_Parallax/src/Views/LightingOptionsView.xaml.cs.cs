@@ -1,14 +1,8 @@
 using Microsoft.Maui.Controls;
 
-using Parallax.Devices;
 using Parallax.Models;
 using Parallax.Helpers;
 using Parallax.ViewModels;
-
-using Parallax.DrasaRio;
-using Parallax.DrasaRio.Controls;
-using Parallax.DrasaRio.Utils.EventArgs;
-using Parallax.TelviRen.Base.Converters;
 
 namespace Parallax.Views;
 
@@ -23,10 +17,12 @@ public partial class LightingOptionsView : ContentView
         content.Add(CreateButtonRow(
             CreateOptionButton(nameof(LightingOptionsViewModel.DarkModeEnabledTextColor),
                                nameof(LightingOptionsViewModel.DarkModeEnabledColor),
-                               nameof(LightingOptionsViewModel.DarkModeEnabledDisabledCommand)),
+                               nameof(LightingOptionsViewModel.DarkModeEnabledDisabledCommand),
+                               "ENABLED"),
             CreateOptionButton(nameof(LightingOptionsViewModel.DarkModeDisabledTextColor),
                                nameof(LightingOptionsViewModel.DarkModeDisabledColor),
-                               nameof(LightingOptionsViewModel.DarkModeEnabledDisabledCommand))));
+                               nameof(LightingOptionsViewModel.DarkModeEnabledDisabledCommand),
+                               "DISABLED")));
 
         var headlampSection = CreateFeatureSection(nameof(LightingOptionsViewModel.HeadlampSwitchVisible),
                                                    nameof(LightingOptionsViewModel.HeadlampSwitchFeatureName),
@@ -34,10 +30,12 @@ public partial class LightingOptionsView : ContentView
         headlampSection.Add(CreateButtonRow(
             CreateOptionButton(nameof(LightingOptionsViewModel.HeadlampSwitchEnabledTextColor),
                                nameof(LightingOptionsViewModel.HeadlampSwitchEnabledColor),
-                               nameof(LightingOptionsViewModel.HeadlampSwitchEnabledDisabledCommand)),
+                               nameof(LightingOptionsViewModel.HeadlampSwitchEnabledDisabledCommand),
+                               "ENABLED"),
             CreateOptionButton(nameof(LightingOptionsViewModel.HeadlampSwitchDisabledTextColor),
                                nameof(LightingOptionsViewModel.HeadlampSwitchDisabledColor),
-                               nameof(LightingOptionsViewModel.HeadlampSwitchEnabledDisabledCommand))));
+                               nameof(LightingOptionsViewModel.HeadlampSwitchEnabledDisabledCommand),
+                               "DISABLED")));
         content.Add(headlampSection);
 
         var drlTypeSection = CreateFeatureSection(nameof(LightingOptionsViewModel.DRLTypeVisible),
@@ -48,13 +46,16 @@ public partial class LightingOptionsView : ContentView
         drlTypeSection.Add(CreateButtonRow(
             CreateOptionButton(nameof(LightingOptionsViewModel.DRLType2TextColor),
                                nameof(LightingOptionsViewModel.DRLType2Color),
-                               nameof(LightingOptionsViewModel.DRLTypeEnabledDisabledCommand)),
+                               nameof(LightingOptionsViewModel.DRLTypeEnabledDisabledCommand),
+                               "2"),
             CreateOptionButton(nameof(LightingOptionsViewModel.DRLType1TextColor),
                                nameof(LightingOptionsViewModel.DRLType1Color),
-                               nameof(LightingOptionsViewModel.DRLTypeEnabledDisabledCommand)),
+                               nameof(LightingOptionsViewModel.DRLTypeEnabledDisabledCommand),
+                               "1"),
             CreateOptionButton(nameof(LightingOptionsViewModel.DRLTypeDisabledTextColor),
                                nameof(LightingOptionsViewModel.DRLTypeDisabledColor),
-                               nameof(LightingOptionsViewModel.DRLTypeEnabledDisabledCommand))));
+                               nameof(LightingOptionsViewModel.DRLTypeEnabledDisabledCommand),
+                               "DISABLED")));
         content.Add(drlTypeSection);
 
         var drlAmberSection = CreateFeatureSection(nameof(LightingOptionsViewModel.DRLAmberVisible),
@@ -63,14 +64,15 @@ public partial class LightingOptionsView : ContentView
         drlAmberSection.Add(CreateButtonRow(
             CreateOptionButton(nameof(LightingOptionsViewModel.DRLAmberEnabledTextColor),
                                nameof(LightingOptionsViewModel.DRLAmberEnabledColor),
-                               nameof(LightingOptionsViewModel.DRLAmberEnabledDisabledCommand)),
+                               nameof(LightingOptionsViewModel.DRLAmberEnabledDisabledCommand),
+                               "ENABLED"),
             CreateOptionButton(nameof(LightingOptionsViewModel.DRLAmberDisabledTextColor),
                                nameof(LightingOptionsViewModel.DRLAmberDisabledColor),
-                               nameof(LightingOptionsViewModel.DRLAmberEnabledDisabledCommand))));
+                               nameof(LightingOptionsViewModel.DRLAmberEnabledDisabledCommand),
+                               "DISABLED")));
         content.Add(drlAmberSection);
 
-        // Only the command is bound here; the button gets no text in this method.
-        var updateButton = new Button();
+        var updateButton = new Button { Text = "UPDATE" };
         updateButton.SetBinding(Button.CommandProperty, nameof(LightingOptionsViewModel.UpdateCommand));
         content.Add(updateButton);
 
@@ -86,10 +88,11 @@ public partial class LightingOptionsView : ContentView
 
         var header = new HorizontalStackLayout();
 
-        // Every section's info button binds the same InfoCommand with no CommandParameter, so the
-        // bound command cannot tell from this binding which feature's info was asked for.
+        // Every section's info button binds the same InfoCommand, with the feature name as its
+        // parameter to pick the message.
         var infoButton = new Button();
         infoButton.SetBinding(Button.CommandProperty, nameof(LightingOptionsViewModel.InfoCommand));
+        infoButton.SetBinding(Button.CommandParameterProperty, featureNamePath);
         // With a null path the button keeps its default visibility, so DRL type and DRL amber
         // always show the info button.
         if (hasInfoMessagePath != null)
@@ -120,11 +123,11 @@ public partial class LightingOptionsView : ContentView
 
     /// <summary>
     /// Each option button's colours come from the view model, so the selected state shows only
-    /// through these two bindings.
+    /// through these two bindings. The parameter is the value the command stores, and the text.
     /// </summary>
-    private static Button CreateOptionButton(string textColorPath, string colorPath, string commandPath)
+    private static Button CreateOptionButton(string textColorPath, string colorPath, string commandPath, string commandParameter)
     {
-        var button = new Button();
+        var button = new Button { CommandParameter = commandParameter, Text = commandParameter };
         button.SetBinding(Button.TextColorProperty, textColorPath);
         button.SetBinding(VisualElement.BackgroundColorProperty, colorPath);
         button.SetBinding(Button.CommandProperty, commandPath);

@@ -1,9 +1,7 @@
-using CommunityToolkit.Maui.Views;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Shapes;
 using Parallax.ViewModels;
-using SkiaSharp;
 
 namespace Parallax.Views;
 

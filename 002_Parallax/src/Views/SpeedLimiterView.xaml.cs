@@ -1,6 +1,5 @@
 namespace Parallax.Views;
 
-using CommunityToolkit.Maui.Alerts;
 using Microsoft.Maui.Controls;
 
 using Microsoft.Extensions.Logging;

@@ -1,4 +1,3 @@
-using DSoft.MAUI.Controls;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Storage;
 using Newtonsoft.Json;

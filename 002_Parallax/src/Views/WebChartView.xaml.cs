@@ -1,5 +1,5 @@
 using HybridWebViewMobile;
-using Parallax.Contollers;
+using HybridWebView = HybridWebViewMobile.HybridWebView;
 using Parallax.Helpers;
 using Parallax.Models;
 using Parallax.ViewModels;

@@ -1,4 +1,5 @@
 using HybridWebViewMobile;
+using HybridWebView = HybridWebViewMobile.HybridWebView;
 using System.Text.Json;
 
 namespace Parallax.Views;
