@@ -261,9 +261,9 @@ namespace Parallax.ViewModels
         {
             get
             {
-                // Reads DeviceInfo[0] with no count check, so it relies on the list holding at
-                // least one entry whenever it is not null.
-                return (BaseViewModel.Parallax.DeviceInfo != null) && ((BaseViewModel.Parallax.DeviceInfo[0].HasDSPIC1 || BaseViewModel.Parallax.DeviceInfo[0].HasDSPIC2));
+                // The device's list is empty until the first GetDeviceInformation, and the info
+                // view binds this before any device is connected.
+                return (BaseViewModel.Parallax.DeviceInfo != null) && (BaseViewModel.Parallax.DeviceInfo.Count > 0) && ((BaseViewModel.Parallax.DeviceInfo[0].HasDSPIC1 || BaseViewModel.Parallax.DeviceInfo[0].HasDSPIC2));
             }
         }
 

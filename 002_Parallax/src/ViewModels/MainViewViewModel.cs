@@ -540,7 +540,7 @@ namespace Parallax.ViewModels
                 {
                     ShowOptions = false;
                     BrakePedalRelearnIsVisible = true;
-                    ShowView(this, "BrakePealRelearn", true);
+                    ShowView(this, "BrakePedalRelearn", true);
                     MainPageViewModel.Instance.SetBack(new Command(() =>
                     {
                         BrakePedalRelearnIsVisible = false;
