@@ -116,6 +116,21 @@ public class BleCentralTests : IDisposable
     }
 
     [Fact]
+    public async Task ABlockingRequestHoldsBackTheNextWriteUntilItsCallbackIsDone()
+    {
+        BleRadio.PutInRange(plx, -50);
+        await Search();
+        var order = new List<string>();
+
+        Assert.True(central.SendReceive(m => { lock (order) order.Add(m.Error != null ? "timeout" : "reply"); return 0; },
+            new CANMessage { ID = 0x7E0, Data = new byte[] { 0x01, 0x04, 0, 0, 0, 0, 0, 0, 0x07 } }, 300, true));
+        await SendReceive(central, new CANMessage { ID = 0x7E0, Data = new byte[] { 0x02, 0x01, 0x42, 0, 0, 0, 0, 0, 0x01 } },
+            m => { lock (order) order.Add("key on"); return -1; });
+
+        Assert.Equal(new[] { "timeout", "key on" }, order);
+    }
+
+    [Fact]
     public async Task SpeedPIDRepeatsUntilStopped()
     {
         BleRadio.PutInRange(plx, -50);
