@@ -1,10 +1,7 @@
 using LatestVersionMAUI;
 using Microcharts;
 using Microsoft.Maui.Controls;
-using Parallax.Constants;
 using Parallax.ViewModels;
-using Parallax.Views.MenuItems;
-using SelveZa.Models;
 using SkiaSharp;
 using System;
 using System.Collections.Generic;
@@ -12,23 +9,18 @@ using System.Linq;
 using TouchTracking;
 using SkiaSharp.Views.Maui;
 using SkiaSharp.Views.Maui.Controls;
-using static CANDeviceLibrary.Converters;
 using Microsoft.Maui.Networking;
-using CANDeviceLibrary.Models;
 using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Maui.Graphics.Platform;
 using Microsoft.Maui.Controls.PlatformConfiguration;
 using Newtonsoft.Json;
-using DSoft.UI.Controls;
 using Shiny;
 using Microsoft.Maui.Platform;
-using Parallax.Review;
 
 
 namespace Parallax.Views
 {
-    [XamlFilePath("Views/ThrottleSensitivityView.xaml")]
     public partial class ThrottleSensitivityView : InteractiveView
     {
         private bool incrementFlag;
