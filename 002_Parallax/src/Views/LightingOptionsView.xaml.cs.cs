@@ -90,7 +90,7 @@ public partial class LightingOptionsView : ContentView
 
         // Every section's info button binds the same InfoCommand, with the feature name as its
         // parameter to pick the message.
-        var infoButton = new Button();
+        var infoButton = new Button { Text = "?" };
         infoButton.SetBinding(Button.CommandProperty, nameof(LightingOptionsViewModel.InfoCommand));
         infoButton.SetBinding(Button.CommandParameterProperty, featureNamePath);
         // With a null path the button keeps its default visibility, so DRL type and DRL amber
