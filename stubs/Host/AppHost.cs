@@ -1,0 +1,79 @@
+// The host example: plays the part of Android and MAUI's platform layer for the app. It installs
+// the platform stand-ins (stubs/Platform), puts the stand-in PLX device in range of the stand-in
+// radio (stubs/PlxDevice, stubs/Shiny.BluetoothLE), calls SelveZa.MauiProgram.CreateMauiApp(),
+// creates the App's window and page as MainApplication/MainActivity would, and runs the UI thread.
+// It is also the renderer: the page is read as text (ScreenText) and touched by text (Touch).
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui.Handlers;
+using Platform;
+using PlxDevice;
+using Shiny.BluetoothLE;
+
+namespace Host;
+
+public sealed class AppHost
+{
+    /// <summary>The app's package files (Resources/Raw), copied next to the host.</summary>
+    public static string PackageFolder => Path.Combine(AppContext.BaseDirectory, "Raw");
+
+    AppHost(Window window)
+    {
+        Window = window;
+    }
+
+    public Window Window { get; }
+
+    public Page Page => Window.Page;
+
+    /// <summary>
+    /// Starts the app on this thread (which becomes the UI thread), with its app data under
+    /// <paramref name="dataFolder"/> and, if <paramref name="deviceInRange"/>, the stand-in PLX
+    /// device in range.
+    /// </summary>
+    public static AppHost Start(string dataFolder, bool deviceInRange)
+    {
+        StandIns.Install(dataFolder, PackageFolder);
+
+        BleRadio.Clear();
+        if (deviceInRange)
+        {
+            var plx = new PlxPeripheral();
+            DeviceTemplate.LoadInto(plx.Module);
+            BleRadio.PutInRange(plx, -40);
+        }
+
+        // What MainApplication and MAUI's activity do on Android: build the app, create its window,
+        // give the page a handler (the page's MauiContext reaches the app's services), then report
+        // the window created and active, which starts the app.
+        var mauiApp = SelveZa.MauiProgram.CreateMauiApp();
+        var context = new MauiContext(mauiApp.Services);
+        var app = mauiApp.Services.GetRequiredService<IApplication>();
+        var window = (Window)app.CreateWindow(new ActivationState(context));
+        var handler = new PageHandler();
+        handler.SetMauiContext(context);
+        window.Page.Handler = handler;
+        ((IWindow)window).Created();
+        ((IWindow)window).Activated();
+        return new AppHost(window);
+    }
+
+    /// <summary>The visible text of the page, one element a line.</summary>
+    public string Screen() => ScreenText.Render(Page);
+
+    /// <summary>Runs the UI thread's work for <paramref name="time"/>.</summary>
+    public void Pump(TimeSpan time) => StandIns.Ui.RunUntil(() => false, time);
+
+    public string? Tap(string text) => Touch.Tap(Page, text);
+
+    public string? Type(string entry, string text) => Touch.Type(Page, entry, text);
+
+    // Stands in for the platform's page handler; nothing is drawn, so it maps no properties.
+    class PageHandler : ViewHandler<IView, object>
+    {
+        public PageHandler() : base(new PropertyMapper<IView>())
+        {
+        }
+
+        protected override object CreatePlatformView() => new object();
+    }
+}

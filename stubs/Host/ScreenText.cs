@@ -1,0 +1,136 @@
+// Stand-in for the renderer's screen (Android draws the page; here the page is read as text).
+// Walks a MAUI page's visual tree, skips invisible elements, and gives the text a user would see:
+// labels, buttons, entries, switches, pictures (by file name) and the rows of CollectionView/ListView, which it realises
+// from ItemsSource + ItemTemplate as a platform renderer would.
+using System.Collections;
+using System.Runtime.CompilerServices;
+
+namespace Host;
+
+/// <summary>One piece of visible text and the element that shows it.</summary>
+public record Shown(Element Element, string Text, string Line, Element? List = null, object? Item = null);
+
+public static class ScreenText
+{
+    // Realised rows per list, reused while the same item stays at the same place.
+    static readonly ConditionalWeakTable<Element, List<(object Item, View View)>> Rows = new();
+
+    public static List<Shown> Walk(Element root)
+    {
+        var shown = new List<Shown>();
+        Walk(root, shown, null, null);
+        return shown;
+    }
+
+    public static string Render(Element root) => string.Join(Environment.NewLine, Walk(root).Select(s => s.Line));
+
+    static void Walk(Element element, List<Shown> shown, Element? list, object? item)
+    {
+        if (element is VisualElement visual && !visual.IsVisible)
+            return;
+
+        void Add(string text, string line)
+        {
+            if (!string.IsNullOrWhiteSpace(text))
+                shown.Add(new Shown(element, Clean(text), Clean(line), list, item));
+        }
+
+        switch (element)
+        {
+            case Label label:
+                Add(label.FormattedText != null ? string.Concat(label.FormattedText.Spans.Select(s => s.Text)) : label.Text, label.FormattedText?.ToString() ?? label.Text);
+                return;
+            case Button button:
+                Add(button.Text, $"[ {button.Text} ]" + (button.IsEnabled ? "" : " (disabled)"));
+                return;
+            case ImageButton image:
+                Add(Picture(image.Source), $"[ {Picture(image.Source)} ]" + (image.IsEnabled ? "" : " (disabled)"));
+                return;
+            case Image image:
+                Add(Picture(image.Source), $"({Picture(image.Source)})");
+                return;
+            case InputView input when input is Entry or Editor or SearchBar:
+                Add(input.Placeholder ?? "entry", $"<{input.Placeholder}: {input.Text}>");
+                return;
+            case Switch toggle:
+                shown.Add(new Shown(element, "switch", toggle.IsToggled ? "(on)" : "(off)", list, item));
+                return;
+            case CheckBox check:
+                shown.Add(new Shown(element, "checkbox", check.IsChecked ? "[x]" : "[ ]", list, item));
+                return;
+            case Picker picker:
+                Add(picker.Title ?? "picker", $"<{picker.Title}: {picker.SelectedItem}>");
+                return;
+            case ItemsView items:
+                WalkRows(items, items.ItemsSource, items.ItemTemplate, items.EmptyView, shown);
+                return;
+            case ListView listView:
+                WalkRows(listView, listView.ItemsSource, listView.ItemTemplate, null, shown);
+                return;
+        }
+
+        foreach (var child in ((IVisualTreeElement)element).GetVisualChildren())
+        {
+            if (child is Element childElement)
+                Walk(childElement, shown, list, item);
+        }
+    }
+
+    static void WalkRows(Element owner, IEnumerable? source, DataTemplate? template, object? emptyView, List<Shown> shown)
+    {
+        var items = source?.Cast<object>().ToList() ?? new List<object>();
+        if (items.Count == 0 && emptyView is string empty)
+            shown.Add(new Shown(owner, empty, empty));
+        if (owner is GroupableItemsView { IsGrouped: true } grouped)
+        {
+            // Each group is itself a list of items, shown under its header.
+            items = items.SelectMany(group => (group as IEnumerable)?.Cast<object>() ?? Enumerable.Empty<object>()).ToList();
+        }
+
+        var rows = Rows.GetValue(owner, _ => new List<(object, View)>());
+        for (int i = 0; i < items.Count; i++)
+        {
+            var value = items[i];
+            View? view = null;
+            if (i < rows.Count && Equals(rows[i].Item, value))
+            {
+                view = rows[i].View;
+            }
+            else
+            {
+                view = Realise(owner, template, value);
+                if (i < rows.Count) rows[i] = (value, view);
+                else rows.Add((value, view));
+            }
+            if (view == null)
+                shown.Add(new Shown(owner, value?.ToString() ?? "", value?.ToString() ?? "", owner, value));
+            else
+                Walk(view, shown, owner, value);
+        }
+        if (rows.Count > items.Count)
+            rows.RemoveRange(items.Count, rows.Count - items.Count);
+    }
+
+    static View? Realise(Element owner, DataTemplate? template, object item)
+    {
+        if (template is DataTemplateSelector selector)
+            template = selector.SelectTemplate(item, owner);
+        if (template == null)
+            return null;
+        var content = (Element)template.CreateContent();
+        content.Parent = owner;
+        content.BindingContext = item;
+        return content switch
+        {
+            View view => view,
+            ViewCell cell => cell.View,
+            TextCell cell => new Label { Text = cell.Text },
+            _ => null,
+        };
+    }
+
+    // A picture shows as its file name.
+    static string Picture(ImageSource source) => (source as FileImageSource)?.File ?? "";
+
+    static string Clean(string text) => text.Replace("\r\n", "\n").Trim();
+}
