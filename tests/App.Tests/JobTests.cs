@@ -94,6 +94,8 @@ public class JobTests
         using var host = new HostSession(HostSession.ReturningUser());
         host.Expect("[ Gear Ratio ]");
         host.Send("tap Gear Ratio");
+        host.Expect("You must physically install the gears on your vehicle");
+        host.Send("tap CONTINUE");
         var screen = host.Expect("[ arrow_left_button.png ]");
         Assert.DoesNotContain("[ Gear Ratio ]", screen);
         host.Send("tap arrow_left_button.png");

@@ -1,3 +1,4 @@
+using CommunityToolkit.Maui;
 using DrasaRio.Interfaces;
 using DrasaRio.Services;
 using Microsoft.Extensions.DependencyInjection;
@@ -17,6 +18,7 @@ public static class MauiProgram
     {
         var builder = MauiApp.CreateBuilder();
         builder.UseMauiApp<ParallaxMAUI.App>();
+        builder.UseMauiCommunityToolkit();
 
         // The central scans with Shiny's BLE manager; both are single objects for the whole app.
         var bleManager = new BleManager();
