@@ -1,6 +1,7 @@
 // The host example's console: starts the app (AppHost) and runs its UI thread, printing the
 // page's visible text whenever it changes and taking typed (or piped) commands:
-//   tap <text>            tap the button (or tappable element, list row) showing <text>
+//   tap <text>            tap the button (or tappable element, list row) showing <text>;
+//                         a picture shows (and is tapped) by its file name, a switch as "switch"
 //   type <entry> <text>   type <text> into the entry whose placeholder is <entry> ("..." for spaces)
 //   wait <seconds>        let the app run
 //   show                  print the page again

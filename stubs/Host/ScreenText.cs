@@ -38,7 +38,8 @@ public static class ScreenText
         switch (element)
         {
             case Label label:
-                Add(label.FormattedText != null ? string.Concat(label.FormattedText.Spans.Select(s => s.Text)) : label.Text, label.FormattedText?.ToString() ?? label.Text);
+                string text = label.FormattedText != null ? string.Concat(label.FormattedText.Spans.Select(s => s.Text)) : label.Text;
+                Add(text, text);
                 return;
             case Button button:
                 Add(button.Text, $"[ {button.Text} ]" + (button.IsEnabled ? "" : " (disabled)"));

@@ -23,6 +23,16 @@ public static class Touch
             return null;
         }
 
+        switch (shown.Element)
+        {
+            case Switch toggle:
+                toggle.IsToggled = !toggle.IsToggled;
+                return null;
+            case CheckBox check:
+                check.IsChecked = !check.IsChecked;
+                return null;
+        }
+
         // A tap reaches the nearest element (the one shown, or one holding it) that listens for taps.
         for (Element? element = shown.Element; element != null && element != shown.List; element = element.Parent)
         {
