@@ -1,5 +1,7 @@
 using DrasaRio.Interfaces;
 using Microsoft.Maui.Controls;
+using Microsoft.Maui.Storage;
+using Parallax.ViewModels;
 
 namespace ParallaxMAUI;
 
@@ -34,6 +36,38 @@ public partial class App : Application
         Instance = this;
         InitializeComponent();
 
+        // The view models read the central in their constructors, which run inside MainPage's
+        // InitializeComponent, before the page has a handler to look it up through.
+        BaseViewModel.BleCentral = bleCentral;
         MainPage = new Parallax.MainPage();
+    }
+
+    /// <summary>
+    /// The first run shows the licence, whose Accept starts the search; later runs search at once.
+    /// </summary>
+    protected override void OnStart()
+    {
+        var mainPageViewModel = MainPageViewModel.Instance;
+        if (!Preferences.Get("LicenseAccepted", false))
+        {
+            mainPageViewModel.ShowLicenseAgreement = true;
+        }
+        else
+        {
+            mainPageViewModel.AllowSearching = true;
+            mainPageViewModel.StartSearching();
+        }
+    }
+
+    protected override void OnSleep()
+    {
+        MainPageViewModel.Instance.GoingToSleep = true;
+        MainPageViewModel.Instance.ResumeFromSleepOk = false;
+    }
+
+    protected override void OnResume()
+    {
+        MainPageViewModel.Instance.GoingToSleep = false;
+        MainPageViewModel.Instance.ResumeFromSleepOk = true;
     }
 }
