@@ -82,6 +82,7 @@ sealed class HostSession : IDisposable
                 _process.Kill(true);
         }
         _process.WaitForExit();
+        Directory.Delete(DataFolder, true);
     }
 
     void Append(string? line)
@@ -106,17 +107,17 @@ sealed class HostSession : IDisposable
     /// <summary>
     /// What an earlier run that connected to the stand-in PLX leaves: the licence accepted, the
     /// device's name, the app version, and the template it read then (one version older than the
-    /// device's now, so that this start reads the device's template again).
+    /// device's now, so that this start reads the device's template again). An app version other
+    /// than this one's stands for an app upgraded since.
     /// </summary>
-    public static string ReturningUser() => ReturningUser(NewDataFolder());
-
-    static string ReturningUser(string dataFolder)
+    public static string ReturningUser(string? appVersion = null)
     {
+        string dataFolder = NewDataFolder();
         InAppData(dataFolder, () =>
         {
             Preferences.Set("LicenseAccepted", true);
             Preferences.Set("SavedDeviceName", "PLX11241966");
-            Preferences.Set("AppVersion", AppInfo.Version.ToString());
+            Preferences.Set("AppVersion", appVersion ?? AppInfo.Version.ToString());
             var template = XDocument.Load(PlxDevice.DeviceTemplate.DataFile).Root!.Element("Template")!;
             template.SetAttributeValue("Version", (int)template.Attribute("Version")! - 1);
             template.Save(Path.Combine(FileSystem.AppDataDirectory, "parallax_template.xml"));

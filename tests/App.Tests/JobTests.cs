@@ -75,17 +75,18 @@ public class JobTests
     }
 
     [Fact]
-    public void Job6_HeaderMenuOpensTheInfoMenuAndBackLeavesAScreen()
+    public void Job6_HeaderMenuOpensAndClosesTheInfoMenuAndBackLeavesAScreen()
     {
         using var host = new HostSession(HostSession.ReturningUser());
         Assert.Contains("(bluetooth_status_on.png)", host.Expect("[ Tire Size ]"));
         host.Send("tap menu_icon_white.png");
-        host.Expect("Check for Updates");
+        host.Expect("[ CHECK FOR UPDATES ]");
         host.Send("tap menu_icon_white.png");
+        Assert.DoesNotContain("CHECK FOR UPDATES", host.Expect("[ Tire Size ]"));
         host.Send("tap Tire Size");
-        host.Expect("[ arrow_left_button.png ]");
+        Assert.Contains("[ arrow_left_button.png ]", host.Expect("MANUAL TIRE SIZE"));
         host.Send("tap arrow_left_button.png");
-        host.Expect("[ menu_icon_white.png ]");
+        Assert.DoesNotContain("MANUAL TIRE SIZE", host.Expect("[ menu_icon_white.png ]"));
     }
 
     [Fact]
@@ -111,5 +112,13 @@ public class JobTests
         host.Expect("In order to use this application you must accept the license agreement");
         host.Send("tap OK");
         Assert.DoesNotContain("In order to use this application", host.Expect("[ ACCEPT ]"));
+    }
+
+    [Fact]
+    public void FirstStartAfterAnAppUpgradeOffersTheModuleUpdateDespiteAGoodTemplate()
+    {
+        using var host = new HostSession(HostSession.ReturningUser(appVersion: "0.9.0"));
+        var screen = host.Expect("We have detected that your device is out of date.");
+        Assert.DoesNotContain("[ Tire Size ]", screen);
     }
 }
