@@ -34,6 +34,12 @@ public sealed class AppHost
     {
         StandIns.Install(dataFolder, PackageFolder);
 
+        // Android gives the app a home of its own: its documents and local data folders live there.
+        Environment.SetEnvironmentVariable("HOME", dataFolder);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
+        Directory.CreateDirectory(Path.Combine(dataFolder, "Documents"));
+
         BleRadio.Clear();
         if (deviceInRange)
         {

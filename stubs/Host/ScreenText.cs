@@ -1,7 +1,8 @@
 // Stand-in for the renderer's screen (Android draws the page; here the page is read as text).
 // Walks a MAUI page's visual tree, skips invisible elements, and gives the text a user would see:
-// labels, buttons, entries, switches, pictures (by file name) and the rows of CollectionView/ListView, which it realises
-// from ItemsSource + ItemTemplate as a platform renderer would.
+// labels, buttons, entries, switches, pictures (by file name), web pages (by address), the busy
+// spinner and the rows of CollectionView/ListView, which it realises from ItemsSource +
+// ItemTemplate as a platform renderer would.
 using System.Collections;
 using System.Runtime.CompilerServices;
 
@@ -61,6 +62,13 @@ public static class ScreenText
                 return;
             case Picker picker:
                 Add(picker.Title ?? "picker", $"<{picker.Title}: {picker.SelectedItem}>");
+                return;
+            case ActivityIndicator busy when busy.IsRunning:
+                Add("busy", "(busy)");
+                return;
+            case WebView web:
+                string page = (web.Source as UrlWebViewSource)?.Url ?? (web.Source != null ? "html" : "");
+                Add(page, $"(web page: {page})");
                 return;
             case ItemsView items:
                 WalkRows(items, items.ItemsSource, items.ItemTemplate, items.EmptyView, shown);
