@@ -2,7 +2,8 @@
 // page's visible text whenever it changes and taking typed (or piped) commands:
 //   tap <text>            tap the button (or tappable element, list row) showing <text>;
 //                         a picture shows (and is tapped) by its file name, a switch as "switch"
-//   type <entry> <text>   type <text> into the entry whose placeholder is <entry> ("..." for spaces)
+//   type <entry> <text>   type <text> into the entry whose placeholder is <entry>, or the one
+//                         shown after the text <entry> ("..." for spaces)
 //   wait <seconds>        let the app run
 //   show                  print the page again
 //   quit                  end (so does the end of piped input)

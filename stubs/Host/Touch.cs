@@ -56,10 +56,16 @@ public static class Touch
     }
 
     /// <summary>Types into the visible entry whose placeholder (or text) is <paramref name="entry"/>,
-    /// then presses the keyboard's return key.</summary>
+    /// or the first one after the text <paramref name="entry"/>, then presses the return key.</summary>
     public static string? Type(Element root, string entry, string text)
     {
-        var input = Find(ScreenText.Walk(root).Where(s => s.Element is InputView), entry)?.Element as InputView;
+        var shown = ScreenText.Walk(root);
+        var input = Find(shown.Where(s => s.Element is InputView), entry)?.Element as InputView;
+        if (input == null && Find(shown, entry) is { } label)
+        {
+            // An entry without a placeholder is named by the text shown before it ("Email:").
+            input = shown.Skip(shown.IndexOf(label)).FirstOrDefault(s => s.Element is InputView)?.Element as InputView;
+        }
         if (input == null)
             return $"no visible entry \"{entry}\"";
         input.Text = text;
