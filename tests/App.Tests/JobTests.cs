@@ -45,6 +45,7 @@ public class JobTests
     {
         using var host = new HostSession(HostSession.ReturningUser());
         var screen = host.Expect("[ Tire Size ]");
+        Assert.DoesNotContain("[ ACCEPT ]", screen);
         foreach (var tile in new[] { "Power Level", "Gear Ratio", "Turbo Timer", "Transfer Case Ratio", "Diagnostics", "Button Recall" })
             Assert.Contains($"[ {tile} ]", screen);
         HostSession.InAppData(host.DataFolder, () =>
@@ -120,5 +121,19 @@ public class JobTests
         using var host = new HostSession(HostSession.ReturningUser(appVersion: "0.9.0"));
         var screen = host.Expect("We have detected that your device is out of date.");
         Assert.DoesNotContain("[ Tire Size ]", screen);
+    }
+
+    [Fact]
+    public void ForgetDeviceAnsweredNoKeepsTheSavedDevice()
+    {
+        using var host = new HostSession(HostSession.ReturningUser());
+        host.Expect("[ Tire Size ]");
+        host.Send("tap menu_icon_white.png");
+        host.Expect("[ FORGET DEVICE ]");
+        host.Send("tap FORGET DEVICE");
+        host.Expect("Serial Number: 11241966");
+        host.Send("tap No");
+        Assert.DoesNotContain("Are you sure", host.Expect("[ FORGET DEVICE ]"));
+        HostSession.InAppData(host.DataFolder, () => Assert.Equal("PLX11241966", Preferences.Get("SavedDeviceName", (string)null)));
     }
 }
