@@ -8,7 +8,7 @@ public class EventItem
   /// <summary>
   /// Stamped when TrackEvent builds the item, not when it is finally sent.
   /// </summary>
-  public string EventTime { get; set; } = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss.FFFZ");
+  public string EventTime { get; set; } = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.FFFZ");
   public string DeviceId { get; set; } = string.Empty;
   public string SerialNumber { get; set; } = string.Empty;
   public string Platform { get; set; } = string.Empty;
