@@ -70,7 +70,7 @@ public class JobTests
         host.Send("tap DEMO MODE");
         var screen = host.Expect("Demo Mode displays all available features");
         foreach (var tile in new[] { "Power Level", "Tire Size", "Gear Ratio", "TPMS", "Turbo Timer", "Max Cruise", "Speed Limiter", "Fog/Hi Beams", "ECT Protect",
-            "Display Gear", "Sway Bar", "Axle Lock", "TC Kill", "MDS", "Auto SS", "Honk Warning", "BMS", "Fan Control", "PW Status", "Diagnostics", "High Idle",
+            "Display Gear", "Sway Bar", "Axle Lock", "TC Kill", "MDS", "Auto SS", "Honk Warning", "BMS", "Fan Control", "PW Status", "DPF Regen", "Diagnostics", "High Idle",
             "Transfer Case Ratio", "Lighting Options", "Remote Start Duration" })
             Assert.Contains($"[ {tile} ]", screen);
     }
