@@ -5,15 +5,14 @@
 // LoadInto packs the template the way the module keeps it: an 8-byte big-endian header
 // {u16 total size including the header, u16 version, u32 CRC-32 of the body} followed by the
 // body, the template XML compressed as LZMA-alone (5 property bytes, u64 LE length, stream).
-//
-// The LZMA encoder and CRC-32 come from NuGet SharpCompress and System.IO.Hashing, which the
-// programs running the device carry (the app references them); PlxDevice.csproj does not reference
-// them, so they are reached by name here.
+// The LZMA encoder and CRC-32 come from NuGet SharpCompress and System.IO.Hashing.
 using System.Buffers.Binary;
 using System.Globalization;
 using System.Text;
 using System.Xml.Linq;
+using System.IO.Hashing;
 using CANDeviceLibrary;
+using SharpCompress.Compressors.LZMA;
 
 namespace PlxDevice;
 
@@ -44,15 +43,13 @@ public static class DeviceTemplate
         byte[] xml = Encoding.UTF8.GetBytes(template.ToString());
         var stream = new MemoryStream();
         byte[] properties;
-        var encoderProperties = Activator.CreateInstance(Type.GetType("SharpCompress.Compressors.LZMA.LzmaEncoderProperties, SharpCompress", true)!);
-        using (var lzma = (Stream)Activator.CreateInstance(Type.GetType("SharpCompress.Compressors.LZMA.LzmaStream, SharpCompress", true)!, encoderProperties, false, stream)!)
+        using (var lzma = new LzmaStream(new LzmaEncoderProperties(), false, stream))
         {
             lzma.Write(xml, 0, xml.Length);
-            properties = (byte[])lzma.GetType().GetProperty("Properties")!.GetValue(lzma)!;
+            properties = lzma.Properties;
         }
         byte[] body = [.. properties, .. BitConverter.GetBytes((long)xml.Length), .. stream.ToArray()];
-        var crc32 = Type.GetType("System.IO.Hashing.Crc32, System.IO.Hashing", true)!.GetMethod("Hash", new[] { typeof(byte[]) })!;
-        uint crc = BitConverter.ToUInt32((byte[])crc32.Invoke(null, new object[] { body })!);
+        uint crc = Crc32.HashToUInt32(body);
 
         var version = (string?)template.Attribute("Version") ?? (string)template.Element("Version")!;
         var header = new byte[8];
