@@ -39,6 +39,7 @@ public sealed class AppHost
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
         Directory.CreateDirectory(Path.Combine(dataFolder, "Documents"));
+        Directory.CreateDirectory(Path.Combine(dataFolder, ".local", "share"));
 
         BleRadio.Clear();
         if (deviceInRange)
