@@ -35,6 +35,7 @@ public static class StandIns
     OpenedUris = new List<string>();
     SentEmails = new List<EmailMessage>();
     Location = null;
+    GpsSpeed = null;
 
     var fileSystem = new StandInFileSystem(rootFolder, packageFolder);
     var preferences = new FilePreferences(Path.Combine(fileSystem.AppDataDirectory, "Preferences.json"));
@@ -75,8 +76,11 @@ public static class StandIns
   /// <summary>Every message Email.ComposeAsync was asked to compose.</summary>
   public static List<EmailMessage> SentEmails { get; private set; } = new();
 
-  /// <summary>What Geolocation returns (null: no location).</summary>
+  /// <summary>What Geolocation returns when set; else a fix moving at GpsSpeed, or none.</summary>
   public static Location Location { get; set; }
+
+  /// <summary>The phone's speed over ground in metres per second (null: no GPS fix).</summary>
+  public static Func<double> GpsSpeed { get; set; }
 
   static void CallInternal(Type type, string name, params object[] arguments)
   {

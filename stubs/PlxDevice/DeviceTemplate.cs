@@ -20,9 +20,14 @@ public static class DeviceTemplate
 {
     public static string DataFile => Path.Combine(AppContext.BaseDirectory, "DeviceTemplate.xml");
 
-    public static void LoadInto(PcpModule module)
+    /// <summary>
+    /// Loads the template of the module sold with the given brand of the app: DeviceTemplate.&lt;brand&gt;.xml
+    /// where there is one, else DeviceTemplate.xml.
+    /// </summary>
+    public static void LoadInto(PcpModule module, string brand = null)
     {
-        var data = XDocument.Load(DataFile).Root!;
+        string brandFile = Path.Combine(AppContext.BaseDirectory, $"DeviceTemplate.{brand}.xml");
+        var data = XDocument.Load(brand != null && File.Exists(brandFile) ? brandFile : DataFile).Root!;
         var template = data.Element("Template")!;
         module.SetMemory(Phaser_Types.ext.Template, 0, Pack(template));
 

@@ -33,8 +33,9 @@ public class PcpModule
 
     readonly object _lock = new();
 
-    public PcpModule(int serialNumber = 11241966, bool hasAux = false)
+    public PcpModule(int serialNumber = 11241966, bool hasAux = false, Vehicle vehicle = null)
     {
+        Vehicle = vehicle ?? new Vehicle();
         Main = new PcpStation(this, new PCPDeviceInfo()
         {
             SerialNumber = serialNumber,
@@ -69,9 +70,14 @@ public class PcpModule
     public PcpStation Aux { get; }
 
     /// <summary>
-    /// The power switch: with the ignition off the module is unpowered and answers nothing.
+    /// The vehicle the module sits in: its key is the module's power, its speed and RPM what the DAQ reports.
     /// </summary>
-    public bool IgnitionOn { get; set; } = true;
+    public Vehicle Vehicle { get; }
+
+    /// <summary>
+    /// The power switch, the vehicle's key: with the ignition off the module is unpowered and answers nothing.
+    /// </summary>
+    public bool IgnitionOn { get => Vehicle.KeyOn; set => Vehicle.KeyOn = value; }
 
     /// <summary>
     /// Stored trouble codes, SAE J2012 two-byte form (0x012D = P012D).
@@ -83,7 +89,7 @@ public class PcpModule
     /// <summary>
     /// What the DAQ reports for each vehicle PID.
     /// </summary>
-    public Dictionary<byte, float> PidValues { get; } = new() { { 0x05, 90f }, { 0x0C, 750f }, { 0x0D, 0f } };
+    public Dictionary<byte, float> PidValues { get; } = new() { { 0x05, 90f } };
 
     /// <summary>
     /// PIDs of the running DAQ list (set by a DaqStartId write).
@@ -204,7 +210,13 @@ public class PcpModule
         var block = new byte[count];
         for (int i = 0; i < DaqPids.Count && 4 * i + 4 <= count; i++)
         {
-            BitConverter.GetBytes(PidValues.GetValueOrDefault(DaqPids[i])).CopyTo(block, 4 * i);
+            float value = DaqPids[i] switch
+            {
+                0x0C => Vehicle.EngineRpm,
+                0x0D => Vehicle.VehicleSpeed,
+                _ => PidValues.GetValueOrDefault(DaqPids[i])
+            };
+            BitConverter.GetBytes(value).CopyTo(block, 4 * i);
         }
         return block;
     }

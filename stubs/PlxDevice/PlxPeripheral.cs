@@ -41,7 +41,7 @@ public class PlxPeripheral : IPeripheral
         Name = "PLX" + serial;
         Uuid = "00000000-0000-0000-0000-" + serial.PadLeft(12, '0');
         _characteristic = new BleCharacteristicInfo(_service, CharacteristicUuid, false, CharacteristicProperties.Write | CharacteristicProperties.Notify);
-        Module = new PcpModule(int.Parse(serial), hasAux);
+        Module = new PcpModule(int.Parse(serial), hasAux, Vehicle);
     }
 
     /// <summary>
