@@ -17,7 +17,7 @@ sealed class HostSession : IDisposable
     readonly StringBuilder _output = new();
     int _mark;
 
-    public HostSession(string dataFolder, bool deviceInRange = true)
+    public HostSession(string dataFolder, bool deviceInRange = true, params string[] options)
     {
         DataFolder = dataFolder;
         var start = new ProcessStartInfo("dotnet")
@@ -31,6 +31,8 @@ sealed class HostSession : IDisposable
         start.ArgumentList.Add(dataFolder);
         if (!deviceInRange)
             start.ArgumentList.Add("--no-device");
+        foreach (var option in options)
+            start.ArgumentList.Add(option);
         _process = Process.Start(start)!;
         _process.OutputDataReceived += (_, e) => Append(e.Data);
         _process.ErrorDataReceived += (_, e) => Append(e.Data);
