@@ -23,6 +23,9 @@ public sealed class AppHost
 
     public Window Window { get; }
 
+    /// <summary>The stand-in analytics endpoint the app posts its events to.</summary>
+    public static AnalyticsServer.AnalyticsEndpoint Analytics { get; private set; }
+
     public Page Page => Window.Page;
 
     /// <summary>
@@ -33,6 +36,10 @@ public sealed class AppHost
     public static AppHost Start(string dataFolder, bool deviceInRange)
     {
         StandIns.Install(dataFolder, PackageFolder);
+
+        // The analytics endpoint on this machine; its lines are printed between screens.
+        Analytics = AnalyticsServer.AnalyticsEndpoint.Start(line => StandIns.Ui.Dispatch(() => Console.WriteLine(line)));
+        Preferences.Set("AnalyticsUrl", Analytics.Url);
 
         // Android gives the app a home of its own: its documents and local data folders live there.
         Environment.SetEnvironmentVariable("HOME", dataFolder);

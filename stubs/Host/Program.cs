@@ -6,6 +6,7 @@
 //                         shown after the text <entry> ("..." for spaces)
 //   wait <seconds>        let the app run
 //   show                  print the page again
+//   analytics <status>    the analytics stand-in answers <status> from now on (200: takes the events)
 //   quit                  end (so does the end of piped input)
 // Options: --data <folder>  where the app's data lives (default: a new folder, i.e. a new user);
 //          --no-device      no PLX device in range.
@@ -109,6 +110,9 @@ while (!commands.IsCompleted)
         case "show":
             Print(host.Screen());
             continue;
+        case "analytics":
+            AppHost.Analytics.Status = (System.Net.HttpStatusCode)int.Parse(rest);
+            break;
         case "quit":
             return 0;
         default:

@@ -14,8 +14,7 @@ namespace Parallax.ViewModels
         public enum Views
         {
             /// <summary>
-            /// None and LightingOptions have no flag of their own, so choosing either hides every
-            /// topic.
+            /// None has no flag of its own, so choosing it hides every topic.
             /// </summary>
             None,
             Main,
@@ -84,6 +83,7 @@ namespace Parallax.ViewModels
         public bool ShowGaugeInformationView { get; set; }
         public bool ShowAutoTireSizeAdjustInformationView { get; set; }
         public bool ShowAutoManualRegenInformationView { get; set; }
+        public bool ShowLightingOptionsInformationView { get; set; }
 
 
         public Views CurrentView
@@ -119,6 +119,7 @@ namespace Parallax.ViewModels
                     ShowGaugeInformationView = false;
                     ShowAutoTireSizeAdjustInformationView = false;
                     ShowAutoManualRegenInformationView = false;
+                    ShowLightingOptionsInformationView = false;
 
                     // A new topic needs a new enum member, a flag, a clear above, a case here and
                     // a notification below, or it will never show or stay shown.
@@ -175,6 +176,9 @@ namespace Parallax.ViewModels
                         case Views.ManualRegen:
                             ShowAutoManualRegenInformationView = true;
                             break;
+                        case Views.LightingOptions:
+                            ShowLightingOptionsInformationView = true;
+                            break;
                     }
 
 
@@ -219,6 +223,7 @@ namespace Parallax.ViewModels
                     SafePropertyChanged("ShowGaugeInformationView");
                     SafePropertyChanged("ShowAutoTireSizeAdjustInformationView");
                     SafePropertyChanged("ShowAutoManualRegenInformationView");
+                    SafePropertyChanged("ShowLightingOptionsInformationView");
                 }
             }
         }

@@ -333,6 +333,7 @@ namespace Parallax.ViewModels
             SafePropertyChanged("ApplicationMainVersion");
             SafePropertyChanged("ApplicationAuxVersion");
             SafePropertyChanged("DSPICVersion");
+            SafePropertyChanged("FirmwareVersion");
             SafePropertyChanged("HasAux");
             SafePropertyChanged("HasDSPIC");
         }
@@ -446,6 +447,8 @@ namespace Parallax.ViewModels
             {
                 return new Microsoft.Maui.Controls.Command(async () =>
                 {
+                    MainPageViewModel.Instance.CloseMenu();
+
                     // Shows the in-app web help view rather than opening the external browser.
                     MainViewViewModel.Instance.WebHelpIsVisible = true;
                 });

@@ -380,10 +380,11 @@ public class MainPageViewModel : BaseViewModel
                             StatusMessage = $"Device reported firmware versions: Main: {mainVersion} Aux: {auxVersion}";
                         }
 
-                        // Both VIN values are set to the same string so that VINLockGood holds and
-                        // ShowViews can become true.
-                        this.VINConnected = "good";
-                        this.VINLocked = "good";
+                        // Both VIN values are set to the VIN the module holds so that VINLockGood holds
+                        // and ShowViews can become true.
+                        byte[] vin = await BaseViewModel.Parallax.UploadLargeBlocks(Phaser_Types.ext.EXT_VIN_FIRST_EDITION, 0, 17);
+                        this.VINConnected = vin == null ? "" : System.Text.Encoding.UTF8.GetString(vin);
+                        this.VINLocked = this.VINConnected;
 
                         if (probablyUpToDate)
                         {
@@ -1642,7 +1643,7 @@ public class MainPageViewModel : BaseViewModel
         {
             IServiceProvider services = (Microsoft.Maui.Controls.Application.Current?.MainPage?.Handler as IElementHandler)?.MauiContext?.Services ?? IPlatformApplication.Current?.Services;
             _analytics = services?.GetService(typeof(IAnalytics)) as IAnalytics;
-            _analytics?.Initialize(ParallaxMAUI.App.Instance.BetaReleaseType, Path.Combine(Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "AnalyticsEvents.txt"), "https://analytics.example/api/AnalyticsUpload?code=YOUR_FUNCTION_KEY", DeviceDetails.GetDeviceId(), DeviceInfo.Current.Platform.ToString(), ParallaxMAUI.App.Instance.BrandType.ToString(), "YOUR_APP_ID");
+            _analytics?.Initialize(ParallaxMAUI.App.Instance.BetaReleaseType, Path.Combine(Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "AnalyticsEvents.txt"), Preferences.Get("AnalyticsUrl", "https://analytics.example/api/AnalyticsUpload?code=YOUR_FUNCTION_KEY"), DeviceDetails.GetDeviceId(), DeviceInfo.Current.Platform.ToString(), ParallaxMAUI.App.Instance.BrandType.ToString(), "YOUR_APP_ID");
 
         }
 

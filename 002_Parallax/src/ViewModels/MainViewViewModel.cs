@@ -1928,7 +1928,7 @@ namespace Parallax.ViewModels
                     SafePropertyChanged("ShowOptions");
                     MainPageViewModel.Instance.ShowIxravoUpdate = false;
                     MainPageViewModel.Instance.ShowMainMenu = true;
-                    MainPageViewModel.Instance.VINLocked = "good";
+                    MainPageViewModel.Instance.VINLocked = MainPageViewModel.Instance.VINConnected;
                     MainPageViewModel.Instance.BusyIndicator = wasBusy;
                     // Reaching here means the update and restore finished, so the
                     // interrupted-update flag is cleared.
