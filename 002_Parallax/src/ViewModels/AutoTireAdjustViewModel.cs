@@ -142,6 +142,8 @@ public class AutoTireAdjustViewModel : BaseViewModel {
                 SafePropertyChanged("MasterUnit");
                 SafePropertyChanged("MasterUnitMPHColor");
                 SafePropertyChanged("MasterUnitKPHColor");
+
+                Preferences.Set("AutoTireMasterUnits", _masterUnit);
             }
         }
     }
@@ -552,13 +554,13 @@ public class AutoTireAdjustViewModel : BaseViewModel {
     }
 
     protected async void StartSpeedCapture() {
-        var status = await Permissions.CheckStatusAsync<Permissions.LocationWhenInUse>();
+        var status = await LocationPermission.CheckStatusAsync();
 
         if (status != PermissionStatus.Granted) {
-            await Permissions.RequestAsync<Permissions.LocationWhenInUse>();
+            await LocationPermission.RequestAsync();
         }
 
-        status = await Permissions.CheckStatusAsync<Permissions.LocationWhenInUse>();
+        status = await LocationPermission.CheckStatusAsync();
 
         if (status != PermissionStatus.Granted) {
             await Instance.MessageBoxAsync("Error",
