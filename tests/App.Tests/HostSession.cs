@@ -42,6 +42,16 @@ sealed class HostSession : IDisposable
 
     public string DataFolder { get; }
 
+    /// <summary>All the host printed so far, screens and other lines.</summary>
+    public string Output
+    {
+        get
+        {
+            lock (_output)
+                return _output.ToString();
+        }
+    }
+
     public static string NewDataFolder() => Path.Combine(Path.GetTempPath(), "app-tests", Guid.NewGuid().ToString("N"));
 
     /// <summary>Types a command; only what the host prints after it counts for Expect.</summary>
