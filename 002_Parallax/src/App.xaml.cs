@@ -22,7 +22,7 @@ public partial class App : Application
 
     public static App Instance { get; private set; }
 
-    public BrandTypes BrandType { get; } = BrandTypes.PulsarXT;
+    public BrandTypes BrandType { get; } = AppContext.GetData("BrandType") is string brand ? Enum.Parse<BrandTypes>(brand) : BrandTypes.PulsarXT;
 
     public string SupportUrl { get; } = "https://www.vendor.example/support/tuners/pulsar_xt/";
 

@@ -16,21 +16,25 @@ public sealed class AppHost
     /// <summary>The app's package files (Resources/Raw), copied next to the host.</summary>
     public static string PackageFolder => Path.Combine(AppContext.BaseDirectory, "Raw");
 
-    AppHost(Window window)
+    AppHost(Window window, Vehicle vehicle)
     {
         Window = window;
+        Vehicle = vehicle;
     }
 
     public Window Window { get; }
+
+    /// <summary>The vehicle the stand-in PLX device is plugged into (the world's engine, key and speed).</summary>
+    public Vehicle Vehicle { get; }
 
     public Page Page => Window.Page;
 
     /// <summary>
     /// Starts the app on this thread (which becomes the UI thread), with its app data under
     /// <paramref name="dataFolder"/> and, if <paramref name="deviceInRange"/>, the stand-in PLX
-    /// device in range.
+    /// device in range; the app runs as <paramref name="brand"/> (one of App.BrandTypes).
     /// </summary>
-    public static AppHost Start(string dataFolder, bool deviceInRange)
+    public static AppHost Start(string dataFolder, bool deviceInRange, string brand = "PulsarXT")
     {
         StandIns.Install(dataFolder, PackageFolder);
 
@@ -42,12 +46,14 @@ public sealed class AppHost
         Directory.CreateDirectory(Path.Combine(dataFolder, ".local", "share"));
 
         BleRadio.Clear();
+        var plx = new PlxPeripheral();
+        DeviceTemplate.LoadInto(plx.Module, brand);
         if (deviceInRange)
-        {
-            var plx = new PlxPeripheral();
-            DeviceTemplate.LoadInto(plx.Module);
             BleRadio.PutInRange(plx, -40);
-        }
+        // The phone rides in the vehicle: its GPS moves at the vehicle's speed (km/h) until told otherwise.
+        StandIns.GpsSpeed = () => plx.Vehicle.VehicleSpeed / 3.6;
+        // The brand is fixed when the app is built; here the app reads it from the runtime's settings.
+        AppContext.SetData("BrandType", brand);
 
         // What MainApplication and MAUI's activity do on Android: build the app, create its window,
         // give the page a handler (the page's MauiContext reaches the app's services), then report
@@ -61,7 +67,7 @@ public sealed class AppHost
         window.Page.Handler = handler;
         ((IWindow)window).Created();
         ((IWindow)window).Activated();
-        return new AppHost(window);
+        return new AppHost(window, plx.Vehicle);
     }
 
     /// <summary>The visible text of the page, one element a line.</summary>

@@ -2,19 +2,32 @@
 // page's visible text whenever it changes and taking typed (or piped) commands:
 //   tap <text>            tap the button (or tappable element, list row) showing <text>;
 //                         a picture shows (and is tapped) by its file name, a switch as "switch"
+//   tap <text>#<n>        tap the n-th (1-based, in screen order) of the elements showing <text>
 //   type <entry> <text>   type <text> into the entry whose placeholder is <entry>, or the one
-//                         shown after the text <entry> ("..." for spaces)
+//                         shown after the text <entry> ("..." for spaces); the same for a picker
+//                         (by its title or the text before it: <text> is the item to select) and a
+//                         slider (the text before it: <text> is the value)
+//   rpm <n>               the engine's RPM (0: the engine is off)
+//   key on|off            the vehicle's key (which powers the PLX module)
+//   speed <km/h>          the vehicle's speed
+//   gps <km/h>|off        the phone's GPS speed over ground (off: no fix); by default the GPS
+//                         follows the vehicle's speed
 //   wait <seconds>        let the app run
 //   show                  print the page again
 //   quit                  end (so does the end of piped input)
 // Options: --data <folder>  where the app's data lives (default: a new folder, i.e. a new user);
-//          --no-device      no PLX device in range.
+//          --no-device      no PLX device in range;
+//          --brand <name>   the brand the app is built for (one of App.BrandTypes: EZX, PulsarXT,
+//                           COMP, APRPCU, EZ, DINANPCU; default PulsarXT); the PLX device holds
+//                           that brand's template.
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using Host;
+using Platform;
 
 string dataFolder = Path.Combine(Path.GetTempPath(), "plx-host-" + Guid.NewGuid().ToString("N"));
 bool deviceInRange = true;
+string brand = "PulsarXT";
 for (int i = 0; i < args.Length; i++)
 {
     switch (args[i])
@@ -25,14 +38,17 @@ for (int i = 0; i < args.Length; i++)
         case "--no-device":
             deviceInRange = false;
             break;
+        case "--brand" when i + 1 < args.Length && Enum.IsDefined(typeof(ParallaxMAUI.App.BrandTypes), args[i + 1]):
+            brand = args[++i];
+            break;
         default:
-            Console.Error.WriteLine("usage: Host [--data <folder>] [--no-device]");
+            Console.Error.WriteLine("usage: Host [--data <folder>] [--no-device] [--brand EZX|PulsarXT|COMP|APRPCU|EZ|DINANPCU]");
             return 2;
     }
 }
 
-Console.WriteLine($"app data: {dataFolder}; PLX device {(deviceInRange ? "in range" : "not in range")}");
-var host = AppHost.Start(dataFolder, deviceInRange);
+Console.WriteLine($"app data: {dataFolder}; PLX device {(deviceInRange ? "in range" : "not in range")}; brand {brand}");
+var host = AppHost.Start(dataFolder, deviceInRange, brand);
 
 var commands = new BlockingCollection<string>();
 new Thread(() =>
@@ -103,6 +119,19 @@ while (!commands.IsCompleted)
             var (entry, text) = Split(rest);
             error = host.Type(entry.Trim('"'), text);
             break;
+        case "rpm":
+            host.Vehicle.EngineRpm = int.Parse(rest);
+            break;
+        case "key" when rest is "on" or "off":
+            host.Vehicle.KeyOn = rest == "on";
+            break;
+        case "speed":
+            host.Vehicle.VehicleSpeed = int.Parse(rest);
+            break;
+        case "gps":
+            double gps = rest == "off" ? 0 : double.Parse(rest, System.Globalization.CultureInfo.InvariantCulture);
+            StandIns.GpsSpeed = rest == "off" ? null : () => gps / 3.6;
+            break;
         case "wait":
             Watch(TimeSpan.FromSeconds(double.Parse(rest, System.Globalization.CultureInfo.InvariantCulture)));
             continue;
@@ -112,7 +141,7 @@ while (!commands.IsCompleted)
         case "quit":
             return 0;
         default:
-            error = "commands: tap <text> | type <entry> <text> | wait <seconds> | show | quit";
+            error = "commands: tap <text>[#<n>] | type <entry|picker|slider> <text> | rpm <n> | key on|off | speed <km/h> | gps <km/h>|off | wait <seconds> | show | quit";
             break;
     }
     if (error != null)

@@ -63,6 +63,9 @@ public static class ScreenText
             case Picker picker:
                 Add(picker.Title ?? "picker", $"<{picker.Title}: {picker.SelectedItem}>");
                 return;
+            case Slider slider:
+                shown.Add(new Shown(element, "slider", $"<slider: {slider.Value:0.##}>", list, item));
+                return;
             case ActivityIndicator busy when busy.IsRunning:
                 Add("busy", "(busy)");
                 return;

@@ -8,7 +8,7 @@ namespace Host;
 public static class Touch
 {
     /// <summary>Taps the visible element showing <paramref name="text"/> (the topmost one when
-    /// several do). Returns null when done, else what went wrong.</summary>
+    /// several do; "text#n" the n-th of them in screen order). Returns null when done, else what went wrong.</summary>
     public static string? Tap(Element root, string text)
     {
         var shown = Find(ScreenText.Walk(root), text);
@@ -56,30 +56,52 @@ public static class Touch
     }
 
     /// <summary>Types into the visible entry whose placeholder (or text) is <paramref name="entry"/>,
-    /// or the first one after the text <paramref name="entry"/>, then presses the return key.</summary>
+    /// or the first one after the text <paramref name="entry"/>, then presses the return key; picks the
+    /// item <paramref name="text"/> of a picker named so (by its title), or sets a slider's value.</summary>
     public static string? Type(Element root, string entry, string text)
     {
         var shown = ScreenText.Walk(root);
-        var input = Find(shown.Where(s => s.Element is InputView), entry)?.Element as InputView;
+        var input = Find(shown.Where(s => s.Element is InputView or Picker), entry)?.Element;
         if (input == null && Find(shown, entry) is { } label)
         {
             // An entry without a placeholder is named by the text shown before it ("Email:").
-            input = shown.Skip(shown.IndexOf(label)).FirstOrDefault(s => s.Element is InputView)?.Element as InputView;
+            input = shown.Skip(shown.IndexOf(label)).FirstOrDefault(s => s.Element is InputView or Picker or Slider)?.Element;
         }
-        if (input == null)
-            return $"no visible entry \"{entry}\"";
-        input.Text = text;
-        if (input is Entry field)
-            ((IEntry)field).Completed();
-        return null;
+        switch (input)
+        {
+            case InputView field:
+                field.Text = text;
+                if (field is Entry)
+                    ((IEntry)field).Completed();
+                return null;
+            case Picker picker:
+                int index = picker.Items.ToList().FindIndex(i => i.Equals(text.Trim(), StringComparison.OrdinalIgnoreCase));
+                if (index < 0)
+                    return $"the picker has no item \"{text}\" (items: {string.Join(", ", picker.Items)})";
+                picker.SelectedIndex = index;
+                return null;
+            case Slider slider:
+                slider.Value = double.Parse(text, System.Globalization.CultureInfo.InvariantCulture);
+                return null;
+        }
+        return $"no visible entry, picker or slider \"{entry}\"";
     }
 
     static Shown? Find(IEnumerable<Shown> shown, string text)
     {
-        // Later elements are drawn over earlier ones, so the last match is the one on top.
+        // Later elements are drawn over earlier ones, so the last match is the one on top; "text#n"
+        // names the n-th in screen order.
         var list = shown.ToList();
-        return list.LastOrDefault(s => s.Text.Equals(text.Trim(), StringComparison.OrdinalIgnoreCase))
-            ?? list.LastOrDefault(s => s.Text.Contains(text.Trim(), StringComparison.OrdinalIgnoreCase));
+        int n = 0;
+        var numbered = System.Text.RegularExpressions.Regex.Match(text, @"^(.*)#(\d+)$");
+        if (numbered.Success)
+        {
+            text = numbered.Groups[1].Value;
+            n = int.Parse(numbered.Groups[2].Value);
+        }
+        var exact = list.Where(s => s.Text.Equals(text.Trim(), StringComparison.OrdinalIgnoreCase)).ToList();
+        var matches = exact.Count > 0 ? exact : list.Where(s => s.Text.Contains(text.Trim(), StringComparison.OrdinalIgnoreCase)).ToList();
+        return n == 0 ? matches.LastOrDefault() : matches.ElementAtOrDefault(n - 1);
     }
 
     // What the platform's gesture handler calls: runs the recognizer's Command and Tapped event.
