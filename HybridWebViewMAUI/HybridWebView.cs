@@ -75,11 +75,9 @@ public class HybridWebView : WebView
             }
             else
             {
-                // a page answers asynchronously; without one nothing answers
+                // a page answers asynchronously; without one the result is null
                 await Task.Yield();
-                if (HeadlessEvaluator == null)
-                    return;
-                value = HeadlessEvaluator(js);
+                value = HeadlessEvaluator?.Invoke(js);
             }
         }
         catch (Exception e)

@@ -28,11 +28,13 @@ public sealed class AppHost
     /// <summary>
     /// Starts the app on this thread (which becomes the UI thread), with its app data under
     /// <paramref name="dataFolder"/> and, if <paramref name="deviceInRange"/>, the stand-in PLX
-    /// device in range.
+    /// device in range (with an aux station if <paramref name="hasAux"/>).
     /// </summary>
-    public static AppHost Start(string dataFolder, bool deviceInRange)
+    public static AppHost Start(string dataFolder, bool deviceInRange, bool hasAux = false)
     {
         StandIns.Install(dataFolder, PackageFolder);
+        // the module-update server runs on this machine; the app's setting points at it
+        Preferences.Set("UpdateServerUrl", UpdateServer.Server.Start().LoginUrl);
 
         // Android gives the app a home of its own: its documents and local data folders live there.
         Environment.SetEnvironmentVariable("HOME", dataFolder);
@@ -44,7 +46,7 @@ public sealed class AppHost
         BleRadio.Clear();
         if (deviceInRange)
         {
-            var plx = new PlxPeripheral();
+            var plx = new PlxPeripheral(hasAux: hasAux);
             DeviceTemplate.LoadInto(plx.Module);
             BleRadio.PutInRange(plx, -40);
         }
@@ -61,6 +63,7 @@ public sealed class AppHost
         window.Page.Handler = handler;
         ((IWindow)window).Created();
         ((IWindow)window).Activated();
+        WebEngine.Attach(window.Page);
         return new AppHost(window);
     }
 

@@ -9,12 +9,14 @@
 //   quit                  end (so does the end of piped input)
 // Options: --data <folder>  where the app's data lives (default: a new folder, i.e. a new user);
 //          --no-device      no PLX device in range.
+//          --aux            the PLX has an aux station.
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using Host;
 
 string dataFolder = Path.Combine(Path.GetTempPath(), "plx-host-" + Guid.NewGuid().ToString("N"));
 bool deviceInRange = true;
+bool hasAux = false;
 for (int i = 0; i < args.Length; i++)
 {
     switch (args[i])
@@ -25,14 +27,17 @@ for (int i = 0; i < args.Length; i++)
         case "--no-device":
             deviceInRange = false;
             break;
+        case "--aux":
+            hasAux = true;
+            break;
         default:
-            Console.Error.WriteLine("usage: Host [--data <folder>] [--no-device]");
+            Console.Error.WriteLine("usage: Host [--data <folder>] [--no-device] [--aux]");
             return 2;
     }
 }
 
 Console.WriteLine($"app data: {dataFolder}; PLX device {(deviceInRange ? "in range" : "not in range")}");
-var host = AppHost.Start(dataFolder, deviceInRange);
+var host = AppHost.Start(dataFolder, deviceInRange, hasAux);
 
 var commands = new BlockingCollection<string>();
 new Thread(() =>

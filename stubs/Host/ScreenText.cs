@@ -67,8 +67,11 @@ public static class ScreenText
                 Add("busy", "(busy)");
                 return;
             case WebView web:
-                string page = (web.Source as UrlWebViewSource)?.Url ?? (web.Source != null ? "html" : "");
+                var (address, lines) = WebEngine.Page(web);
+                string page = address ?? (web.Source as UrlWebViewSource)?.Url ?? (web.Source != null ? "html" : "");
                 Add(page, $"(web page: {page})");
+                foreach (string line in lines)
+                    Add(line, line);
                 return;
             case ItemsView items:
                 WalkRows(items, items.ItemsSource, items.ItemTemplate, items.EmptyView, shown);

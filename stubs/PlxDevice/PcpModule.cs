@@ -48,7 +48,10 @@ public class PcpModule
             FPGAType = 3,
             HasDSPIC1 = true,
             dsPIC1Version = 5,
-            dsPIC1BootloaderVersion = 1
+            dsPIC1BootloaderVersion = 1,
+            HasDSPIC2 = true,
+            dsPIC2Version = 2,
+            dsPIC2BootloaderVersion = 1
         });
         if (hasAux)
         {

@@ -134,6 +134,7 @@ public class PcpStation
                 break;
             case Commands.PROGRAM_RESET:
                 InBootloader = false;
+                Verify(ext.FPGA);   // on restart the FPGA loads (and checks) the image in its flash
                 break;
             case Commands.VERIFY_EXTENSION:
                 if (!Verify((ext)p[0]))
@@ -275,12 +276,52 @@ public class PcpStation
     }
 
     /// <summary>
+    /// The check of the image at the MTA (below); an image that passes is the one the processor runs,
+    /// so the station reports its version: the word after the XMC header, the first calibration
+    /// word (at the MTA), the first word programmed into the FPGA or a dsPIC.
+    /// </summary>
+    bool Verify(ext extension)
+    {
+        var memory = Memory(extension);
+        if (!Check(extension))
+        {
+            return false;
+        }
+        if (!memory.Touched)
+        {
+            return true;
+        }
+        int station = this == _module.Main ? 0 : 1;
+        byte[] word = extension == ext.Main ? memory.Read(_mta + 524, 4) : extension == ext.EEPROM ? memory.Read(_mta, 4) : memory.Programmed.Take(4).ToArray();
+        int version = BitConverter.ToInt32(word);
+        switch (extension)
+        {
+            case ext.Main:
+                Info.FirmwareVersion[station] = version;
+                break;
+            case ext.EEPROM:
+                Info.CalibrationVersion[station] = version;
+                break;
+            case ext.FPGA:
+                Info.FPGAVersion[station] = version;
+                break;
+            case ext.LDPC_Lead:
+                Info.dsPIC1Version = version;
+                break;
+            case ext.LDPC_Follower:
+                Info.dsPIC2Version = version;
+                break;
+        }
+        return true;
+    }
+
+    /// <summary>
     /// CRC check of the image at the MTA. An extension not erased or written since power-up holds
     /// its factory image, which is good. Main: the XMC application header at 512 (length, CRC of
     /// the first 512 bytes, CRC of the rest); EEPROM: length at byte 40 and CRC at byte 36 of the
     /// data from the MTA; the others: all the erased size programmed.
     /// </summary>
-    bool Verify(ext extension)
+    bool Check(ext extension)
     {
         var memory = Memory(extension);
         if (!memory.Touched)

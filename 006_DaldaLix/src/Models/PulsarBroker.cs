@@ -24,10 +24,10 @@ public class PulsarBroker : IDeviceBroker
 	private const string PULSAR_XMC = "/pulsar.XMC";
 	private const string PULSAR_FPGA = "/pulsar.FPGA";
 	/// <summary>
-	/// Set only when device info is read, so it is null until GetCombinedDeviceInfo has run with a
-	/// device present.
+	/// Gets the FPGA type when device info is read; "/pulsar.FPGA" until GetCombinedDeviceInfo has
+	/// run with a device present.
 	/// </summary>
-	private static string PULSAR_FPGA_WITH_VERSION;
+	private static string PULSAR_FPGA_WITH_VERSION = PULSAR_FPGA;
 	private const string PULSAR_CAL = "/pulsar.CAL";
 
 	private const string PARALLAX_XMC = "/module.XMC";

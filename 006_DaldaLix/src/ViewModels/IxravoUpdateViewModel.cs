@@ -79,7 +79,7 @@ namespace DaldaLix.ViewModels
         private bool _updatePageReloaded = false;
         private bool _pageJustLoaded = false;
         private bool _updateServerPageLoaded = false;
-        private const string UpdateServerLoginUrl = "https://updateserver.example/login";
+        private static string UpdateServerLoginUrl => Microsoft.Maui.Storage.Preferences.Get("UpdateServerUrl", "https://updateserver.example/login");
 
         private static bool IsUpdateServerUrl(string url)
         {
@@ -265,6 +265,11 @@ namespace DaldaLix.ViewModels
                 {
                     _processingClearDTCs = false;
                     await RefreshDeviceInfo();
+                    RestartUpdate = async () =>
+                    {
+                        await RefreshDeviceInfo(true);
+                        LoadURL();
+                    };
                     UploadFileData = async (UploadFile uploadFile, Action<bool> afterAction, Action<int> progressAction) =>
                     {
                         bool success = false;
@@ -283,10 +288,10 @@ namespace DaldaLix.ViewModels
                     DownloadFileData = async (DownloadFile downloadFile, Action<DownloadSuccessTypes> afterAction, Action<int> progressAction, Action<string> progressMessageAction) =>
                     {
                         DownloadSuccessTypes success = DownloadSuccessTypes.ERROR;
-                        byte[] filedata = Convert.FromBase64String(downloadFile.Filedata);
-                        if (filedata != null)
+                        try
                         {
-                            try
+                            byte[] filedata = Convert.FromBase64String(downloadFile.Filedata);
+                            if (filedata != null)
                             {
                                 if (await _pulsarBroker.InstallFile(filedata, downloadFile, progressAction, (string message) =>
                                 {
@@ -302,12 +307,12 @@ namespace DaldaLix.ViewModels
                                     success = DownloadSuccessTypes.OK;
                                 }
                             }
-                            catch (Exception exception)
+                        }
+                        catch (Exception exception)
+                        {
+                            if (_userFeedbackAction != null)
                             {
-                                if (_userFeedbackAction != null)
-                                {
-                                    _userFeedbackAction(exception.Message);
-                                }
+                                _userFeedbackAction(exception.Message);
                             }
                         }
                         UpdateSucceeded = (success == DownloadSuccessTypes.OK);
@@ -348,6 +353,8 @@ namespace DaldaLix.ViewModels
                             {
                                 if (UserFeedbackAction != null)
                                     UserFeedbackAction("Program Reset Needed");
+                                int deviceIndex = (int)_pcpDevice.DeviceIndex;
+                                _pcpDevice.SwitchDevice(0);   // the dsPICs sit on the main module
                                 if (_pcpDevice.DeviceInfo[0].HasDSPIC1)
                                 {
                                     await _phaserBootloader.ResetExtension(UserFeedbackAction, ext.EXT_IXRAVO_DEVICE1);
@@ -356,6 +363,7 @@ namespace DaldaLix.ViewModels
                                 {
                                     await _phaserBootloader.ResetExtension(UserFeedbackAction, ext.EXT_IXRAVO_DEVICE2);
                                 }
+                                _pcpDevice.SwitchDevice(deviceIndex);
                                 success = await _phaserBootloader.ProgramReset(true);
                                 if (UserFeedbackAction != null)
                                     UserFeedbackAction($"Program Reset Succeeded: {success}");
@@ -534,7 +542,7 @@ namespace DaldaLix.ViewModels
                                                 switch(success)
                                                 {
                                                     case DownloadSuccessTypes.ERROR:
-                                                        await hybridWebView.EvaluateJS($"window.onDownloadFileError({{message: 'Error downloading " + downloadFile.Item.Metadata.Filename + " to device. Please do NOT power cycle the vehicle. Completely close this app and then restart this app and update again.'}});",
+                                                        await hybridWebView.EvaluateJS($"window.onDownloadFileError({{message: 'Error downloading " + downloadFile.Item.Metadata.Filename + $" to device. Please do NOT power cycle the vehicle. Completely close this app and then restart this app and update again.'}});",
                                                       (message) =>
                                                       {
                                                           LogToUploadLogFile = message;
