@@ -1,8 +1,10 @@
 // Stand-in for the renderer's screen (Android draws the page; here the page is read as text).
 // Walks a MAUI page's visual tree, skips invisible elements, and gives the text a user would see:
-// labels, buttons, entries, switches, pictures (by file name), web pages (by address), the busy
-// spinner and the rows of CollectionView/ListView, which it realises from ItemsSource +
-// ItemTemplate as a platform renderer would.
+// labels, buttons (marked "(selected)" when drawn in the brand's selected colour), entries,
+// switches, radio buttons ("(*)" / "( )" with their content or the label beside them), pictures
+// (by file name), web pages (by address), the busy spinner and the rows of CollectionView/ListView,
+// which it realises from ItemsSource + ItemTemplate (a grouped list: each group's header from the
+// group header template, then its rows) as a platform renderer would.
 using System.Collections;
 using System.Runtime.CompilerServices;
 
@@ -38,12 +40,20 @@ public static class ScreenText
 
         switch (element)
         {
+            case Label label when SameCell(label).Any(v => v is RadioButton { Content: null }):
+                // Drawn as the text of the radio button lying over it.
+                return;
             case Label label:
                 string text = label.FormattedText != null ? string.Concat(label.FormattedText.Spans.Select(s => s.Text)) : label.Text;
                 Add(text, text);
                 return;
             case Button button:
-                Add(button.Text, $"[ {button.Text} ]" + (button.IsEnabled ? "" : " (disabled)"));
+                Add(button.Text, $"[ {button.Text} ]" + (button.IsEnabled ? "" : " (disabled)") +
+                    (Application.Current!.Resources.TryGetValue("BrandSelectedItemColor", out var selected) && Equals(button.BackgroundColor, selected) ? " (selected)" : ""));
+                return;
+            case RadioButton radio:
+                string content = radio.Content as string ?? SameCell(radio).OfType<Label>().FirstOrDefault()?.Text ?? "";
+                shown.Add(new Shown(element, content, $"({(radio.IsChecked ? "*" : " ")}) {content}", list, item));
                 return;
             case ImageButton image:
                 Add(Picture(image.Source), $"[ {Picture(image.Source)} ]" + (image.IsEnabled ? "" : " (disabled)"));
@@ -74,10 +84,10 @@ public static class ScreenText
                 Add(page, $"(web page: {page})");
                 return;
             case ItemsView items:
-                WalkRows(items, items.ItemsSource, items.ItemTemplate, items.EmptyView, shown);
+                WalkRows(items, items.ItemsSource, items.ItemTemplate, items.EmptyView, shown, items is GroupableItemsView { IsGrouped: true } grouped, (items as GroupableItemsView)?.GroupHeaderTemplate);
                 return;
             case ListView listView:
-                WalkRows(listView, listView.ItemsSource, listView.ItemTemplate, null, shown);
+                WalkRows(listView, listView.ItemsSource, listView.ItemTemplate, null, shown, listView.IsGroupingEnabled, listView.GroupHeaderTemplate);
                 return;
         }
 
@@ -88,21 +98,22 @@ public static class ScreenText
         }
     }
 
-    static void WalkRows(Element owner, IEnumerable? source, DataTemplate? template, object? emptyView, List<Shown> shown)
+    static void WalkRows(Element owner, IEnumerable? source, DataTemplate? template, object? emptyView, List<Shown> shown, bool grouped = false, DataTemplate? header = null)
     {
-        var items = source?.Cast<object>().ToList() ?? new List<object>();
+        var items = (source?.Cast<object>() ?? Enumerable.Empty<object>()).Select(item => (Value: item, Template: template)).ToList();
         if (items.Count == 0 && emptyView is string empty)
             shown.Add(new Shown(owner, empty, empty));
-        if (owner is GroupableItemsView { IsGrouped: true } grouped)
+        if (grouped)
         {
             // Each group is itself a list of items, shown under its header.
-            items = items.SelectMany(group => (group as IEnumerable)?.Cast<object>() ?? Enumerable.Empty<object>()).ToList();
+            items = items.SelectMany(group => (header == null ? Enumerable.Empty<(object, DataTemplate?)>() : new[] { (group.Value, (DataTemplate?)header) })
+                .Concat(((group.Value as IEnumerable)?.Cast<object>() ?? Enumerable.Empty<object>()).Select(item => (item, template)))).ToList();
         }
 
         var rows = Rows.GetValue(owner, _ => new List<(object, View)>());
         for (int i = 0; i < items.Count; i++)
         {
-            var value = items[i];
+            var value = items[i].Value;
             View? view = null;
             if (i < rows.Count && Equals(rows[i].Item, value))
             {
@@ -110,7 +121,7 @@ public static class ScreenText
             }
             else
             {
-                view = Realise(owner, template, value);
+                view = Realise(owner, items[i].Template, value);
                 if (i < rows.Count) rows[i] = (value, view);
                 else rows.Add((value, view));
             }
@@ -140,6 +151,11 @@ public static class ScreenText
             _ => null,
         };
     }
+
+    /// <summary>The other visible views in the same cell of the grid holding <paramref name="view"/>.</summary>
+    public static IEnumerable<View> SameCell(View view) => view.Parent is Grid grid
+        ? grid.Children.OfType<View>().Where(v => v != view && v.IsVisible && Grid.GetRow(v) == Grid.GetRow(view) && Grid.GetColumn(v) == Grid.GetColumn(view))
+        : Enumerable.Empty<View>();
 
     // A picture shows as its file name.
     static string Picture(ImageSource source) => (source as FileImageSource)?.File ?? "";

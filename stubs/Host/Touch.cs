@@ -1,6 +1,7 @@
 // Stand-in for the user's finger on the renderer's screen: taps what shows a text and types into
-// entries, the way Android's touch handling reaches MAUI (Button clicks, tap gestures, list
-// selection, entry text and its Completed).
+// entries, the way Android's touch handling reaches MAUI (Button clicks, radio buttons, tap
+// gestures, list selection, entry text and its Completed, picker items, slider values). A label
+// that does not react passes the tap to the text-less button or radio button lying over it.
 using System.Reflection;
 
 namespace Host;
@@ -15,7 +16,10 @@ public static class Touch
         if (shown == null)
             return $"nothing visible shows \"{text}\"";
 
-        if (shown.Element is IButton button)
+        var target = shown.Element;
+        if (target is Label { GestureRecognizers.Count: 0 } label && ScreenText.SameCell(label).LastOrDefault(v => v is Button { Text: null or "" } or RadioButton) is { } over)
+            target = over;
+        if (target is IButton button)
         {
             if (!button.IsEnabled)
                 return $"\"{text}\" is disabled";
@@ -23,8 +27,11 @@ public static class Touch
             return null;
         }
 
-        switch (shown.Element)
+        switch (target)
         {
+            case RadioButton radio:
+                radio.IsChecked = true;
+                return null;
             case Switch toggle:
                 toggle.IsToggled = !toggle.IsToggled;
                 return null;
