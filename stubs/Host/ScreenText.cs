@@ -84,7 +84,7 @@ public static class ScreenText
                 Add(page, $"(web page: {page})");
                 return;
             case ItemsView items:
-                WalkRows(items, items.ItemsSource, items.ItemTemplate, items.EmptyView, shown, items is GroupableItemsView { IsGrouped: true } grouped, (items as GroupableItemsView)?.GroupHeaderTemplate);
+                WalkRows(items, items.ItemsSource, items.ItemTemplate, items.EmptyView, shown, items is GroupableItemsView { IsGrouped: true }, (items as GroupableItemsView)?.GroupHeaderTemplate);
                 return;
             case ListView listView:
                 WalkRows(listView, listView.ItemsSource, listView.ItemTemplate, null, shown, listView.IsGroupingEnabled, listView.GroupHeaderTemplate);
