@@ -51,6 +51,24 @@ public class InfoJobTests
     }
 
     [Fact]
+    public void Job39_AppLogsAreSentByEmailAndCleared()
+    {
+        using var host = new HostSession(HostSession.ReturningUser());
+        host.Expect("[ Tire Size ]");
+        host.Send("tap menu_icon_white.png");
+        host.Send("tap APP LOGS");
+        host.Expect("- CanSendCommands");
+        host.Send("tap Send");
+        host.Expect("Please enter a valid email address");
+        host.Send("tap OK");
+        host.Send("type Email: me@example.com");
+        host.Send("tap Send");
+        Assert.True(WaitFor(() => host.Output.Contains("(email to me@example.com: App Logs)")));
+        host.Send("tap Clear");
+        Assert.DoesNotContain("- CanSendCommands", host.Expect("Close"));
+    }
+
+    [Fact]
     public void Job40_EventsArePostedAndTheBufferEmptied_KeptWhileTheServerAnswersAnError()
     {
         using var host = new HostSession(HostSession.NewDataFolder(), deviceInRange: false);
