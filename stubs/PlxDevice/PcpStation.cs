@@ -41,6 +41,12 @@ public class PcpStation
     {
         _module = module;
         Info = info;
+        // The calibration the module left the factory with: its bytes from 64, their length at
+        // byte 40 and CRC at byte 36 (the header Verify checks).
+        byte[] calibration = Enumerable.Range(0, 256).Select(i => (byte)(i * 7 + 3)).ToArray();
+        Memory(ext.EEPROM).Write(36, BitConverter.GetBytes(Crc32(calibration)));
+        Memory(ext.EEPROM).Write(40, BitConverter.GetBytes(calibration.Length));
+        Memory(ext.EEPROM).Write(64, calibration);
     }
 
     public PCPDeviceInfo Info { get; }

@@ -46,6 +46,7 @@ public class AmpereEVVehicle : IOemVehicle
                 length = 0;
                 a = 0.0078125f;
                 b = -250.0f;
+                processPid = true;
                 break;
 
             // S283 supported
@@ -55,6 +56,7 @@ public class AmpereEVVehicle : IOemVehicle
                 length = 7;
                 a = 1.0f;
                 b = -40.0f;
+                processPid = true;
                 break;
 
             // S30 supported
@@ -64,6 +66,7 @@ public class AmpereEVVehicle : IOemVehicle
                 length = 2;
                 a = 1.0f;
                 b = 0.0f;
+                processPid = true;
                 break;
         }
 
@@ -85,7 +88,7 @@ public class AmpereEVVehicle : IOemVehicle
             commandList.Add(ZeusEsp32Message.PerformMathOperation(commandIndex++, a, b));
 
             // Format Speed
-            commandList.Add(ZeusEsp32Message.SerialSendFormattedString(commandIndex++, $"GDS{port}, ,%f, "));
+            commandList.Add(ZeusEsp32Message.SerialSendFormattedString(commandIndex++, $"$GDS{port}, ,%f, "));
 
             success = true;
         }

@@ -308,6 +308,16 @@ namespace DrasaRio.Models
 
         public async Task<bool> StartCANDaqing(List<SAEPid> obdiiPidList, Func<ZeusDevice.ZeusPID, Task> onData)
 		{
+            // Each PID's frame carries its raw value big-endian in the first four data bytes.
+            _processDAQMessage = (canMessage) =>
+            {
+                var pid = PritatiaPIDs.FirstOrDefault(p => p.GetIndex(ConnectedPritatiaType) > 0 && p.GetCANID(ConnectedPritatiaType) == (uint)canMessage.ID);
+                if (pid != null && canMessage.DataLength >= 4 && onData != null)
+                {
+                    float value = System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(canMessage.Data) * pid.Multiplier + pid.Offset;
+                    onData(new ZeusDevice.ZeusPID() { ID = pid.Name, InputValue = value, OutputValue = value });
+                }
+            };
             await _zeusDevice.OpenBlockCAN(true);
             _isDaqing = true;
 

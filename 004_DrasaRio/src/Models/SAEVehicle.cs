@@ -132,7 +132,7 @@ namespace DrasaRio.Models
             {
                 byte newMode;
                 var overrideBytes = false;
-                (overrideBytes, newMode, requestBytes) = _oemVehicle.GetAlternateRequestBytes(pidName, canTxId, canRxId, mode, requestBytes, i);
+                (overrideBytes, newMode, requestBytes) = _oemVehicle?.GetAlternateRequestBytes(pidName, canTxId, canRxId, mode, requestBytes, i) ?? (true, mode, requestBytes);
                 if (newMode == 0xFF)
                 {
                     break;
@@ -192,8 +192,8 @@ namespace DrasaRio.Models
             commandList.Add(ZeusEsp32Message.CANReceiveTransmitSaveTemporaryOrJump(commandIndex, 2024, new byte[] { 0x22 }, 1));
             commandIndex++;
             var trueIndex = commandIndex;
-            // Compares against the VIN found by Identify on the singleton.
-            commandList.Add(ZeusEsp32Message.CompareAndJump(commandIndex, Encoding.UTF8.GetBytes(Instance.Vin), 0));
+            // Compares against the VIN found by Identify.
+            commandList.Add(ZeusEsp32Message.CompareAndJump(commandIndex, Encoding.UTF8.GetBytes(Vin), 0));
             commandIndex++;
 
             return (true, commandIndex, trueIndex);
@@ -304,7 +304,7 @@ namespace DrasaRio.Models
                             }
                             // With several packets expected, a consecutive frame that arrives
                             // before any data is dropped.
-                            if (returnMessage.DataLength == 0 && fromDeviceMessage.DataLength > 0 && fromDeviceMessage.Data[1] >= 0x21 && responsePacketCount > 1)
+                            if (returnMessage.DataLength == 0 && fromDeviceMessage.DataLength > 0 && fromDeviceMessage.Data[0] >= 0x21 && responsePacketCount > 1)
                             {
                                 return 0;
                             }

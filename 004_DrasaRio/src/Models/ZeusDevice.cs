@@ -1020,7 +1020,7 @@ namespace DrasaRio.Models
 							{
 								if (returnMessage != null)
 								{
-									returnMessage.Append(responseMessage);
+									returnMessage.Append(fromDeviceMessage);
 								}
 								else if (fromDeviceMessage.Data != null && fromDeviceMessage.Data.Length > 0 && fromDeviceMessage.Data[0] >= 'A' && fromDeviceMessage.Data[0] <= 'Z') //data starting with an upper case letter indicates a valid command response
 								{

@@ -533,12 +533,8 @@ namespace DrasaRio.Models
                     length -= 2;
                 }
                 byte[] newData = new byte[length + valueMessage.Data.Length];
-                Data.CopyTo(newData, 0);
-                // The first 4 bytes of the incoming part are skipped before joining it. Copying
-                // starts at length - 1, so the last byte kept from the existing data is
-                // overwritten.
-                var span = valueMessage.Data.AsSpan(4);
-                span.ToArray().CopyTo(newData, length - 1);
+                Array.Copy(Data, newData, length);
+                valueMessage.Data.CopyTo(newData, length);
                 // Passing through the Data setter parses the joined bytes again.
                 Data = newData;
                 OriginalBytesHadCRLF = valueMessage.OriginalBytesHadCRLF;
