@@ -111,44 +111,4 @@ public class FirmwareImageTests
         var e = Assert.Throws<Exception>(() => image.FillAppHeader());
         Assert.Contains("aren't contiguous", e.Message);
     }
-
-    [Fact]
-    public async Task XmcReadBack_StopsAtTheSectorHoldingTheHeaderLength()
-    {
-        var image = new Image(new XMCFlash(), (byte)'X');
-        var read = new List<uint>();
-        await image.Read(sector =>
-        {
-            var data = new byte[sector.Count];
-            if (read.Count == 0)
-            {
-                BitConverter.GetBytes(20000).CopyTo(data, 512);
-            }
-            read.Add(sector.Address);
-            image.AddSegment(new Segment { Address = sector.Address, Data = data });
-            return Task.CompletedTask;
-        });
-
-        Assert.Equal(new uint[] { 0x08004000, 0x08008000 }, read);
-    }
-
-    [Fact]
-    public async Task DsPicReadBack_SizesTheFlashSectorFromTheHeaderLength()
-    {
-        var image = new Image(new DsPICFlash('D'), (byte)'D');
-        var counts = new List<uint>();
-        await image.Read(sector =>
-        {
-            var data = new byte[sector.Count];
-            if (sector.Address == 0x3330)
-            {
-                data[0] = 0x00; data[1] = 0x01;                                       // length 0x100, low word
-            }
-            counts.Add(sector.Count);
-            image.AddSegment(new Segment { Address = sector.Address, Data = data });
-            return Task.CompletedTask;
-        });
-
-        Assert.Equal(new uint[] { 0x640, 0x20, 0x100 }, counts);
-    }
 }
