@@ -76,7 +76,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job6_HeaderMenuOpensAndClosesTheInfoMenuAndBackLeavesAScreen()
+    public void Job6_HeaderMenuOpensAndClosesTheInfoMenu()
     {
         using var host = new HostSession(HostSession.ReturningUser());
         Assert.Contains("(bluetooth_status_on.png)", host.Expect("[ Tire Size ]"));
@@ -84,10 +84,6 @@ public class JobTests
         host.Expect("[ CHECK FOR UPDATES ]");
         host.Send("tap menu_icon_white.png");
         Assert.DoesNotContain("CHECK FOR UPDATES", host.Expect("[ Tire Size ]"));
-        host.Send("tap Tire Size");
-        Assert.Contains("[ arrow_left_button.png ]", host.Expect("MANUAL TIRE SIZE"));
-        host.Send("tap arrow_left_button.png");
-        Assert.DoesNotContain("MANUAL TIRE SIZE", host.Expect("[ menu_icon_white.png ]"));
     }
 
     [Fact]

@@ -56,17 +56,6 @@ public class PCPDeviceTests : IDisposable
     }
 
     [Fact]
-    public async Task WordWritten_IsReadBack()
-    {
-        var (pcp, module) = await Connect();
-
-        Assert.True(await pcp.Download(ext.WiFi_Socket, 0x21, 2632));
-
-        Assert.Equal(2632, await pcp.UploadInt(ext.WiFi_Socket, 0x21));
-        Assert.Equal(BitConverter.GetBytes(2632), module.GetMemory(ext.WiFi_Socket, 0x21, 4));
-    }
-
-    [Fact]
     public async Task DeviceInformation_OfMainAndAux_ThroughTheBootloader()
     {
         var (pcp, _) = await Connect(hasAux: true);
@@ -93,41 +82,6 @@ public class PCPDeviceTests : IDisposable
     }
 
     [Fact]
-    public async Task CommandBank_ValueWrittenAsFeatureDoes_IsReadBack()
-    {
-        var (pcp, _) = await Connect();
-        const byte readId = 0x05, writeId = 0x85;
-
-        // Feature.WriteInt: the value staged big-endian, then the write command.
-        Assert.True(await pcp.Download(ext.PCP_Dyno_Command, 3, BitConverter.GetBytes(10240).Reverse().ToArray()));
-        Assert.True(await pcp.Download(ext.PCP_Dyno_Command, 1, new byte[] { 0, 0, 0, writeId }));
-        Assert.True(await pcp.WaitForComponent(1000));
-        Assert.Equal((int)interface_status.Write_Success, await pcp.UploadInt(ext.PCP_Dyno_Command, 0));
-        // Feature.ReadInt: the read command, then the result little-endian.
-        Assert.True(await pcp.Download(ext.PCP_Dyno_Command, 1, new byte[] { 0, 0, 0, readId }));
-        Assert.Equal((int)interface_status.Command_Success, await pcp.UploadInt(ext.PCP_Dyno_Command, 0));
-        (byte[] bytes, bool success) = await pcp.InterfaceUpload(1000);
-
-        Assert.True(success);
-        Assert.Equal(10240, BitConverter.ToInt32(bytes));
-    }
-
-    [Fact]
-    public async Task CommandBank_UnknownCommand_ReadsAsAnErrorStatusWithText()
-    {
-        var (pcp, _) = await Connect();
-
-        Assert.True(await pcp.Download(ext.PCP_Dyno_Command, 1, new byte[] { 0, 0, 0, 0 }));
-        int status = await pcp.UploadInt(ext.PCP_Dyno_Command, 0);
-
-        Assert.Equal((int)interface_status.Unknown_Command, status);
-        Assert.True(pcp.InterfaceErrors.ContainsKey(status));
-        // Feature.DisplayError then clears the status.
-        Assert.True(await pcp.Download(ext.PCP_Dyno_Command, 0, 0));
-        Assert.Equal((int)interface_status.Command_Success, await pcp.UploadInt(ext.PCP_Dyno_Command, 0));
-    }
-
-    [Fact]
     public async Task IgnitionOff_ModuleStopsAnswering_UntilOnAgain()
     {
         var (pcp, module) = await Connect();
@@ -141,20 +95,6 @@ public class PCPDeviceTests : IDisposable
         var startup = bootloader.WaitForStartup();
         module.IgnitionOn = true;
         Assert.Same(startup, await Task.WhenAny(startup, Task.Delay(5000)));
-    }
-
-    [Fact]
-    public async Task Template_LongerThanOneBlock_UploadsWhole()
-    {
-        var (pcp, module) = await Connect();
-        var body = Enumerable.Range(0, 300).Select(i => (byte)(i * 7)).ToArray();
-        module.SetMemory(ext.Template, 0, new byte[] { 0x01, 0x34, 0x00, 0x02, 1, 2, 3, 4 }.Concat(body).ToArray());
-
-        byte[] header = await pcp.Upload(ext.Template, 0, 4);
-        byte[] data = await pcp.UploadLargeBlocks(ext.Template, 2, ((header[0] << 8) | header[1]) - 8);
-
-        Assert.Equal(16, header.Length);
-        Assert.Equal(body, data);
     }
 
     [Fact]

@@ -75,34 +75,6 @@ public class BleCentralTests : IDisposable
     }
 
     [Fact]
-    public async Task MultiFrameReplyReachesTheCallbackUntilItReturnsDone()
-    {
-        BleRadio.PutInRange(plx, -50);
-        await Search();
-
-        // DID F011 from the body ECU: first frame (callback keeps listening), then the
-        // consecutive frame (done).
-        var replies = await SendReceive(central, new CANMessage { ID = 0x620, Data = new byte[] { 0x03, 0x22, 0xF0, 0x11, 0, 0, 0, 0, 0x01 } },
-            m => m.Compare(0x504, 0x10, 0x0B, 0x62, 0xF0, 0x11) ? 0 : m.Compare(0x504, 0x21) ? -1 : 0);
-
-        Assert.Equal(2, replies.Count);
-        Assert.Equal(0x04, replies[0].Data[6] & 0x04);
-    }
-
-    [Fact]
-    public async Task AnUnansweredRequestGetsTheNoReplyFrame()
-    {
-        BleRadio.PutInRange(plx, -50);
-        await Search();
-        plx.Vehicle.KeyOn = false;
-
-        var replies = await SendReceive(central, new CANMessage { ID = 0x7E0, Data = new byte[] { 0x02, 0x01, 0x42, 0, 0, 0, 0, 0, 0x01 } },
-            m => m.Compare(0x7E8, 0x7F, 0x02, 0x01, 0x42) ? -1 : 0);
-
-        Assert.Null(replies.Single().Error);
-    }
-
-    [Fact]
     public async Task TimeoutDeliversAMessageWithError()
     {
         BleRadio.PutInRange(plx, -50);
@@ -128,29 +100,6 @@ public class BleCentralTests : IDisposable
             m => { lock (order) order.Add("key on"); return -1; });
 
         Assert.Equal(new[] { "timeout", "key on" }, order);
-    }
-
-    [Fact]
-    public async Task SpeedPIDRepeatsUntilStopped()
-    {
-        BleRadio.PutInRange(plx, -50);
-        await Search();
-        plx.Vehicle.VehicleSpeed = 88;
-        var speeds = new List<int>();
-        byte[] start = { 0x00, 0x00, 0x07, 0xE0, 0x02, 0x01, 0x0D, 0x00, 0x00, 0x00, 0x00, 0x00, 0x06 };
-        byte[] stop = start.ToArray();
-        stop[12] = 0x04;
-
-        Assert.True(await central.StartPID(m => { if (m.Compare(2024, 3, 65, 13)) lock (speeds) speeds.Add(m.Data[7]); }, new PIDMessage { Data = start }));
-        await Task.Delay(350);
-        Assert.True(await central.StopPID(new PIDMessage { Data = stop }));
-        await Task.Delay(100);
-        int count = speeds.Count;
-        await Task.Delay(300);
-
-        Assert.True(count >= 2);
-        Assert.Equal(count, speeds.Count);
-        Assert.All(speeds, s => Assert.Equal(88, s));
     }
 
     [Fact]

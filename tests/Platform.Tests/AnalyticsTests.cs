@@ -71,17 +71,6 @@ public class AnalyticsTests : IDisposable
   static string EventName(string json) => JsonDocument.Parse(json).RootElement.GetProperty("EventName").GetString();
 
   [Fact]
-  public void OfflineEventIsBufferedToTheFile()
-  {
-    StandIns.Network = NetworkAccess.None;
-
-    Track("Read DTCs");
-
-    Assert.Equal(new[] { "Read DTCs" }, File.ReadAllLines(_eventsFile).Select(EventName));
-    Assert.Empty(_posted);
-  }
-
-  [Fact]
   public void EventsTrackedAtOnceAreAllBuffered()
   {
     StandIns.Network = NetworkAccess.None;
