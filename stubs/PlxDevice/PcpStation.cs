@@ -42,8 +42,9 @@ public class PcpStation
         _module = module;
         Info = info;
         // The calibration the module left the factory with: its bytes from 64, their length at
-        // byte 40 and CRC at byte 36 (the header Verify checks).
-        byte[] calibration = Enumerable.Range(0, 256).Select(i => (byte)(i * 7 + 3)).ToArray();
+        // byte 40 and CRC at byte 36 (the header Verify checks); its first word is its version
+        // (this station's entry of CalibrationVersion, the other one is 0).
+        byte[] calibration = BitConverter.GetBytes(info.CalibrationVersion.Max()).Concat(Enumerable.Range(0, 252).Select(i => (byte)(i * 7 + 3))).ToArray();
         Memory(ext.EEPROM).Write(36, BitConverter.GetBytes(Crc32(calibration)));
         Memory(ext.EEPROM).Write(40, BitConverter.GetBytes(calibration.Length));
         Memory(ext.EEPROM).Write(64, calibration);
