@@ -106,14 +106,18 @@ sealed class HostSession : IDisposable
 
     /// <summary>
     /// Reads or writes the app's data in <paramref name="dataFolder"/> through the same platform
-    /// stand-ins the host uses (Preferences, FileSystem).
+    /// stand-ins the host uses (Preferences, FileSystem). The stand-ins are process-wide, so test
+    /// classes running in parallel take turns.
     /// </summary>
     public static void InAppData(string dataFolder, Action action)
     {
-        var context = SynchronizationContext.Current;
-        Platform.StandIns.Install(dataFolder, Host.AppHost.PackageFolder);
-        SynchronizationContext.SetSynchronizationContext(context);
-        action();
+        lock (typeof(HostSession))
+        {
+            var context = SynchronizationContext.Current;
+            Platform.StandIns.Install(dataFolder, Host.AppHost.PackageFolder);
+            SynchronizationContext.SetSynchronizationContext(context);
+            action();
+        }
     }
 
     /// <summary>
