@@ -68,7 +68,20 @@ public class TPMSEnabled
 
             try
             {
-                callback(Results.Error);
+                ReadTPMSEnabledFirstMessageBCM((firstSuccess) =>
+                {
+                    if (!firstSuccess)
+                    {
+                        callback(Results.Error);
+
+                        return;
+                    }
+
+                    ReadTPMSEnabledSecondMessageBCM((secondSuccess) =>
+                    {
+                        callback(!secondSuccess ? Results.Error : _tpmsEnabled ? Results.On : Results.Off);
+                    });
+                });
             }
             catch (Exception e)
             {
@@ -122,7 +135,17 @@ public class TPMSEnabled
 
                 _tpmsEnabled = enabled;
 
-                callback(false);
+                WriteTPMSEnabledFirstMessageBCM((firstSuccess) =>
+                {
+                    if (!firstSuccess)
+                    {
+                        callback(false);
+
+                        return;
+                    }
+
+                    WriteTPMSEnabledSecondMessageBCM(callback);
+                });
             }
             catch (Exception e)
             {

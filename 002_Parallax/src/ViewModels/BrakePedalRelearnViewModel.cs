@@ -164,10 +164,7 @@ namespace Parallax.ViewModels
                     }
                     else
                     {
-                        // When the engine is off, the periodic message queued above is not stopped
-                        // here. This differs from the failure branches that call
-                        // StopPeriodicMessage.
-                        MainPageViewModel.Instance.BusyIndicator = false;
+                        StopPeriodicMessage();
                         MainPageViewModel.Instance.MessageBox("Attention", "Engine must be on to perform Brake Pedal Relearn");
                     }
                 });
@@ -727,10 +724,7 @@ namespace Parallax.ViewModels
                                 return -1;
                             }
 
-                            // The success pattern is the reply to identifier 0x13 0x95, which is
-                            // the Data1 reply. It is not the 0x21 0xD7 identifier requested above,
-                            // so a matching reply to this request will not take this branch.
-                            if (canMessage.Compare(0x07E8, new byte[] { 0x04, 0x62, 0x13, 0x95, 0x02 }))
+                            if (canMessage.Compare(0x07E8, new byte[] { 0x04, 0x62, 0x21, 0xD7 }))
                             {
                                 callback(true);
                                 return -1;

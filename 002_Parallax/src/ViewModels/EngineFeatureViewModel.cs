@@ -55,8 +55,9 @@ namespace Parallax.ViewModels
 
                     _startStop.ReadAutoStartStop(result =>
                     {
-                        // Only Results.On counts as toggled; every other result shows as off.
-                        StartStopDisabledIsToggled = (result == StartStop.Results.On);
+                        // Only Results.Off (start-stop disabled) counts as toggled; every other
+                        // result shows as off.
+                        StartStopDisabledIsToggled = (result == StartStop.Results.Off);
                         SafePropertyChanged(nameof(StartStopDisabledIsToggled));
                         steeringPumpAction();
                     });

@@ -302,14 +302,16 @@ namespace Parallax.ViewModels
                 {
                     _tpmsIsOn = value;
 
-                    // The new value is kept before the device answers. On a failed write it is
-                    // switched back and the change is reported.
+                    // The new value is kept before the device answers. With the engine off or on
+                    // a failed write it is switched back and the change is reported.
                     MainPageViewModel.Instance.BusyIndicator = true;
                     // The TPMS state can only be written while the engine is running.
                     VehicleType.Instance.EngineRunning((engineRunning) =>
                     {
                         if (!engineRunning)
                         {
+                            _tpmsIsOn = !value;
+                            SafePropertyChanged("TPMSIsOn");
                             MainPageViewModel.Instance.BusyIndicator = false;
                             MainPageViewModel.Instance.MessageBox("Attention", "Engine must be on to set TPMS On / Off", "", "OK");
                         }
@@ -317,6 +319,7 @@ namespace Parallax.ViewModels
                         {
                             _tpmsEnabledModel.WriteTPMSEnabled((writeTPMSEnabledSuccess) =>
                             {
+                                MainPageViewModel.Instance.BusyIndicator = false;
                                 if (!writeTPMSEnabledSuccess)
                                 {
                                     _tpmsIsOn = !value;
@@ -423,8 +426,15 @@ namespace Parallax.ViewModels
             {
                 return new Command(() =>
                 {
-                    // This command only reports its name.
-                    StatusMessage = "ShowEngineOptionsView";
+                    ShowOptions = false;
+                    EngineOptionsIsVisible = true;
+                    ShowView(this, "Engine", true);
+                    MainPageViewModel.Instance.SetBack(new Command(() =>
+                    {
+                        EngineOptionsIsVisible = false;
+                        MainPageViewModel.Instance.BackIsVisible = false;
+                        ShowOptions = true;
+                    }));
                 });
             }
         }
@@ -544,6 +554,24 @@ namespace Parallax.ViewModels
                     MainPageViewModel.Instance.SetBack(new Command(() =>
                     {
                         BrakePedalRelearnIsVisible = false;
+                        MainPageViewModel.Instance.BackIsVisible = false;
+                        ShowOptions = true;
+                    }));
+                });
+            }
+        }
+        public System.Windows.Input.ICommand ShowABSInitializationView
+        {
+            get
+            {
+                return new Command(() =>
+                {
+                    ShowOptions = false;
+                    ABSInitializeIsVisible = true;
+                    ShowView(this, "ABSInit", true);
+                    MainPageViewModel.Instance.SetBack(new Command(() =>
+                    {
+                        ABSInitializeIsVisible = false;
                         MainPageViewModel.Instance.BackIsVisible = false;
                         ShowOptions = true;
                     }));
@@ -674,6 +702,7 @@ namespace Parallax.ViewModels
                             // shown at once and no callback will follow.
                             if (!_startStopModel.WriteAutoStartStop(value, startStopCallback))
                             {
+                                MainPageViewModel.Instance.BusyIndicator = false;
                                 showError();
                             }
                         }

@@ -30,7 +30,7 @@ namespace Parallax.Views
         public List<ChartEntry> Entries
         {
             get { return _entries; }
-            set { _entries = value; }
+            set { _entries = value; canvasView.InvalidateSurface(); }
         }
 
         public List<ChartEntry> OriginalEntries
@@ -104,6 +104,27 @@ namespace Parallax.Views
             SKImageInfo info = args.Info;
             SKSurface surface = args.Surface;
             SKCanvas canvas = surface.Canvas;
+
+            canvas.Clear();
+
+            // The curve through the entries: throttle 0-100% across, each entry's value (0-1) up.
+            using var paint = new SKPaint { Style = SKPaintStyle.Stroke, StrokeWidth = 4, IsAntialias = true };
+            using var path = new SKPath();
+            for (int i = 0; i < Entries.Count; i++)
+            {
+                var point = new SKPoint(info.Width * i / (Entries.Count - 1f), info.Height * (1 - (Entries[i].Value ?? 0)));
+                if (i == 0)
+                {
+                    path.MoveTo(point);
+                }
+                else
+                {
+                    path.LineTo(point);
+                }
+                paint.Color = Entries[i].Color;
+                canvas.DrawCircle(point, 8, paint);
+            }
+            canvas.DrawPath(path, paint);
         }
 
     }
