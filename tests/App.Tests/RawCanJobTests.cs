@@ -1,0 +1,77 @@
+using Xunit;
+
+namespace App.Tests;
+
+/// <summary>
+/// Jobs 22-29 (raw CAN to the vehicle's ECUs and the local screens), each from the program's start
+/// in the host example as a returning user, typed as a user would.
+/// </summary>
+public class RawCanJobTests
+{
+    static HostSession MoreMenu()
+    {
+        var host = new HostSession(HostSession.ReturningUser());
+        host.Expect("[ Tire Size ]");
+        host.Send("tap MORE");
+        host.Expect("[ TIRE OPTIONS ]");
+        return host;
+    }
+
+    [Fact]
+    public void Job22_TpmsSwitchReadsTheVehicleATapChangesItAndAReReadAgrees()
+    {
+        using var host = MoreMenu();
+        host.Send("tap TIRE OPTIONS");
+        host.Expect("TPMS ON / OFF\n(on)");
+        host.Send("tap switch");
+        Assert.DoesNotContain("(busy)", host.Expect("TPMS ON / OFF\n(off)"));
+
+        host.Send("tap TIRE OPTIONS");
+        host.Expect("[ TIRE OPTIONS ]\n[ SPLASH SCREENS ]");
+        host.Send("tap TIRE OPTIONS");
+        host.Send("wait 1");
+        host.Send("show");
+        host.Expect("TPMS ON / OFF\n(off)");
+    }
+
+    [Fact]
+    public void Job22_WithTheEngineOffTheTpmsSwitchRefusesAndGoesBack()
+    {
+        using var host = MoreMenu();
+        host.Send("tap TIRE OPTIONS");
+        host.Expect("TPMS ON / OFF\n(on)");
+        host.Send("rpm 0");
+        host.Send("tap switch");
+        var screen = host.Expect("Engine must be on to set TPMS On / Off");
+        Assert.Contains("TPMS ON / OFF\n(on)", screen);
+        Assert.DoesNotContain("(busy)", screen);
+    }
+
+    [Fact]
+    public void Job25_EngineOptionsShowsTheStatesReadFromTheVehicle()
+    {
+        using var host = MoreMenu();
+        host.Send("tap DRIVETRAIN");
+        host.Expect("AUTO START / STOP\n(on)");
+        // The Auto SS switch writes the start-stop state; ENGINE OPTIONS reads it back as disabled.
+        host.Send("tap switch");
+        host.Expect("AUTO START / STOP\n(off)");
+        host.Send("tap ENGINE OPTIONS");
+        host.Expect("AUTO START / STOP DISABLED\n(on)\nSTEERING PUMP\n(on)");
+    }
+
+    [Fact]
+    public void Job29_PowerLevelsOpensTheThrottleCurvesAndUpdateConfirmsTheChosenOne()
+    {
+        using var host = new HostSession(HostSession.ReturningUser());
+        host.Expect("[ Power Level ]");
+        host.Send("tap Power Level");
+        host.Expect("[ THROTTLE SENSITIVITY ]");
+        host.Send("tap THROTTLE SENSITIVITY");
+        host.Expect("SELECT DESIRED THROTTLE CURVE");
+        host.Send("tap SPORT");
+        host.Expect("SPORT\n[ CHOOSE THROTTLE CURVE ]");
+        host.Send("tap UPDATE THROTTLE CURVE");
+        host.Expect("SPORT throttle curve has been updated.");
+    }
+}
