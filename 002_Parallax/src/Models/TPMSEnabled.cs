@@ -79,7 +79,7 @@ public class TPMSEnabled
 
                     ReadTPMSEnabledSecondMessageBCM((secondSuccess) =>
                     {
-                        callback(!secondSuccess ? Results.Error : _tpmsEnabled ? Results.On : Results.Off);
+                        callback(secondSuccess ? (_tpmsEnabled ? Results.On : Results.Off) : Results.Error);
                     });
                 });
             }
