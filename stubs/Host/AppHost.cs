@@ -32,11 +32,14 @@ public sealed class AppHost
     /// <summary>
     /// Starts the app on this thread (which becomes the UI thread), with its app data under
     /// <paramref name="dataFolder"/> and, if <paramref name="deviceInRange"/>, the stand-in PLX
-    /// device in range; the app runs as <paramref name="brand"/> (one of App.BrandTypes).
+    /// device in range (with an aux station if <paramref name="hasAux"/>); the app runs as
+    /// <paramref name="brand"/> (one of App.BrandTypes).
     /// </summary>
-    public static AppHost Start(string dataFolder, bool deviceInRange, string brand = "PulsarXT")
+    public static AppHost Start(string dataFolder, bool deviceInRange, string brand = "PulsarXT", bool hasAux = false)
     {
         StandIns.Install(dataFolder, PackageFolder);
+        // the module-update server runs on this machine; the app's setting points at it
+        Preferences.Set("UpdateServerUrl", UpdateServer.Server.Start().LoginUrl);
 
         // Android gives the app a home of its own: its documents and local data folders live there.
         Environment.SetEnvironmentVariable("HOME", dataFolder);
@@ -46,7 +49,7 @@ public sealed class AppHost
         Directory.CreateDirectory(Path.Combine(dataFolder, ".local", "share"));
 
         BleRadio.Clear();
-        var plx = new PlxPeripheral();
+        var plx = new PlxPeripheral(hasAux: hasAux);
         DeviceTemplate.LoadInto(plx.Module, brand);
         if (deviceInRange)
             BleRadio.PutInRange(plx, -40);
@@ -67,6 +70,7 @@ public sealed class AppHost
         window.Page.Handler = handler;
         ((IWindow)window).Created();
         ((IWindow)window).Activated();
+        WebEngine.Attach(window.Page);
         return new AppHost(window, plx.Vehicle);
     }
 
