@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using Xunit;
 
 namespace App.Tests;
@@ -48,6 +49,44 @@ public class RawCanJobTests
     }
 
     [Fact]
+    public void Job23_SplashScreenWrittenIsWhatTheNextReadShows()
+    {
+        using var host = MoreMenu();
+        host.Send("tap SPLASH SCREENS");
+        host.Expect("(*) Sport Screen");
+        host.Send("tap Sahara Screen");
+        host.Send("tap UPDATE SPLASH SCREEN");
+        host.Expect("Modification Was Successful, Please Power Cycle Ignition");
+        host.Send("tap OK");
+        // Chosen but not written: the next read shows the vehicle's screen again.
+        host.Send("tap Rubicon Screen");
+        host.Expect("(*) Rubicon Screen");
+        host.Send("tap arrow_left_button.png");
+        host.Expect("[ MORE ]");
+        host.Send("tap MORE");
+        host.Send("tap SPLASH SCREENS");
+        host.Expect("(*) Sahara Screen");
+    }
+
+    [Fact]
+    public void Job24_BrakePedalRelearnIsLearnedWithNoStepTimingOut()
+    {
+        using var host = MoreMenu();
+        host.Send("tap BRAKE PEDAL RELEARN");
+        host.Expect("CALIBRATION will begin after pressing");
+        host.Send("tap OK");
+        host.Expect("Do NOT Press Brake Pedal. Calibration Will Begin After Pressing OK.");
+        host.Send("tap OK");
+        host.Expect("Calibration in Progress. Do NOT Press Brake Pedal.");
+        var clock = Stopwatch.StartNew();
+        host.Send("tap OK");
+        // 4.5 s and 5 s between the steps; a step waiting out its 5 s timeout would pass 14 s.
+        host.Expect("Brake Pedal Has Been Learned Successfully", 25);
+        Assert.InRange(clock.Elapsed.TotalSeconds, 9, 14);
+        host.Expect("Brake Pedal CALIBRATION COMPLETED SUCCESSFULLY!");
+    }
+
+    [Fact]
     public void Job25_EngineOptionsShowsTheStatesReadFromTheVehicle()
     {
         using var host = MoreMenu();
@@ -58,6 +97,23 @@ public class RawCanJobTests
         host.Expect("AUTO START / STOP\n(off)");
         host.Send("tap ENGINE OPTIONS");
         host.Expect("AUTO START / STOP DISABLED\n(on)\nSTEERING PUMP\n(on)");
+    }
+
+    [Fact]
+    public void Job27_AbsInitializationAndCamCrankSyncEachComplete()
+    {
+        using var host = MoreMenu();
+        host.Send("tap ABS INITIALIZATION");
+        host.Expect("ABS Initialization in progress.");
+        host.Send("tap OK");
+        host.Expect("ABS Initialization COMPLETED SUCCESSFULLY!");
+        host.Send("tap OK");
+        host.Expect("[ MORE ]");
+        host.Send("tap MORE");
+        host.Send("tap CAM/CRANK SYNC");
+        host.Expect("CAM/CRANK SYNC will begin after pressing");
+        host.Send("tap OK");
+        host.Expect("CAM/CRANK SYNC COMPLETED SUCCESSFULLY!");
     }
 
     [Fact]
