@@ -2112,8 +2112,8 @@ namespace Parallax.ViewModels
                     foreach (Feature feature in EEPROMFeatures)
                     {
                         System.Console.WriteLine($">>>>>>>>>>>>>> write feature: {feature.Name}, 0x{(feature.EEPROMAddress * 4):X4}, Value(i, f): {feature.Value.i:X4}, {feature.Value.f}");
-                        // This loop writes each saved array element value back to the module,
-                        // using the addresses just updated.
+                        // This loop writes each saved value (an array element by element) back to
+                        // the module, using the addresses just updated.
                         if (feature.ArrayFeatureList != null)
                         {
                             foreach (Feature arrayFeature in feature.ArrayFeatureList)
@@ -2121,6 +2121,10 @@ namespace Parallax.ViewModels
                                 await arrayFeature.Write(arrayFeature.Value);
                                 System.Console.WriteLine($">>>>>>>>>>>>>> write array feature: {arrayFeature.Name}, 0x{(arrayFeature.EEPROMAddress * 4):X4}, Value(i, f): {arrayFeature.Value.i:X4}, {arrayFeature.Value.f}");
                             }
+                        }
+                        else
+                        {
+                            await feature.Write(feature.Value);
                         }
                     }
                 }
