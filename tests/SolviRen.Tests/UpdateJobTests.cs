@@ -65,11 +65,12 @@ public class UpdateJobTests : IDisposable
         Assert.True(StandIns.Ui.RunUntil(() => Ran(script), TimeSpan.FromSeconds(seconds)), $"no script with {script}");
     }
 
-    // Connects to the stand-in PLX as MainPageViewModel does, opens the update screen as
-    // MainViewViewModel.IxravoUpdate does and loads the update page (each page is reloaded once).
-    void OpenUpdate(bool hasAux = false)
+    // Connects to the stand-in PLX (with an aux station, which spares the wait for an absent one)
+    // as MainPageViewModel does, opens the update screen as MainViewViewModel.IxravoUpdate does
+    // and loads the update page (each page is reloaded once).
+    void OpenUpdate()
     {
-        var plx = new PlxPeripheral(hasAux: hasAux);
+        var plx = new PlxPeripheral(hasAux: true);
         _module = plx.Module;
         BleRadio.Clear();
         BleRadio.PutInRange(plx, -50);
@@ -121,7 +122,7 @@ public class UpdateJobTests : IDisposable
     [Fact]
     public void Job41_OpenUpdate_LoadsTheSetServerPage_AndReportsTheDeviceState()
     {
-        OpenUpdate(hasAux: true);
+        OpenUpdate();
         Assert.Equal(ServerUrl, ((UrlWebViewSource)_page.Source).Url);
 
         Send("GetDeviceState");
@@ -141,7 +142,7 @@ public class UpdateJobTests : IDisposable
     [InlineData("/module.PIC2")]
     public void Job42_ServerFile_Installs_AndTheModuleRunsItsVersion(string path)
     {
-        OpenUpdate(hasAux: true);
+        OpenUpdate();
 
         Download(path, ServerFile(path));
 
@@ -164,6 +165,7 @@ public class UpdateJobTests : IDisposable
         Download("/ReleaseNotes.txt", ServerFile("/ReleaseNotes.txt"));
 
         Expect("window.onDownloadFileError({message: 'Error downloading /ReleaseNotes.txt to device.");
+        Assert.EndsWith("again.'});", _scripts.Single(s => s.Contains("window.onDownloadFileError(")));
         Assert.False(_viewModel.UpdateSucceeded);
     }
 
@@ -216,7 +218,7 @@ public class UpdateJobTests : IDisposable
     [Fact]
     public void Job45_ClearDTCs_AfterAnAuxInstall_TakesBothStationsOutOfTheBootloader()
     {
-        OpenUpdate(hasAux: true);
+        OpenUpdate();
         Download("/Aux/module.XMC", ServerFile("/Aux/module.XMC"));
         Expect("window.onDownloadFileFinished('Download complete')");
         Assert.True(_module.Aux.InBootloader);
