@@ -76,7 +76,7 @@ public sealed class WebEngine
     {
         if (!Engines.TryGetValue(view, out var engine) || engine._address == null)
             return (null, Array.Empty<string>());
-        return (engine._address, engine._text.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0).ToArray());
+        return (view.Source is HtmlWebViewSource ? "html" : engine._address, engine._text.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0).ToArray());
     }
 
     void Load(WebViewSource source)
