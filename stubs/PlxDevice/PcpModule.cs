@@ -23,6 +23,14 @@ public class PcpModule
     public const byte DtcClearId = 0x91;
     public const byte DaqStartId = 0x92;
     public const byte DaqStopId = 0x93;
+    // Manual DPF regen: a write of 1 starts it; the module then has the vehicle (VEHICLE_CTRL).
+    public const byte RegenWriteId = 0x94;
+    // TPMS options [options, settings, front, rear]: the module keeps its capability bits (options
+    // 0x01-0x08) when the app writes its option bits.
+    public const byte TpmsWriteId = 0xB3;
+    // The power level the app writes (EEPROM word) takes effect at once: the status word reports it.
+    public const uint PowerLevelWord = 0x40;
+    public const uint PowerLevelStatusWord = 0x41;
 
     // Command bank words on PCP_Dyno_Command: status, trigger, staged value, value slots
     // (slot n at word ValueSlotWord + n; SetMemory there presets what read id n returns).
@@ -97,6 +105,13 @@ public class PcpModule
     public List<byte> DaqPids { get; } = new();
 
     /// <summary>
+    /// How long a manual regen runs unless the brake or the key off ends it.
+    /// </summary>
+    public TimeSpan RegenTime { get; set; } = TimeSpan.FromMinutes(20);
+
+    DateTime? _regenStart;
+
+    /// <summary>
     /// The command bank's last result, fetched by INTERFACE_UPLOAD.
     /// </summary>
     internal byte[] Result { get; set; } = Array.Empty<byte>();
@@ -107,6 +122,7 @@ public class PcpModule
     public List<byte[]> Handle(byte[] write)
     {
         var replies = new List<byte[]>();
+        Regen();
         if (write.Length < 6 || !IgnitionOn)
         {
             return replies;
@@ -185,6 +201,12 @@ public class PcpModule
                 case DaqStopId:
                     DaqPids.Clear();
                     break;
+                case RegenWriteId:
+                    _regenStart = staged.Any(b => b != 0) ? DateTime.UtcNow : null;
+                    goto default;
+                case TpmsWriteId:
+                    staged[0] = (byte)(staged[0] & ~0x0F | bank.Read((ValueSlotWord + (uint)(id & 0x7F)) * 4 + 3, 1)[0] & 0x0F);
+                    goto default;
                 default:
                     bank.Write((ValueSlotWord + (uint)(id & 0x7F)) * 4, staged.Take(4).Reverse().ToArray());
                     break;
@@ -200,6 +222,43 @@ public class PcpModule
             Result = bank.Read((ValueSlotWord + id) * 4, 4);
         }
         bank.Write(StatusWord * 4, BitConverter.GetBytes((int)status));
+    }
+
+    /// <summary>
+    /// A written EEPROM word: the power level is applied, so its status word follows.
+    /// </summary>
+    internal void SettingWritten(PcpMemory memory, long start)
+    {
+        if (start == PowerLevelWord * 4)
+        {
+            memory.Write(PowerLevelStatusWord * 4, memory.Read(PowerLevelWord * 4, 4));
+        }
+    }
+
+    /// <summary>
+    /// A running manual regen: the status word reports VEHICLE_CTRL from a second after the start
+    /// (the write itself is acknowledged with Write_Success) until the brake, the key off or the
+    /// regen's time ends it.
+    /// </summary>
+    void Regen()
+    {
+        if (_regenStart is not { } start)
+        {
+            return;
+        }
+        lock (_lock)
+        {
+            var bank = Main.Memory(Phaser_Types.ext.PCP_Dyno_Command);
+            if (!IgnitionOn || Vehicle.BrakePressed || DateTime.UtcNow - start >= RegenTime)
+            {
+                _regenStart = null;
+                bank.Write(StatusWord * 4, BitConverter.GetBytes((int)Phaser_Types.interface_status.Command_Success));
+            }
+            else if (DateTime.UtcNow - start >= TimeSpan.FromSeconds(1))
+            {
+                bank.Write(StatusWord * 4, BitConverter.GetBytes((int)Phaser_Types.interface_status.VEHICLE_CTRL));
+            }
+        }
     }
 
     /// <summary>

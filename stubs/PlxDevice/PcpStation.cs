@@ -259,6 +259,10 @@ public class PcpStation
     /// </summary>
     void Written(long start, int length)
     {
+        if (_mtaExtension == ext.WiFi_Socket)
+        {
+            _module.SettingWritten(Memory(ext.WiFi_Socket), start);
+        }
         if (_mtaExtension != ext.PCP_Dyno_Command)
         {
             return;

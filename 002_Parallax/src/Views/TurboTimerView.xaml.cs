@@ -10,4 +10,12 @@ public partial class TurboTimerView : ContentView
     {
         InitializeComponent();
     }
+
+    /// <summary>
+    /// A time outside the template's range is reported and clamped when the entry is completed.
+    /// </summary>
+    void OnTimeThresholdCompleted(object sender, EventArgs e)
+    {
+        ((Parallax.ViewModels.TurboTimerViewModel)BindingContext).ValidateEntry("Time Threshold", (Entry)sender);
+    }
 }
