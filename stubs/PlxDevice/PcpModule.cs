@@ -107,7 +107,7 @@ public class PcpModule
     /// <summary>
     /// How long a manual regen runs unless the brake or the key off ends it.
     /// </summary>
-    public TimeSpan RegenTime { get; set; } = TimeSpan.FromMinutes(20);
+    public TimeSpan RegenTime { get; set; } = TimeSpan.FromMinutes(30);
 
     DateTime? _regenStart;
 
@@ -185,6 +185,11 @@ public class PcpModule
         if (id == 0 || trigger[0] != 0 || trigger[1] != 0 || trigger[2] != 0)
         {
             status = Phaser_Types.interface_status.Unknown_Command;
+        }
+        else if (_regenStart is { } start && DateTime.UtcNow - start >= TimeSpan.FromSeconds(1))
+        {
+            // The module has the vehicle for the regen: it takes no other command until that ends.
+            status = Phaser_Types.interface_status.VEHICLE_CTRL;
         }
         else if ((id & 0x80) != 0)
         {
