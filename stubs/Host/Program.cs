@@ -10,6 +10,7 @@
 //   rpm <n>               the engine's RPM (0: the engine is off)
 //   key on|off            the vehicle's key (which powers the PLX module)
 //   speed <km/h>          the vehicle's speed
+//   brake on|off          the brake pedal (pressed, it ends a manual DPF regen)
 //   gps <km/h>|off        the phone's GPS speed over ground (off: no fix); by default the GPS
 //                         follows the vehicle's speed
 //   wait <seconds>        let the app run
@@ -127,6 +128,9 @@ while (!commands.IsCompleted)
             break;
         case "speed":
             host.Vehicle.VehicleSpeed = int.Parse(rest);
+            break;
+        case "brake" when rest is "on" or "off":
+            host.Vehicle.BrakePressed = rest == "on";
             break;
         case "gps":
             double gps = rest == "off" ? 0 : double.Parse(rest, System.Globalization.CultureInfo.InvariantCulture);
