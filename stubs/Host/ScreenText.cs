@@ -1,6 +1,7 @@
 // Stand-in for the renderer's screen (Android draws the page; here the page is read as text).
 // Walks a MAUI page's visual tree, skips invisible elements, and gives the text a user would see:
-// labels, buttons (marked "(selected)" when drawn in the brand's selected colour), entries,
+// labels, buttons (marked "(selected)" when drawn in the brand's selected colour, or white: the
+// option chosen on the feature screens), entries,
 // switches, radio buttons ("(*)" / "( )" with their content or the label beside them), pictures
 // (by file name), web pages (by address), the busy spinner and the rows of CollectionView/ListView,
 // which it realises from ItemsSource + ItemTemplate (a grouped list: each group's header from the
@@ -49,7 +50,8 @@ public static class ScreenText
                 return;
             case Button button:
                 Add(button.Text, $"[ {button.Text} ]" + (button.IsEnabled ? "" : " (disabled)") +
-                    (Application.Current!.Resources.TryGetValue("BrandSelectedItemColor", out var selected) && Equals(button.BackgroundColor, selected) ? " (selected)" : ""));
+                    ((Application.Current!.Resources.TryGetValue("BrandSelectedItemColor", out var selected) && Equals(button.BackgroundColor, selected)) ||
+                     Equals(button.BackgroundColor, Colors.White) ? " (selected)" : ""));
                 return;
             case RadioButton radio:
                 string content = radio.Content as string ?? SameCell(radio).OfType<Label>().FirstOrDefault()?.Text ?? "";
