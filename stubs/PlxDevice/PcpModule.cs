@@ -110,6 +110,7 @@ public class PcpModule
     public TimeSpan RegenTime { get; set; } = TimeSpan.FromMinutes(30);
 
     DateTime? _regenStart;
+    Timer _regenWatch;
 
     /// <summary>
     /// The command bank's last result, fetched by INTERFACE_UPLOAD.
@@ -122,7 +123,6 @@ public class PcpModule
     public List<byte[]> Handle(byte[] write)
     {
         var replies = new List<byte[]>();
-        Regen();
         if (write.Length < 6 || !IgnitionOn)
         {
             return replies;
@@ -208,6 +208,7 @@ public class PcpModule
                     break;
                 case RegenWriteId:
                     _regenStart = staged.Any(b => b != 0) ? DateTime.UtcNow : null;
+                    _regenWatch ??= new Timer(_ => Regen(), null, 100, 100);
                     goto default;
                 case TpmsWriteId:
                     staged[0] = (byte)(staged[0] & ~0x0F | bank.Read((ValueSlotWord + (uint)(id & 0x7F)) * 4 + 3, 1)[0] & 0x0F);
@@ -241,22 +242,24 @@ public class PcpModule
     }
 
     /// <summary>
-    /// A running manual regen: the status word reports VEHICLE_CTRL from a second after the start
-    /// (the write itself is acknowledged with Write_Success) until the brake, the key off or the
-    /// regen's time ends it.
+    /// A running manual regen, watched every 100 ms: the status word reports VEHICLE_CTRL from a
+    /// second after the start (the write itself is acknowledged with Write_Success) until the brake,
+    /// the key off or the regen's time ends it.
     /// </summary>
     void Regen()
     {
-        if (_regenStart is not { } start)
-        {
-            return;
-        }
         lock (_lock)
         {
+            if (_regenStart is not { } start)
+            {
+                return;
+            }
             var bank = Main.Memory(Phaser_Types.ext.PCP_Dyno_Command);
             if (!IgnitionOn || Vehicle.BrakePressed || DateTime.UtcNow - start >= RegenTime)
             {
                 _regenStart = null;
+                _regenWatch.Dispose();
+                _regenWatch = null;
                 bank.Write(StatusWord * 4, BitConverter.GetBytes((int)Phaser_Types.interface_status.Command_Success));
             }
             else if (DateTime.UtcNow - start >= TimeSpan.FromSeconds(1))
