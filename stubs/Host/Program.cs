@@ -18,6 +18,7 @@
 //   quit                  end (so does the end of piped input)
 // Options: --data <folder>  where the app's data lives (default: a new folder, i.e. a new user);
 //          --no-device      no PLX device in range;
+//          --aux            the PLX has an aux station;
 //          --brand <name>   the brand the app is built for (one of App.BrandTypes: EZX, PulsarXT,
 //                           COMP, APRPCU, EZ, DINANPCU; default PulsarXT); the PLX device holds
 //                           that brand's template.
@@ -28,6 +29,7 @@ using Platform;
 
 string dataFolder = Path.Combine(Path.GetTempPath(), "plx-host-" + Guid.NewGuid().ToString("N"));
 bool deviceInRange = true;
+bool hasAux = false;
 string brand = "PulsarXT";
 for (int i = 0; i < args.Length; i++)
 {
@@ -39,17 +41,20 @@ for (int i = 0; i < args.Length; i++)
         case "--no-device":
             deviceInRange = false;
             break;
+        case "--aux":
+            hasAux = true;
+            break;
         case "--brand" when i + 1 < args.Length && Enum.IsDefined(typeof(ParallaxMAUI.App.BrandTypes), args[i + 1]):
             brand = args[++i];
             break;
         default:
-            Console.Error.WriteLine("usage: Host [--data <folder>] [--no-device] [--brand EZX|PulsarXT|COMP|APRPCU|EZ|DINANPCU]");
+            Console.Error.WriteLine("usage: Host [--data <folder>] [--no-device] [--aux] [--brand EZX|PulsarXT|COMP|APRPCU|EZ|DINANPCU]");
             return 2;
     }
 }
 
 Console.WriteLine($"app data: {dataFolder}; PLX device {(deviceInRange ? "in range" : "not in range")}; brand {brand}");
-var host = AppHost.Start(dataFolder, deviceInRange, brand);
+var host = AppHost.Start(dataFolder, deviceInRange, brand, hasAux);
 
 var commands = new BlockingCollection<string>();
 new Thread(() =>
