@@ -17,8 +17,6 @@ public class FeatureJobTests
             ? new HostSession(HostSession.ReturningUser())
             : new HostSession(HostSession.ReturningUser(), true, "--brand", brand);
         host.Expect(brand == null ? "[ Tire Size ]" : "[ POWER LEVEL 5 ]", 30);
-        // The tiles show before the start-up reads (template, settings) end.
-        Thread.Sleep(3000);
         return host;
     }
 
