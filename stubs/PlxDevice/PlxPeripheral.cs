@@ -35,6 +35,9 @@ public class PlxPeripheral : IPeripheral
     readonly BleCharacteristicInfo _characteristic;
     // Writes are handled, and replies notified, one after another on this chain.
     Task _air = Task.CompletedTask;
+    // The BLE chip's buttonless DFU characteristic (DfuTarget.cs) and the version it runs.
+    internal readonly Subject<byte[]> ButtonlessReplies = new();
+    public int BleVersion { get; set; } = 1;
 
     public PlxPeripheral(string serial = "11241966", bool hasAux = false)
     {
@@ -99,6 +102,7 @@ public class PlxPeripheral : IPeripheral
     public IObservable<IReadOnlyList<BleCharacteristicInfo>> GetCharacteristics(string serviceUuid) => Find<IReadOnlyList<BleCharacteristicInfo>>(serviceUuid, null, () => new[] { _characteristic });
 
     public IObservable<BleCharacteristicResult> NotifyCharacteristic(string serviceUuid, string characteristicUuid, bool useIndicationsIfAvailable = true) =>
+        DfuTarget.IsButtonless(serviceUuid, characteristicUuid) ? DfuTarget.Buttonless(this) :
         Find(serviceUuid, characteristicUuid, () => _characteristic)
             .SelectMany(_ => _notifications)
             .Select(data => new BleCharacteristicResult(_characteristic with { IsNotifying = true }, BleCharacteristicEvent.Notification, data));
@@ -109,6 +113,7 @@ public class PlxPeripheral : IPeripheral
         Observable.Throw<BleCharacteristicResult>(new BleException($"{characteristicUuid} cannot be read"));
 
     public IObservable<BleCharacteristicResult> WriteCharacteristic(string serviceUuid, string characteristicUuid, byte[] data, bool withResponse = true) =>
+        DfuTarget.IsButtonless(serviceUuid, characteristicUuid) ? DfuTarget.WriteButtonless(this, data) :
         Find(serviceUuid, characteristicUuid, () => _characteristic).Select(characteristic =>
         {
             if (Status != ConnectionState.Connected)

@@ -23,6 +23,14 @@ public static class BleRadio
             inRange[peripheral] = rssi;
     }
 
+    // One peripheral leaves and another comes up in its place (a device restarting as another).
+    public static void Replace(IPeripheral leaving, IPeripheral coming)
+    {
+        lock (inRange)
+            if (inRange.Remove(leaving, out int rssi))
+                inRange[coming] = rssi;
+    }
+
     public static void Clear()
     {
         lock (inRange)

@@ -302,8 +302,8 @@ namespace DrasaRio.Models
         }
 
         /// <summary>
-        /// Completes when the error callback reports -1 or a firmware version failure, or when the
-        /// completion callback fires first.
+        /// Completes when the error callback reports a negative code or a firmware version failure,
+        /// or when the completion callback fires first.
         /// </summary>
         public async Task<bool> StartDFU(byte[] zipBytes, string tempFilename, Action<int> progressCallback, Action<int> errorCallback, Action<int> commandCallback)
         {
@@ -311,7 +311,7 @@ namespace DrasaRio.Models
             var waiting = true;
             await _central.StartDFU(zipBytes, tempFilename, progressCallback, (errorCode) =>
             {
-                if (errorCode == -1)
+                if (errorCode < 0)
                 {
                     returnValue = false;
                     waiting = false;

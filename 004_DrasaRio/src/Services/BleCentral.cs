@@ -232,18 +232,26 @@ public class BleCentral : IBleCentral
         if (canSendCommands && Connected)
         {
             CanSendCommands = true;
-            ConnectionStatus("CanSendCommands");
+            // The PLX back after a DFU goes on with the update, not the device start-up.
+            if (_dfu == null)
+            {
+                ConnectionStatus("CanSendCommands");
+            }
         }
         return peripheral;
     }
 
     private void PeripheralStatusChanged(ConnectionState state)
     {
-        // A link that drops without Disconnect being called starts a new search.
+        // A link that drops without Disconnect being called starts a new search, except within a
+        // DFU, where StartDFU connects again.
         if (state == ConnectionState.Disconnected && Connected && !_disconnecting)
         {
             LinkDown();
-            Task.Run(() => OnStartSearching?.Invoke(this, EventArgs.Empty));
+            if (_dfu == null)
+            {
+                Task.Run(() => OnStartSearching?.Invoke(this, EventArgs.Empty));
+            }
         }
     }
 
@@ -464,11 +472,62 @@ public class BleCentral : IBleCentral
         _writeNotifyQueue.WaitForEmpty(null, callback, timeout_ms);
     }
 
-    public Task StartDFU(byte[] zipBytes, string tempFilename, Action<int> progressCallback, Action<int> errorCallback, Action<int> commandCallback, Action finishedCallback)
+    private DFUScript _dfu;
+
+    /// <summary>
+    /// Nordic secure DFU of the BLE chip: the PLX is asked over its buttonless characteristic to
+    /// restart in its bootloader, the DFU target that comes up is sent the init packet and the
+    /// image, then the PLX is connected again. Ends once all of that is over or has failed.
+    /// </summary>
+    public async Task StartDFU(byte[] zipBytes, string tempFilename, Action<int> progressCallback, Action<int> errorCallback, Action<int> commandCallback, Action finishedCallback)
     {
-        StatusMessage = "DFU is not available";
-        errorCallback?.Invoke(-1);
-        return Task.CompletedTask;
+        string plxName = _peripheral.Name;
+        // true: the image was sent or refused (the script then calls finished); false: failed.
+        var ended = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var dfu = _dfu = new DFUScript(status =>
+            {
+                StatusMessage = status;
+                // The script calls no finished callback after the image.
+                if (status == "Firmware Sent")
+                {
+                    ended.TrySetResult(true);
+                }
+            },
+            (service, characteristic, bytes, withResponse, written) => _peripheral.WriteCharacteristic(service, characteristic, bytes, withResponse)
+                .Subscribe(_ => written(characteristic), ex => written(ex.ToString())),
+            (seconds, then) => Task.Delay(TimeSpan.FromSeconds(seconds)).ContinueWith(_ => then()),
+            error => StatusMessage = error);
+        Action<int> error = code => { errorCallback?.Invoke(code); ended.TrySetResult(false); };
+        Action finished = () => ended.TrySetResult(true);
+
+        _subscriptions.Add(_peripheral.NotifyCharacteristic(dfu.DFUService, dfu.DFUButtonlessCharacteristic).Subscribe(result => dfu.DFUButtonlessCallback(result.Data)));
+        dfu.Start(zipBytes, tempFilename, progressCallback, error, commandCallback, finished);
+        // The PLX drops the link as it restarts in its bootloader.
+        while (Connected && !ended.Task.IsCompleted)
+        {
+            await Task.Delay(50);
+        }
+        if (!ended.Task.IsCompleted)
+        {
+            var until = DateTime.UtcNow.AddSeconds(30);
+            if (await GetConnectedDevice(UUIDs.DFUDeviceName, _ => DateTime.UtcNow < until) == null)
+            {
+                error(-1);
+            }
+            else
+            {
+                _subscriptions.Add(_peripheral.NotifyCharacteristic(dfu.DFUService, dfu.DFUControlCharacteristic).Subscribe(result => dfu.DFUControlCallback(result.Data)));
+                dfu.MTU = _peripheral.Mtu;
+                dfu.Start(null, tempFilename, progressCallback, error, commandCallback, finished);
+            }
+            await ended.Task;
+            // The target restarts as the PLX.
+            Disconnect();
+            until = DateTime.UtcNow.AddSeconds(30);
+            await GetConnectedDevice(plxName, _ => DateTime.UtcNow < until);
+        }
+        _dfu = null;
+        finishedCallback?.Invoke();
     }
 
     /// <summary>
