@@ -1,5 +1,6 @@
 // Stand-in for the PLX module's BLE chip in its Nordic secure DFU bootloader, and for the chip's
-// buttonless DFU characteristic on the PLX (service FE59, 8EC90003). On enter bootloader (01) the
+// buttonless DFU characteristic on the PLX (service FE59, 8EC90003) and its firmware revision
+// (Device Information 180A / 2A26, "<BLE version>.0"). On enter bootloader (01) the
 // PLX indicates 20 01 01, drops the link and leaves the radio; this target, "HllyDFUTarg", comes
 // into range in its place with the control characteristic 8EC90001 (write, notify) and the packet
 // characteristic 8EC90002 (write without response). Control: select 06 t, receipt notifications
@@ -84,6 +85,16 @@ public class DfuTarget : IPeripheral
         });
         return Observable.Return(new BleCharacteristicResult(ButtonlessInfo, BleCharacteristicEvent.Write, data));
     });
+
+    public static bool IsFirmwareRevision(string serviceUuid, string characteristicUuid) =>
+        string.Equals(serviceUuid, "0000180A-0000-1000-8000-00805F9B34FB", StringComparison.OrdinalIgnoreCase) && string.Equals(characteristicUuid, "00002A26-0000-1000-8000-00805F9B34FB", StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>
+    /// The PLX's Device Information firmware revision: its BLE version as text ("2.0").
+    /// </summary>
+    public static IObservable<BleCharacteristicResult> FirmwareRevision(PlxPeripheral plx) =>
+        Observable.Return(new BleCharacteristicResult(new BleCharacteristicInfo(new BleServiceInfo("0000180A-0000-1000-8000-00805F9B34FB"), "00002A26-0000-1000-8000-00805F9B34FB", false, CharacteristicProperties.Read),
+            BleCharacteristicEvent.Read, Encoding.ASCII.GetBytes($"{plx.BleVersion}.0")));
 
     /// <summary>
     /// The '.ble' package: manifest.json naming the init packet (.dat) and the image (.bin) of

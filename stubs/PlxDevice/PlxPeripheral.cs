@@ -35,7 +35,8 @@ public class PlxPeripheral : IPeripheral
     readonly BleCharacteristicInfo _characteristic;
     // Writes are handled, and replies notified, one after another on this chain.
     Task _air = Task.CompletedTask;
-    // The BLE chip's buttonless DFU characteristic (DfuTarget.cs) and the version it runs.
+    // The BLE chip's buttonless DFU characteristic and firmware revision (DfuTarget.cs), and the
+    // version it runs.
     internal readonly Subject<byte[]> ButtonlessReplies = new();
     public int BleVersion { get; set; } = 1;
 
@@ -110,6 +111,7 @@ public class PlxPeripheral : IPeripheral
     public IObservable<BleCharacteristicInfo> WhenCharacteristicSubscriptionChanged(string serviceUuid, string characteristicUuid) => Observable.Never<BleCharacteristicInfo>();
 
     public IObservable<BleCharacteristicResult> ReadCharacteristic(string serviceUuid, string characteristicUuid) =>
+        DfuTarget.IsFirmwareRevision(serviceUuid, characteristicUuid) ? DfuTarget.FirmwareRevision(this) :
         Observable.Throw<BleCharacteristicResult>(new BleException($"{characteristicUuid} cannot be read"));
 
     public IObservable<BleCharacteristicResult> WriteCharacteristic(string serviceUuid, string characteristicUuid, byte[] data, bool withResponse = true) =>

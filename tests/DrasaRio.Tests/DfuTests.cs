@@ -48,6 +48,7 @@ public class DfuTests : IDisposable
         Assert.True(await StartDFU(2, progress, new List<int>()));
 
         Assert.Equal(2, plx.BleVersion);
+        Assert.Equal(2, central.BleVersion);
         Assert.Equal(100, progress.Last());
         Assert.Equal("PLX11241966", (await central.GetConnectedDevice(null, _ => false))?.Name);
         Assert.True(central.CanSendCommands);
@@ -64,7 +65,7 @@ public class DfuTests : IDisposable
         Assert.False(await StartDFU(2, new List<int>(), errors));
 
         Assert.Equal(new[] { (int)DrasaRio.SecureDfuError.EXT_ERROR_FW_VERSION_FAILURE }, errors);
-        Assert.Equal(3, plx.BleVersion);
+        Assert.Equal(3, central.BleVersion);
         Assert.Equal("PLX11241966", (await central.GetConnectedDevice(null, _ => false))?.Name);
         Assert.True(central.CanSendCommands);
     }

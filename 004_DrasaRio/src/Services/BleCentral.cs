@@ -228,6 +228,14 @@ public class BleCentral : IBleCentral
             var version = await FirmwareVersion();
             BleVersion = version != null && version.Length > 0 ? version[0] : 0;
         }
+        else
+        {
+            // No version characteristic in the UUID set: the major number of the BLE chip's
+            // firmware revision (Device Information service, 180A / 2A26), 0 if it has none.
+            var revision = await peripheral.ReadCharacteristic("0000180A-0000-1000-8000-00805F9B34FB", "00002A26-0000-1000-8000-00805F9B34FB")
+                .Select(result => System.Text.Encoding.ASCII.GetString(result.Data)).Catch(Observable.Return("0")).FirstAsync();
+            BleVersion = int.TryParse(revision.Split('.')[0], out int major) ? major : 0;
+        }
 
         if (canSendCommands && Connected)
         {
