@@ -37,6 +37,8 @@ public class BleCentral : IBleCentral
     private (Action<byte[]> Callback, int Start, byte[] Filter)? _filteredData;
     private Action<CANMessage> _canMessages;
     private readonly Dictionary<string, Action<PIDMessage>> _pids = new();
+    // Set while StartDFU runs: the link drops and comes back on purpose.
+    private DFUScript _dfu;
 
     public BleCentral()
     {
@@ -479,8 +481,6 @@ public class BleCentral : IBleCentral
     {
         _writeNotifyQueue.WaitForEmpty(null, callback, timeout_ms);
     }
-
-    private DFUScript _dfu;
 
     /// <summary>
     /// Nordic secure DFU of the BLE chip: the PLX is asked over its buttonless characteristic to
