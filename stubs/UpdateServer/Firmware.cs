@@ -1,14 +1,15 @@
 // Stand-in for the update server's firmware store: the files it offers, one per kind, each built
 // in the text format PhaserBootloaderLibrary's Image.Parse reads (a part letter and version line,
 // "@address" lines, hex bytes, "q"). The app fills in the headers and CRCs; the module checks
-// them and reports as its version the version word the image carries.
+// them and reports as its version the version word the image carries. The BLE chip's '.ble'
+// (kind 'B') is the Nordic DFU package of PlxDevice.DfuTarget.
 using System.Text;
 
 namespace UpdateServer;
 
 /// <summary>
 /// A file the server offers: its path (the device state's key), kind (first letter of the image;
-/// 'T' a text that is no image) and version.
+/// 'B' the BLE chip's DFU package, 'T' a text that is no image) and version.
 /// </summary>
 public record FirmwareFile(string Path, char Kind, int Version);
 
@@ -25,6 +26,7 @@ public static class Firmware
         new("/module.CAL", 'E', 13),
         new("/module.PIC1", 'D', 6),
         new("/module.PIC2", 'd', 3),
+        new("/module.ble", 'B', 2),
         new("/ReleaseNotes.txt", 'T', 1),
     };
 
@@ -60,6 +62,9 @@ public static class Firmware
                 Segment(text, 0x3004, BitConverter.GetBytes(file.Version).Concat(Pattern(60, file.Version)).ToArray());
                 Segment(text, 0x3330, new byte[32].Concat(Pattern(32, file.Version)).ToArray());
                 break;
+            case 'B':
+                // the BLE chip's Nordic DFU package
+                return PlxDevice.DfuTarget.Package(file.Version);
             default:
                 return Encoding.UTF8.GetBytes("Release notes\nThis update improves the module's firmware, logic and calibration.\n");
         }
