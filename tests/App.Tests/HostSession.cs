@@ -100,11 +100,17 @@ sealed class HostSession : IDisposable
     /// </summary>
     public static void InAppData(string dataFolder, Action action)
     {
-        var context = SynchronizationContext.Current;
-        Platform.StandIns.Install(dataFolder, Host.AppHost.PackageFolder);
-        SynchronizationContext.SetSynchronizationContext(context);
-        action();
+        // The stand-ins are one per process, and the test classes run at the same time.
+        lock (InAppDataLock)
+        {
+            var context = SynchronizationContext.Current;
+            Platform.StandIns.Install(dataFolder, Host.AppHost.PackageFolder);
+            SynchronizationContext.SetSynchronizationContext(context);
+            action();
+        }
     }
+
+    static readonly object InAppDataLock = new();
 
     /// <summary>
     /// What an earlier run that connected to the stand-in PLX leaves: the licence accepted, the
