@@ -106,12 +106,12 @@ sealed class HostSession : IDisposable
 
     /// <summary>
     /// Reads or writes the app's data in <paramref name="dataFolder"/> through the same platform
-    /// stand-ins the host uses (Preferences, FileSystem). The stand-ins are process-wide, so test
-    /// classes running in parallel take turns.
+    /// stand-ins the host uses (Preferences, FileSystem).
     /// </summary>
     public static void InAppData(string dataFolder, Action action)
     {
-        lock (typeof(HostSession))
+        // The stand-ins are one per process, and the test classes run at the same time.
+        lock (InAppDataLock)
         {
             var context = SynchronizationContext.Current;
             Platform.StandIns.Install(dataFolder, Host.AppHost.PackageFolder);
@@ -119,6 +119,8 @@ sealed class HostSession : IDisposable
             action();
         }
     }
+
+    static readonly object InAppDataLock = new();
 
     /// <summary>
     /// What an earlier run that connected to the stand-in PLX leaves: the licence accepted, the
