@@ -166,14 +166,18 @@ namespace Parallax.Models
 			}
 		}
         /// <summary>
-        /// The callback runs on a thread-pool thread, never on the caller's thread, and gets false
-        /// when the module does not expose the "DTCClear" feature.
+        /// The callback runs on a thread-pool thread, never on the caller's thread, and gets true
+        /// in demo mode, false when the module does not expose the "DTCClear" feature.
         /// </summary>
         public static void ClearDTCs(System.Action<bool> callback)
         {
             Task.Run(async () =>
             {
-                if (Feature.FeatureList.ContainsKey("DTCClear"))
+                if (Parallax.ViewModels.MainPageViewModel.Instance.IsDemoMode)
+                {
+                    callback?.Invoke(true);
+                }
+                else if (Feature.FeatureList.ContainsKey("DTCClear"))
                 {
                     var success = await Feature.FeatureList["DTCClear"].WriteInt(1, false, 0);
                     callback?.Invoke(success);

@@ -338,8 +338,9 @@ namespace Parallax.ViewModels
 
             ShowEmissionsReadinessStatusView = new Command(async delegate ()
             {
-                // Without the IMReady feature, the view is never shown and only a warning appears.
-                if (Feature.FeatureList.ContainsKey("IMReady"))
+                // Outside demo mode, without the IMReady feature, the view is never shown and only
+                // a warning appears.
+                if (Feature.FeatureList.ContainsKey("IMReady") || MainPageViewModel.Instance.IsDemoMode)
                 {
                     MainPageViewModel.Instance.BusyIndicator = true;
 

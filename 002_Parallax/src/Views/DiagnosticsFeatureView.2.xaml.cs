@@ -206,6 +206,10 @@ public partial class DiagnosticsFeatureView : ContentView
 			nameLabel.SetBinding(Label.TextProperty, "CodeDescription");
 			var root = new StackLayout();
 			root.Children.Add(nameLabel);
+			// A tap on a code opens its web help.
+			var infoTap = new TapGestureRecognizer();
+			infoTap.SetBinding(TapGestureRecognizer.CommandProperty, "InfoCommand");
+			root.GestureRecognizers.Add(infoTap);
 			return new ViewCell { View = root };
 		});
 		readContentGrid.Children.Add(dtcListView);
@@ -359,6 +363,19 @@ public partial class DiagnosticsFeatureView : ContentView
 			nameLabel.SetBinding(Label.TextProperty, "Name");
 			var root = new StackLayout();
 			root.Children.Add(nameLabel);
+			// The monitor's state: exactly one of the three flags is set.
+			foreach (var (stateText, statePath) in new[] { ("Ready", "IsReady"), ("Not Ready", "IsNotReady"), ("Not Supported", "IsNotSupported") })
+			{
+				var stateLabel = new Label
+				{
+					Padding = new Thickness(5, 0),
+					Text = stateText,
+					FontSize = 18,
+					HorizontalTextAlignment = TextAlignment.Start
+				};
+				stateLabel.SetBinding(VisualElement.IsVisibleProperty, statePath);
+				root.Children.Add(stateLabel);
+			}
 			return new ViewCell { View = root };
 		});
 		emissionsGrid.Children.Add(readinessListView);
