@@ -266,8 +266,8 @@ namespace Parallax.ViewModels
                         }
                         line = line.Substring(0,line.Length - 1) + "\r\n";
 
-                        // create new CSV file on disk
-                        File.WriteAllTextAsync(_recordingFilename, line);
+                        // create new CSV file on disk, before the DAQ loop appends to it
+                        File.WriteAllText(_recordingFilename, line);
                     }
 
                     _isRecording = value;
@@ -1515,6 +1515,8 @@ namespace Parallax.ViewModels
                         {
                             var index = GaugeList.IndexOf(gauge);
                             GaugeList.Remove(gauge);
+                            // persist gauges
+                            SaveGauges();
                             // if no more in list, then back out of edit mode
                             if (GaugeList.Count == 0)
                             {
