@@ -38,6 +38,15 @@ public class DiagnosticsJobTests
     }
 
     [Fact]
+    public void ReadTroubleCodesWithTheModuleUnpoweredShowsTheError()
+    {
+        using var host = Diagnostics();
+        host.Send("key off");
+        host.Send("tap READ TROUBLE CODES");
+        Assert.DoesNotContain("P0420", host.Expect("The module did not answer."));
+    }
+
+    [Fact]
     public void Job31_ClearTroubleCodesEmptiesTheList()
     {
         using var host = Diagnostics();
@@ -129,7 +138,8 @@ public class DiagnosticsJobTests
         host.Expect("Please enter a valid email address");
         host.Send("tap OK");
         host.Send("type Email me@example.com");
-        host.Send("tap SEND");
-        host.Expect("(email to me@example.com: Data Logs");
+        // The mail app's line changes no screen: "show" prints one after it.
+        host.Send("tap SEND\nshow");
+        host.Expect("(email to me@example.com: Data Logs)");
     }
 }
