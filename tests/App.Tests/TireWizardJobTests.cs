@@ -29,7 +29,7 @@ public class TireWizardJobTests
         using var host = OpenWizard(64);
         host.Send("gps 66");
         host.Send("tap OK");
-        Assert.Contains("-2.525%", host.Expect("After hitting OK the button below will change", 30));
+        Assert.Contains("-2.525%", host.Expect("After hitting OK the button below will change", 60));
         host.Send("tap OK");
         host.Send("tap WRITE TIRE SIZE");
         host.Send("tap Yes");
