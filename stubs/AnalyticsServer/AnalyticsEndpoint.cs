@@ -3,21 +3,20 @@
 // with the header SecretKey. It keeps the events it took, prints each one's name and answers Status:
 // 200 drops the event from the app's buffer, any other status keeps it there.
 using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 
 namespace AnalyticsServer;
 
 public sealed class AnalyticsEndpoint : IDisposable
 {
-    readonly HttpListener _listener = new();
+    readonly HttpListener _listener;
     readonly Action<string> _print;
 
-    AnalyticsEndpoint(int port, Action<string> print)
+    AnalyticsEndpoint(Action<string> print)
     {
-        Url = $"http://127.0.0.1:{port}/api/AnalyticsUpload";
-        _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         _print = print;
+        _listener = Loopback.Listen("AnalyticsServer", Serve);
+        Url = Loopback.BaseUrl(_listener) + "/api/AnalyticsUpload";
     }
 
     /// <summary>Where the events are posted (the app's "AnalyticsUrl" setting).</summary>
@@ -30,49 +29,27 @@ public sealed class AnalyticsEndpoint : IDisposable
     public List<string> Events { get; } = new();
 
     /// <summary>Starts the server; <paramref name="print"/> gets a line per event posted.</summary>
-    public static AnalyticsEndpoint Start(Action<string> print)
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        var endpoint = new AnalyticsEndpoint(port, print);
-        endpoint._listener.Start();
-        new Thread(endpoint.Serve) { IsBackground = true, Name = "AnalyticsServer" }.Start();
-        return endpoint;
-    }
+    public static AnalyticsEndpoint Start(Action<string> print) => new(print);
 
-    void Serve()
+    void Serve(HttpListenerContext context)
     {
-        while (_listener.IsListening)
+        string json = new StreamReader(context.Request.InputStream).ReadToEnd();
+        string name = JsonDocument.Parse(json).RootElement.GetProperty("EventName").GetString();
+        var status = Status;
+        if (status == HttpStatusCode.OK)
         {
-            HttpListenerContext context;
-            try
-            {
-                context = _listener.GetContext();
-            }
-            catch (Exception)
-            {
-                return;
-            }
-            string json = new StreamReader(context.Request.InputStream).ReadToEnd();
-            string name = JsonDocument.Parse(json).RootElement.GetProperty("EventName").GetString();
-            var status = Status;
-            if (status == HttpStatusCode.OK)
-            {
-                lock (Events)
-                    Events.Add(json);
-                _print($"(analytics: {name})");
-            }
-            else
-            {
-                _print($"(analytics: {name} answered {(int)status})");
-                // The client's retries honour Retry-After: they come at once.
-                context.Response.Headers["Retry-After"] = "0";
-            }
-            context.Response.StatusCode = (int)status;
-            context.Response.Close();
+            lock (Events)
+                Events.Add(json);
+            _print($"(analytics: {name})");
         }
+        else
+        {
+            _print($"(analytics: {name} answered {(int)status})");
+            // The client's retries honour Retry-After: they come at once.
+            context.Response.Headers["Retry-After"] = "0";
+        }
+        context.Response.StatusCode = (int)status;
+        context.Response.Close();
     }
 
     public void Dispose() => _listener.Close();

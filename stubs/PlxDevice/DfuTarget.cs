@@ -20,7 +20,7 @@ using Shiny.BluetoothLE;
 
 namespace PlxDevice;
 
-public class DfuTarget : IPeripheral
+public class DfuTarget : StandInPeripheral, IPeripheral
 {
     public const string ServiceUuid = "0000FE59-0000-1000-8000-00805F9B34FB";
     public const string ControlUuid = "8EC90001-F315-4F60-9FB8-838830DAEA50";
@@ -33,12 +33,10 @@ public class DfuTarget : IPeripheral
     static readonly BleCharacteristicInfo ButtonlessInfo = new(new BleServiceInfo(ServiceUuid), ButtonlessUuid, false, CharacteristicProperties.Write | CharacteristicProperties.Indicate);
 
     readonly PlxPeripheral _plx;
-    readonly BehaviorSubject<ConnectionState> _status = new(ConnectionState.Disconnected);
     readonly Subject<byte[]> _notifications = new();
     readonly BleServiceInfo _service = new(ServiceUuid);
     readonly BleCharacteristicInfo _control;
     readonly BleCharacteristicInfo _packet;
-    Task _air = Task.CompletedTask;
     byte _type;
     List<byte> _command = new();
     readonly List<byte> _image = new();
@@ -121,7 +119,6 @@ public class DfuTarget : IPeripheral
     public string Uuid => _plx.Uuid;
     public string Name => "HllyDFUTarg";
     public int Mtu => 185;
-    public ConnectionState Status => _status.Value;
 
     public void Connect(ConnectionConfig config)
     {
@@ -150,10 +147,6 @@ public class DfuTarget : IPeripheral
         BleRadio.Replace(this, _plx);
     }
 
-    public IObservable<ConnectionState> WhenStatusChanged() => _status;
-    public IObservable<BleException> WhenConnectionFailed() => Observable.Never<BleException>();
-    public IObservable<Unit> WhenServicesChanged() => Observable.Never<Unit>();
-    public IObservable<int> ReadRssi() => Observable.Empty<int>();
 
     IObservable<BleCharacteristicInfo> Find(string serviceUuid, string characteristicUuid)
     {
@@ -173,7 +166,6 @@ public class DfuTarget : IPeripheral
         Find(serviceUuid, characteristicUuid).Where(c => c == _control).SelectMany(_ => _notifications)
             .Select(data => new BleCharacteristicResult(_control with { IsNotifying = true }, BleCharacteristicEvent.Notification, data));
 
-    public IObservable<BleCharacteristicInfo> WhenCharacteristicSubscriptionChanged(string serviceUuid, string characteristicUuid) => Observable.Never<BleCharacteristicInfo>();
 
     public IObservable<BleCharacteristicResult> ReadCharacteristic(string serviceUuid, string characteristicUuid) =>
         Observable.Throw<BleCharacteristicResult>(new BleException($"{characteristicUuid} cannot be read"));
@@ -186,21 +178,9 @@ public class DfuTarget : IPeripheral
                 throw new BleException("Not connected");
             }
             var write = data.ToArray();
-            lock (_notifications)
-            {
-                _air = _air.ContinueWith(_ => Received(characteristic == _control, write), TaskScheduler.Default);
-            }
+            OnAir(() => Received(characteristic == _control, write));
             return new BleCharacteristicResult(characteristic, withResponse ? BleCharacteristicEvent.Write : BleCharacteristicEvent.WriteWithoutResponse, data);
         });
-
-    public IObservable<BleDescriptorInfo> GetDescriptor(string serviceUuid, string characteristicUuid, string descriptorUuid) =>
-        Observable.Throw<BleDescriptorInfo>(new BleException($"{descriptorUuid} not found"));
-    public IObservable<IReadOnlyList<BleDescriptorInfo>> GetDescriptors(string serviceUuid, string characteristicUuid) =>
-        Observable.Return<IReadOnlyList<BleDescriptorInfo>>(Array.Empty<BleDescriptorInfo>());
-    public IObservable<BleDescriptorResult> ReadDescriptor(string serviceUuid, string characteristicUuid, string descriptorUuid) =>
-        Observable.Throw<BleDescriptorResult>(new BleException($"{descriptorUuid} not found"));
-    public IObservable<BleDescriptorResult> WriteDescriptor(string serviceUuid, string characteristicUuid, string descriptorUuid, byte[] data) =>
-        Observable.Throw<BleDescriptorResult>(new BleException($"{descriptorUuid} not found"));
 
     static byte[] LE(params int[] values) => values.SelectMany(BitConverter.GetBytes).ToArray();
 

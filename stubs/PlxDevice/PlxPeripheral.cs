@@ -14,7 +14,7 @@ using Shiny.BluetoothLE;
 
 namespace PlxDevice;
 
-public class PlxPeripheral : IPeripheral
+public class PlxPeripheral : StandInPeripheral, IPeripheral
 {
     public const string ServiceUuid = "A4290000-7AB8-400B-955E-524251E9B8EA";
     public const string CharacteristicUuid = "A4290001-7AB8-400B-955E-524251E9B8EA";
@@ -28,13 +28,10 @@ public class PlxPeripheral : IPeripheral
     static readonly TimeSpan SlowPeriod = TimeSpan.FromMilliseconds(1000);
     static readonly TimeSpan FastPeriod = TimeSpan.FromMilliseconds(100);
 
-    readonly BehaviorSubject<ConnectionState> _status = new(ConnectionState.Disconnected);
     readonly Subject<byte[]> _notifications = new();
     readonly Dictionary<string, CancellationTokenSource> _repeats = new();
     readonly BleServiceInfo _service = new(ServiceUuid);
     readonly BleCharacteristicInfo _characteristic;
-    // Writes are handled, and replies notified, one after another on this chain.
-    Task _air = Task.CompletedTask;
     // The BLE chip's buttonless DFU characteristic and firmware revision (DfuTarget.cs), and the
     // version it runs.
     internal readonly Subject<byte[]> ButtonlessReplies = new();
@@ -61,7 +58,6 @@ public class PlxPeripheral : IPeripheral
     public string Uuid { get; }
     public string Name { get; }
     public int Mtu => 247;
-    public ConnectionState Status => _status.Value;
 
     public void Connect(ConnectionConfig config)
     {
@@ -85,10 +81,6 @@ public class PlxPeripheral : IPeripheral
         }
     }
 
-    public IObservable<ConnectionState> WhenStatusChanged() => _status;
-    public IObservable<BleException> WhenConnectionFailed() => Observable.Never<BleException>();
-    public IObservable<Unit> WhenServicesChanged() => Observable.Never<Unit>();
-    public IObservable<int> ReadRssi() => Observable.Empty<int>();
 
     IObservable<T> Find<T>(string serviceUuid, string characteristicUuid, Func<T> found)
     {
@@ -108,7 +100,6 @@ public class PlxPeripheral : IPeripheral
             .SelectMany(_ => _notifications)
             .Select(data => new BleCharacteristicResult(_characteristic with { IsNotifying = true }, BleCharacteristicEvent.Notification, data));
 
-    public IObservable<BleCharacteristicInfo> WhenCharacteristicSubscriptionChanged(string serviceUuid, string characteristicUuid) => Observable.Never<BleCharacteristicInfo>();
 
     public IObservable<BleCharacteristicResult> ReadCharacteristic(string serviceUuid, string characteristicUuid) =>
         DfuTarget.IsFirmwareRevision(serviceUuid, characteristicUuid) ? DfuTarget.FirmwareRevision(this) :
@@ -126,23 +117,6 @@ public class PlxPeripheral : IPeripheral
             OnAir(() => Received(write));
             return new BleCharacteristicResult(characteristic, withResponse ? BleCharacteristicEvent.Write : BleCharacteristicEvent.WriteWithoutResponse, data);
         });
-
-    public IObservable<BleDescriptorInfo> GetDescriptor(string serviceUuid, string characteristicUuid, string descriptorUuid) =>
-        Observable.Throw<BleDescriptorInfo>(new BleException($"{descriptorUuid} not found"));
-    public IObservable<IReadOnlyList<BleDescriptorInfo>> GetDescriptors(string serviceUuid, string characteristicUuid) =>
-        Observable.Return<IReadOnlyList<BleDescriptorInfo>>(Array.Empty<BleDescriptorInfo>());
-    public IObservable<BleDescriptorResult> ReadDescriptor(string serviceUuid, string characteristicUuid, string descriptorUuid) =>
-        Observable.Throw<BleDescriptorResult>(new BleException($"{descriptorUuid} not found"));
-    public IObservable<BleDescriptorResult> WriteDescriptor(string serviceUuid, string characteristicUuid, string descriptorUuid, byte[] data) =>
-        Observable.Throw<BleDescriptorResult>(new BleException($"{descriptorUuid} not found"));
-
-    void OnAir(Action action)
-    {
-        lock (_notifications)
-        {
-            _air = _air.ContinueWith(_ => action(), TaskScheduler.Default);
-        }
-    }
 
     void Notify(IEnumerable<byte[]> frames)
     {

@@ -25,7 +25,7 @@ using Shiny.BluetoothLE;
 
 namespace PlxDevice;
 
-public class ZeusPeripheral : IPeripheral
+public class ZeusPeripheral : StandInPeripheral, IPeripheral
 {
     public const string ServiceUuid = "26800000-DB0A-4690-9FC8-120EC138FF4F";
     public const string Esp32Uuid = "26800001-DB0A-4690-9FC8-120EC138FF4F";
@@ -38,12 +38,10 @@ public class ZeusPeripheral : IPeripheral
     static readonly TimeSpan LivePeriod = TimeSpan.FromMilliseconds(250);
     static readonly TimeSpan BroadcastPeriod = TimeSpan.FromMilliseconds(100);
 
-    readonly BehaviorSubject<ConnectionState> _status = new(ConnectionState.Disconnected);
     readonly Subject<(string Uuid, byte[] Data)> _notifications = new();
     readonly BleServiceInfo _service = new(ServiceUuid);
     readonly Dictionary<string, BleCharacteristicInfo> _characteristics;
     readonly object _lock = new();
-    Task _air = Task.CompletedTask;
     CancellationTokenSource _running;
     bool _live;
 
@@ -115,7 +113,6 @@ public class ZeusPeripheral : IPeripheral
     public string Uuid { get; }
     public string Name { get; }
     public int Mtu => NotificationSize + 3;
-    public ConnectionState Status => _status.Value;
 
     public void Connect(ConnectionConfig config)
     {
@@ -135,10 +132,6 @@ public class ZeusPeripheral : IPeripheral
         }
     }
 
-    public IObservable<ConnectionState> WhenStatusChanged() => _status;
-    public IObservable<BleException> WhenConnectionFailed() => Observable.Never<BleException>();
-    public IObservable<Unit> WhenServicesChanged() => Observable.Never<Unit>();
-    public IObservable<int> ReadRssi() => Observable.Empty<int>();
 
     IObservable<BleCharacteristicInfo> Find(string serviceUuid, string characteristicUuid)
     {
@@ -159,7 +152,6 @@ public class ZeusPeripheral : IPeripheral
             .Where(n => n.Uuid == characteristic.Uuid)
             .Select(n => new BleCharacteristicResult(characteristic with { IsNotifying = true }, BleCharacteristicEvent.Notification, n.Data)));
 
-    public IObservable<BleCharacteristicInfo> WhenCharacteristicSubscriptionChanged(string serviceUuid, string characteristicUuid) => Observable.Never<BleCharacteristicInfo>();
 
     public IObservable<BleCharacteristicResult> ReadCharacteristic(string serviceUuid, string characteristicUuid) =>
         Observable.Throw<BleCharacteristicResult>(new BleException($"{characteristicUuid} cannot be read"));
@@ -175,23 +167,6 @@ public class ZeusPeripheral : IPeripheral
             OnAir(() => Received(characteristic.Uuid, write));
             return new BleCharacteristicResult(characteristic, withResponse ? BleCharacteristicEvent.Write : BleCharacteristicEvent.WriteWithoutResponse, data);
         });
-
-    public IObservable<BleDescriptorInfo> GetDescriptor(string serviceUuid, string characteristicUuid, string descriptorUuid) =>
-        Observable.Throw<BleDescriptorInfo>(new BleException($"{descriptorUuid} not found"));
-    public IObservable<IReadOnlyList<BleDescriptorInfo>> GetDescriptors(string serviceUuid, string characteristicUuid) =>
-        Observable.Return<IReadOnlyList<BleDescriptorInfo>>(Array.Empty<BleDescriptorInfo>());
-    public IObservable<BleDescriptorResult> ReadDescriptor(string serviceUuid, string characteristicUuid, string descriptorUuid) =>
-        Observable.Throw<BleDescriptorResult>(new BleException($"{descriptorUuid} not found"));
-    public IObservable<BleDescriptorResult> WriteDescriptor(string serviceUuid, string characteristicUuid, string descriptorUuid, byte[] data) =>
-        Observable.Throw<BleDescriptorResult>(new BleException($"{descriptorUuid} not found"));
-
-    void OnAir(Action action)
-    {
-        lock (_lock)
-        {
-            _air = _air.ContinueWith(_ => action(), TaskScheduler.Default);
-        }
-    }
 
     void Notify(string uuid, byte[] data)
     {

@@ -4,7 +4,6 @@
 // module's error log the page uploads. Its page (UpdatePage.html) is written from the app's side
 // of the bridge (IxravoUpdateViewModel). It holds the account and the uploads.
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Text.Json;
@@ -13,12 +12,12 @@ namespace UpdateServer;
 
 public sealed class Server : IDisposable
 {
-    readonly HttpListener _listener = new();
+    readonly HttpListener _listener;
 
-    Server(int port)
+    Server()
     {
-        BaseUrl = $"http://127.0.0.1:{port}";
-        _listener.Prefixes.Add(BaseUrl + "/");
+        _listener = Loopback.Listen("UpdateServer", Serve);
+        BaseUrl = Loopback.BaseUrl(_listener);
     }
 
     public string BaseUrl { get; }
@@ -39,40 +38,18 @@ public sealed class Server : IDisposable
     /// <summary>The error logs uploaded, as text.</summary>
     public List<string> Uploads { get; } = new();
 
-    public static Server Start()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        var server = new Server(port);
-        server._listener.Start();
-        new Thread(server.Serve) { IsBackground = true, Name = "UpdateServer" }.Start();
-        return server;
-    }
+    public static Server Start() => new();
 
-    void Serve()
+    void Serve(HttpListenerContext context)
     {
-        while (_listener.IsListening)
+        try
         {
-            HttpListenerContext context;
-            try
-            {
-                context = _listener.GetContext();
-            }
-            catch (Exception)
-            {
-                return;
-            }
-            try
-            {
-                Answer(context.Request, context.Response);
-            }
-            catch (Exception e)
-            {
-                context.Response.StatusCode = 500;
-                Write(context.Response, "text/plain", Encoding.UTF8.GetBytes(e.Message));
-            }
+            Answer(context.Request, context.Response);
+        }
+        catch (Exception e)
+        {
+            context.Response.StatusCode = 500;
+            Write(context.Response, "text/plain", Encoding.UTF8.GetBytes(e.Message));
         }
     }
 

@@ -26,6 +26,15 @@ public class FeatureJobTests
         return host.Expect(expect, seconds);
     }
 
+    // UPDATE, its message closed, HOME, then the tile again: the screen reads the module anew.
+    static string UpdateAndReopen(HostSession host, string update, string success, string home, string tile, string expect)
+    {
+        Do(host, $"tap {update}", success);
+        Do(host, "tap OK", $"[ {update} ]");
+        Do(host, "tap HOME", home);
+        return Do(host, $"tap {tile}", expect);
+    }
+
     [Fact]
     public void Jobs9To11_TireSizeAxleAndTransferCaseReadBackTheirWrites()
     {
@@ -34,20 +43,14 @@ public class FeatureJobTests
         // The screen snaps what it reads to a quarter inch: 33.5 in reads back as it is.
         for (int i = 1; i <= 5; i++)
             Do(host, "tap +", $"33.{i} in");
-        Do(host, "tap UPDATE TIRE SIZE", "Modification Was Successful");
-        Do(host, "tap OK", "[ UPDATE TIRE SIZE ]");
-        Do(host, "tap HOME", "[ Gear Ratio ]");
-        Do(host, "tap Tire Size", "33.5 in");
+        UpdateAndReopen(host, "UPDATE TIRE SIZE", "Modification Was Successful", "[ Gear Ratio ]", "Tire Size", "33.5 in");
 
         Do(host, "tap HOME", "[ Gear Ratio ]");
         Do(host, "tap Gear Ratio", "[ CONTINUE ]");
         Do(host, "tap CONTINUE", "[ 3.73 ]");
         Do(host, "tap 3.73", "[ 4.10:1 ]");
         Do(host, "tap 4.10:1", "[ 4.10 ]");
-        Do(host, "tap UPDATE AXLE GEAR RATIO", "Modification Was Successful");
-        Do(host, "tap OK", "[ UPDATE AXLE GEAR RATIO ]");
-        Do(host, "tap HOME", "[ Gear Ratio ]");
-        Do(host, "tap Gear Ratio", "[ CONTINUE ]");
+        UpdateAndReopen(host, "UPDATE AXLE GEAR RATIO", "Modification Was Successful", "[ Gear Ratio ]", "Gear Ratio", "[ CONTINUE ]");
         Do(host, "tap CONTINUE", "[ 4.10 ]");
 
         Do(host, "tap HOME", "[ Transfer Case Ratio ]");
@@ -55,10 +58,7 @@ public class FeatureJobTests
         Do(host, "tap CONTINUE", "[ 2.72:1 ]");
         Do(host, "tap 2.72:1", "[ 4.00:1 ]");
         Do(host, "tap 4.00:1", "[ UPDATE TRANSFER CASE RATIO ]");
-        Do(host, "tap UPDATE TRANSFER CASE RATIO", "Modification Was Successful");
-        Do(host, "tap OK", "[ UPDATE TRANSFER CASE RATIO ]");
-        Do(host, "tap HOME", "[ Transfer Case Ratio ]");
-        Do(host, "tap Transfer Case Ratio", "[ CONTINUE ]");
+        UpdateAndReopen(host, "UPDATE TRANSFER CASE RATIO", "Modification Was Successful", "[ Transfer Case Ratio ]", "Transfer Case Ratio", "[ CONTINUE ]");
         Do(host, "tap CONTINUE", "[ 4.00:1 ]");
     }
 
@@ -69,18 +69,12 @@ public class FeatureJobTests
         Do(host, "tap Max Cruise", "<: 100>");
         for (int i = 1; i <= 5; i++)
             Do(host, "tap +", $"<: {100 + i}>");
-        Do(host, "tap UPDATE CRUISE CONTROL", "Modification Successful");
-        Do(host, "tap OK", "[ UPDATE CRUISE CONTROL ]");
-        Do(host, "tap HOME", "[ Speed Limiter ]");
-        Do(host, "tap Max Cruise", "<: 105>");
+        UpdateAndReopen(host, "UPDATE CRUISE CONTROL", "Modification Successful", "[ Speed Limiter ]", "Max Cruise", "<: 105>");
 
         Do(host, "tap HOME", "[ Speed Limiter ]");
         Do(host, "tap Speed Limiter", "<slider: 75>");
         Do(host, "type \"SPEED LIMITER THRESHOLD\" 90", "<slider: 90>");
-        Do(host, "tap UPDATE SPEED LIMITER", "Modification Successful");
-        Do(host, "tap OK", "[ UPDATE SPEED LIMITER ]");
-        Do(host, "tap HOME", "[ Speed Limiter ]");
-        Assert.Contains("<slider: 90>", Do(host, "tap Speed Limiter", "SPEED LIMITER THRESHOLD"));
+        Assert.Contains("<slider: 90>", UpdateAndReopen(host, "UPDATE SPEED LIMITER", "Modification Successful", "[ Speed Limiter ]", "Speed Limiter", "SPEED LIMITER THRESHOLD"));
     }
 
     [Fact]
@@ -94,10 +88,7 @@ public class FeatureJobTests
             Do(host, "tap -#1", $"{psi} PSI");
         for (int psi = 39; psi >= 33; psi--)
             Do(host, "tap -#2", $"{psi} PSI");
-        Do(host, "tap UPDATE TIRE PRESSURE", "Modification Was Successful");
-        Do(host, "tap OK", "[ UPDATE TIRE PRESSURE ]");
-        Do(host, "tap HOME", "[ TPMS ]");
-        screen = Do(host, "tap TPMS", "33 PSI");
+        screen = UpdateAndReopen(host, "UPDATE TIRE PRESSURE", "Modification Was Successful", "[ TPMS ]", "TPMS", "33 PSI");
         Assert.Contains("30 PSI", screen);
         Assert.Contains("TPMS SYSTEM\nENABLED", screen.Replace("\r", ""));
         Assert.Contains("PRESSURE THRESHOLD", screen);
@@ -114,10 +105,7 @@ public class FeatureJobTests
         Do(host, "type \"Time Threshold\" 99", "Time Threshold value must be between 2 and 14");
         Do(host, "tap OK", "<Time Threshold: 14>");
         Do(host, "type \"Time Threshold\" 9", "<Time Threshold: 9>");
-        Do(host, "tap UPDATE TURBO TIMER", "Values updated successfully");
-        Do(host, "tap OK", "[ UPDATE TURBO TIMER ]");
-        Do(host, "tap HOME", "[ Turbo Timer ]");
-        var screen = Do(host, "tap Turbo Timer", "<Time Threshold: 9>");
+        var screen = UpdateAndReopen(host, "UPDATE TURBO TIMER", "Values updated successfully", "[ Turbo Timer ]", "Turbo Timer", "<Time Threshold: 9>");
         Assert.Contains("[ BOTH ] (selected)", screen);
         Assert.Contains("653", screen);
     }
@@ -131,10 +119,7 @@ public class FeatureJobTests
         for (int row = 1; row <= 6; row++)
             host.Send($"tap ENABLED#{row}");
         Do(host, "tap 1", "[ 1 ] (selected)");
-        Do(host, "tap UPDATE", "Lighting options have been updated.");
-        Do(host, "tap OK", "[ UPDATE ]");
-        Do(host, "tap HOME", "[ Lighting Options ]");
-        var screen = Do(host, "tap Lighting Options", "<: HIGH BEAMS>");
+        var screen = UpdateAndReopen(host, "UPDATE", "Lighting options have been updated.", "[ Lighting Options ]", "Lighting Options", "<: HIGH BEAMS>");
         Assert.Equal(6, screen.Split("[ ENABLED ] (selected)").Length - 1);
         Assert.Contains("[ 1 ] (selected)", screen);
     }
