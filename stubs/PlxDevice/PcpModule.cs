@@ -22,6 +22,9 @@ public class PcpModule
     public const byte DtcReadId = 0x10;
     public const byte DtcClearId = 0x91;
     public const byte DaqStartId = 0x92;
+    // Emissions readiness (SAE J1979 mode 01 PID 01 bytes A-D as bits 0-31): supported bits 8-10 and
+    // 16-23, each with its incomplete bit at +4 and +8.
+    public const byte ReadinessReadId = 0x11;
     public const byte DaqStopId = 0x93;
     // Manual DPF regen: a write of 1 starts it; the module then has the vehicle (VEHICLE_CTRL).
     public const byte RegenWriteId = 0x94;
@@ -200,7 +203,7 @@ public class PcpModule
             switch (id)
             {
                 case DtcClearId:
-                    DTCs.Clear();
+                    ClearDtcs();
                     break;
                 case DaqStartId:
                     DaqPids.Clear();
@@ -231,6 +234,20 @@ public class PcpModule
             Result = bank.Read((ValueSlotWord + id) * 4, 4);
         }
         bank.Write(StatusWord * 4, BitConverter.GetBytes((int)status));
+    }
+
+    /// <summary>
+    /// Clears the trouble codes; as on a vehicle, every supported emissions monitor starts again
+    /// (incomplete, not ready).
+    /// </summary>
+    internal void ClearDtcs()
+    {
+        DTCs.Clear();
+        var bank = Main.Memory(Phaser_Types.ext.PCP_Dyno_Command);
+        uint address = (ValueSlotWord + ReadinessReadId) * 4;
+        int readiness = BitConverter.ToInt32(bank.Read(address, 4));
+        readiness |= (readiness & 0x700) << 4 | (readiness & 0xFF0000) << 8;
+        bank.Write(address, BitConverter.GetBytes(readiness));
     }
 
     /// <summary>

@@ -168,7 +168,7 @@ public class PcpStation
             case Commands.COMPONENT_STATE:
                 return Reply(Errors.Acknowledge, counter, 0);
             case Commands.CLEAR_DTC:
-                _module.DTCs.Clear();
+                _module.ClearDtcs();
                 break;
             case Commands.READ_ERROR_LOG:
                 Ready(Encoding.UTF8.GetBytes(_module.ErrorLog));

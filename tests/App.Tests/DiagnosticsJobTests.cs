@@ -61,13 +61,25 @@ public class DiagnosticsJobTests
     }
 
     [Fact]
-    public void Job32_EmissionsReadinessShowsEachMonitorsState()
+    public void Job32_EmissionsReadinessShowsEachMonitorsState_AndAClearMakesTheSupportedOnesNotReady()
     {
         using var host = Diagnostics();
         host.Send("tap CHECK EMISSIONS READINESS");
         var screen = host.Expect("EGR and/or VVT System");
         Assert.Contains("Misfire\nReady\n", screen);
         Assert.Contains("Catalyst\nNot Ready\n", screen);
+        Assert.Contains("Secondary Air System\nNot Supported\n", screen);
+        host.Send("tap arrow_left_button.png");
+        host.Expect("[ CLEAR TROUBLE CODES ]");
+        host.Send("tap CLEAR TROUBLE CODES");
+        host.Expect("do you wish to continue?");
+        host.Send("tap YES");
+        host.Expect("All DTCs have been cleared");
+        host.Send("tap OK");
+        host.Expect("[ CHECK EMISSIONS READINESS ]");
+        host.Send("tap CHECK EMISSIONS READINESS");
+        screen = host.Expect("Misfire\nNot Ready\n");
+        Assert.DoesNotContain("\nReady\n", screen);
         Assert.Contains("Secondary Air System\nNot Supported\n", screen);
     }
 

@@ -1701,7 +1701,7 @@ namespace Parallax.ViewModels
             // Bit masks from bit positions. For example, index 8 gives 256 (0x100) and index 12
             // gives 4096 (0x1000).
             int supportedMask = (int)Math.Pow(2, supportedIdx);
-            int readyMask = (int)Math.Pow(2, readyIdx);
+            int readyMask = 1 << readyIdx;
             bool isNotReady = (status & readyMask) != readyMask;
             bool isSupported = (status & supportedMask) == supportedMask;
 
