@@ -5,9 +5,12 @@
 // switches, radio buttons ("(*)" / "( )" with their content or the label beside them), pictures
 // (by file name), web pages (by address), the busy spinner and the rows of CollectionView/ListView,
 // which it realises from ItemsSource + ItemTemplate (a grouped list: each group's header from the
-// group header template, then its rows) as a platform renderer would.
+// group header template, then its rows) as a platform renderer would. A canvas shows by the PNG
+// file its drawing is saved to.
 using System.Collections;
 using System.Runtime.CompilerServices;
+using SkiaSharp;
+using SkiaSharp.Views.Maui.Controls;
 
 namespace Host;
 
@@ -62,6 +65,10 @@ public static class ScreenText
                 return;
             case Image image:
                 Add(Picture(image.Source), $"({Picture(image.Source)})");
+                return;
+            case SKCanvasView canvas:
+                string drawing = Drawn(canvas);
+                Add(drawing, $"(canvas: {drawing})");
                 return;
             case InputView input when input is Entry or Editor or SearchBar:
                 Add(input.Placeholder ?? "entry", $"<{input.Placeholder}: {input.Text}>");
@@ -164,6 +171,31 @@ public static class ScreenText
 
     // A picture shows as its file name.
     static string Picture(ImageSource source) => (source as FileImageSource)?.File ?? "";
+
+    // A canvas shows as the PNG file in the app's data folder that each of its drawings is saved to;
+    // one without a size is laid out at the screen's size (DeviceDisplay's, in device-independent
+    // units), which draws it.
+    static readonly ConditionalWeakTable<SKCanvasView, string> Canvases = new();
+    static int canvasCount;
+
+    static string Drawn(SKCanvasView canvas)
+    {
+        string file = Canvases.GetValue(canvas, _ =>
+        {
+            string name = $"{canvas.Parent?.GetType().Name}-{++canvasCount}.png";
+            canvas.PaintSurface += (_, e) =>
+            {
+                using var image = e.Surface.Snapshot();
+                using var png = image.Encode(SKEncodedImageFormat.Png, 100);
+                File.WriteAllBytes(Path.Combine(FileSystem.AppDataDirectory, name), png.ToArray());
+            };
+            return name;
+        });
+        var screen = DeviceDisplay.MainDisplayInfo;
+        if (canvas.Width <= 0)
+            canvas.Arrange(new Rect(0, 0, screen.Width / screen.Density, screen.Height / screen.Density));
+        return file;
+    }
 
     static string Clean(string text) => text.Replace("\r\n", "\n").Trim();
 }

@@ -126,7 +126,8 @@ public class RawCanJobTests
         host.Send("tap THROTTLE SENSITIVITY");
         host.Expect("SELECT DESIRED THROTTLE CURVE");
         host.Send("tap SPORT");
-        host.Expect("SPORT\n[ CHOOSE THROTTLE CURVE ]");
+        host.Expect("SPORT\n(canvas: ThrottleSensitivityView-1.png)\n[ CHOOSE THROTTLE CURVE ]");
+        Assert.True(File.Exists(Path.Combine(host.DataFolder, "AppData", "ThrottleSensitivityView-1.png")));
         host.Send("tap UPDATE THROTTLE CURVE");
         host.Expect("SPORT throttle curve has been updated.");
     }
