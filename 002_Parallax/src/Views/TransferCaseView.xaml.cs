@@ -12,4 +12,12 @@ public partial class TransferCaseView : ContentView
         InitializeComponent();
         ((TransferCaseViewModel)BindingContext).CustomEntryControl = CustomEntry;
     }
+
+    /// <summary>
+    /// A ratio outside the template's range is reported and clamped when the entry is completed.
+    /// </summary>
+    void OnCustomEntryCompleted(object sender, EventArgs e)
+    {
+        ((TransferCaseViewModel)BindingContext).ValidateEntry((Entry)sender);
+    }
 }
