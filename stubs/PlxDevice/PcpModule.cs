@@ -31,6 +31,8 @@ public class PcpModule
     // The power level the app writes (EEPROM word) takes effect at once: the status word reports it.
     public const uint PowerLevelWord = 0x40;
     public const uint PowerLevelStatusWord = 0x41;
+    // The VP44 pump wire status word (EEPROM word) is the module's own reading, made when it is read.
+    public const uint PumpWireWord = 0x55;
 
     // Command bank words on PCP_Dyno_Command: status, trigger, staged value, value slots
     // (slot n at word ValueSlotWord + n; SetMemory there presets what read id n returns).
@@ -94,6 +96,11 @@ public class PcpModule
     /// Stored trouble codes, SAE J2012 two-byte form (0x012D = P012D).
     /// </summary>
     public List<ushort> DTCs { get; } = new() { 0x0128, 0x0420 };
+
+    /// <summary>
+    /// The VP44 injection pump's wire, which the module taps to read the pump: tapped on this vehicle.
+    /// </summary>
+    public bool PumpWireTapped { get; } = true;
 
     public string ErrorLog { get; set; } = "0001 Boost pressure sensor out of range\r\n0002 Injection timing limit reached\r\n";
 
@@ -242,6 +249,15 @@ public class PcpModule
         {
             memory.Write(PowerLevelStatusWord * 4, memory.Read(PowerLevelWord * 4, 4));
         }
+    }
+
+    /// <summary>
+    /// An EEPROM word about to be read: the pump wire status needs the engine running (1 while it is
+    /// off), then reports the wire (2 tapped, 0 not tapped).
+    /// </summary>
+    internal void SettingRead(PcpMemory memory)
+    {
+        memory.Write(PumpWireWord * 4, BitConverter.GetBytes(Vehicle.EngineRpm == 0 ? 1 : PumpWireTapped ? 2 : 0));
     }
 
     /// <summary>

@@ -119,6 +119,10 @@ public class PcpStation
                 break;
             case Commands.SHORT_UP:
                 var extension = (ext)p[1];
+                if (extension == ext.WiFi_Socket)
+                {
+                    _module.SettingRead(Memory(extension));
+                }
                 return Reply(Errors.Acknowledge, counter, Memory(extension).Read(BigEndian(p, 2) * Unit(extension), p[0]));
             case Commands.BUILD_CHKSUM:
                 uint crc = BigEndian(p, 0);
