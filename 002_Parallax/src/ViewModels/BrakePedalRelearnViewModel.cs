@@ -165,6 +165,7 @@ namespace Parallax.ViewModels
                     else
                     {
                         StopPeriodicMessage();
+                        InitializingIsVisible = false;
                         MainPageViewModel.Instance.MessageBox("Attention", "Engine must be on to perform Brake Pedal Relearn");
                     }
                 });
