@@ -11,12 +11,12 @@ namespace App.Tests;
 /// </summary>
 public class FeatureJobTests
 {
-    static HostSession Start(string brand = null)
+    static HostSession Start(string brand = null, string home = "[ POWER LEVEL 5 ]")
     {
         var host = brand == null
             ? new HostSession(HostSession.ReturningUser())
             : new HostSession(HostSession.ReturningUser(), true, "--brand", brand);
-        host.Expect(brand == null ? "[ Tire Size ]" : "[ POWER LEVEL 5 ]", 30);
+        host.Expect(brand == null ? "[ Tire Size ]" : home, 30);
         return host;
     }
 
@@ -56,10 +56,14 @@ public class FeatureJobTests
         Do(host, "tap HOME", "[ Transfer Case Ratio ]");
         Do(host, "tap Transfer Case Ratio", "[ CONTINUE ]");
         Do(host, "tap CONTINUE", "[ 2.72:1 ]");
-        Do(host, "tap 2.72:1", "[ 4.00:1 ]");
-        Do(host, "tap 4.00:1", "[ UPDATE TRANSFER CASE RATIO ]");
+        Do(host, "tap 2.72:1", "[ Custom ]");
+        Do(host, "tap Custom", "<Ratio: 2.72>");
+        Do(host, "type Ratio 6.5", "Transfer Case Ratio value must be between 1 and 5");
+        Do(host, "tap OK", "<Ratio: 5>");
+        Do(host, "type Ratio 2.64", "<Ratio: 2.64>");
+        Do(host, "tap OK", "[ 2.64:1 ]");
         UpdateAndReopen(host, "UPDATE TRANSFER CASE RATIO", "Modification Was Successful", "[ Transfer Case Ratio ]", "Transfer Case Ratio", "[ CONTINUE ]");
-        Do(host, "tap CONTINUE", "[ 4.00:1 ]");
+        Do(host, "tap CONTINUE", "[ 2.64:1 ]");
     }
 
     [Fact]
@@ -195,9 +199,25 @@ public class FeatureJobTests
         Do(host, "tap Update", "[ Sway Bar ]");
         Do(host, "tap Sway Bar", "[ ENABLED ] (selected)");
         Do(host, "tap Back", "[ PW Status ]");
-        Do(host, "tap PW Status", "Pump wire not tapped.");
+        // The module reads the pump wire with the engine running only.
+        host.Send("rpm 0");
+        Do(host, "tap PW Status", "Engine must be running to detect pump status.");
         Do(host, "tap OK", "[ ECT Protect ]");
         Do(host, "tap ECT Protect", "ECT Protect is a default safety feature");
+        Do(host, "tap OK", "[ Power Level ]");
+        host.Send("rpm 800");
+        Do(host, "tap Power Level", "[ PUMP WIRE STATUS ]");
+        Do(host, "tap PUMP WIRE STATUS", "Pump tapped correctly.");
+    }
+
+    [Fact]
+    public void Job20_FogHiBeamsOnAModuleWithoutDrlFeaturesReadsBackItsInvertedWrite()
+    {
+        using var host = Start("EZX", "[ Fog/Hi Beams ]");
+        Do(host, "tap Fog/Hi Beams", "[ ENABLED ] (selected)");
+        Do(host, "tap DISABLED", "[ Update ]");
+        Do(host, "tap Update", "[ Fog/Hi Beams ]" + Environment.NewLine + "[ MORE ]");
+        Assert.Contains("[ DISABLED ] (selected)", Do(host, "tap Fog/Hi Beams", "[ Back ]"));
     }
 
     [Fact]

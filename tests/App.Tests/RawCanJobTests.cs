@@ -68,13 +68,21 @@ public class RawCanJobTests
         host.Expect("(*) Sahara Screen");
     }
 
-    [Fact]
-    public void Job24_BrakePedalRelearnIsLearnedWithNoStepTimingOut()
+    // The brake pedal relearn's start panel OK, with the engine at rpm.
+    static HostSession StartBrakePedalRelearn(int rpm)
     {
-        using var host = MoreMenu();
+        var host = MoreMenu();
+        host.Send($"rpm {rpm}");
         host.Send("tap BRAKE PEDAL RELEARN");
         host.Expect("CALIBRATION will begin after pressing");
         host.Send("tap OK");
+        return host;
+    }
+
+    [Fact]
+    public void Job24_BrakePedalRelearnIsLearnedWithNoStepTimingOut()
+    {
+        using var host = StartBrakePedalRelearn(800);
         host.Expect("Do NOT Press Brake Pedal. Calibration Will Begin After Pressing OK.");
         host.Send("tap OK");
         host.Expect("Calibration in Progress. Do NOT Press Brake Pedal.");
@@ -84,6 +92,15 @@ public class RawCanJobTests
         host.Expect("Brake Pedal Has Been Learned Successfully", 25);
         Assert.InRange(clock.Elapsed.TotalSeconds, 9, 14);
         host.Expect("Brake Pedal CALIBRATION COMPLETED SUCCESSFULLY!");
+    }
+
+    [Fact]
+    public void Job24_WithTheEngineOffTheRelearnRefusesAndKeepsItsStartPanel()
+    {
+        using var host = StartBrakePedalRelearn(0);
+        var screen = host.Expect("Engine must be on to perform Brake Pedal Relearn");
+        Assert.Contains("CALIBRATION will begin after pressing", screen);
+        Assert.Contains("CANCEL", screen);
     }
 
     [Fact]
