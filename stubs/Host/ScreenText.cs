@@ -16,8 +16,8 @@ public record Shown(Element Element, string Text, string Line, Element? List = n
 
 public static class ScreenText
 {
-    // Realised rows per list, reused while the same item stays at the same place.
-    static readonly ConditionalWeakTable<Element, List<(object Item, View View)>> Rows = new();
+    // Realised rows per list, reused while the same item stays at the same place with the same template.
+    static readonly ConditionalWeakTable<Element, List<(object Item, DataTemplate? Template, View View)>> Rows = new();
 
     public static List<Shown> Walk(Element root)
     {
@@ -115,20 +115,21 @@ public static class ScreenText
                 .Concat(((group.Value as IEnumerable)?.Cast<object>() ?? Enumerable.Empty<object>()).Select(item => (item, template)))).ToList();
         }
 
-        var rows = Rows.GetValue(owner, _ => new List<(object, View)>());
+        var rows = Rows.GetValue(owner, _ => new List<(object, DataTemplate?, View)>());
         for (int i = 0; i < items.Count; i++)
         {
             var value = items[i].Value;
+            var chosen = items[i].Template is DataTemplateSelector selector ? selector.SelectTemplate(value, owner) : items[i].Template;
             View? view = null;
-            if (i < rows.Count && Equals(rows[i].Item, value))
+            if (i < rows.Count && Equals(rows[i].Item, value) && rows[i].Template == chosen)
             {
                 view = rows[i].View;
             }
             else
             {
                 view = Realise(owner, items[i].Template, value);
-                if (i < rows.Count) rows[i] = (value, view);
-                else rows.Add((value, view));
+                if (i < rows.Count) rows[i] = (value, chosen, view);
+                else rows.Add((value, chosen, view));
             }
             if (view == null)
                 shown.Add(new Shown(owner, value?.ToString() ?? "", value?.ToString() ?? "", owner, value));
@@ -148,6 +149,8 @@ public static class ScreenText
         var content = (Element)template.CreateContent();
         content.Parent = owner;
         content.BindingContext = item;
+        // A row's web views get the phone's web engine as they appear.
+        WebEngine.Attach(content);
         return content switch
         {
             View view => view,

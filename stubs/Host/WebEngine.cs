@@ -2,10 +2,11 @@
 // HybridWebView it loads the page over HTTP whenever the Source changes, runs the page's scripts
 // with a served JavaScript engine (Jint) and the few browser objects the pages use (window,
 // location with navigation and reload, document.body.innerText, console, btoa, a synchronous
-// XMLHttpRequest), routes window.invokeCSharpAction to the view as HybridWebView.cs's bridge does,
-// reports each page loaded (RaisePageLoaded) and evaluates what the app injects (EvaluateJS, through
-// HeadlessEvaluator). Messages and page-loaded reports reach the app on the UI thread, as the
-// platform's navigation events do.
+// XMLHttpRequest), runs the body's onload, routes window.invokeCSharpAction to the view as
+// HybridWebView.cs's bridge does, reports each page loaded (RaisePageLoaded) and evaluates what the
+// app injects (EvaluateJS, through HeadlessEvaluator). Messages and page-loaded reports reach the
+// app on the UI thread, as the platform's navigation events do. With no DOM or canvas a chart
+// page's Dygraph can't draw; the page's text then tells what it holds to draw (its data's points).
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -51,6 +52,8 @@ public sealed class WebEngine
     int _generation;
     string _address;
     string _text = "";
+    // The page's script errors printed so far: each once (a chart page repeats its Dygraph's on every reading).
+    readonly HashSet<string> _errors = new();
 
     WebEngine(HybridWebView view)
     {
@@ -105,6 +108,7 @@ public sealed class WebEngine
                     return;
                 _address = address ?? "about:blank";
                 _engine = new Engine();
+                _errors.Clear();
                 _engine.SetValue("__initialText", Text(html ?? ""));
                 _engine.SetValue("__address", new Func<string>(() => _address));
                 _engine.SetValue("__navigate", new Action<string>(url => Load(new UrlWebViewSource { Url = new Uri(new Uri(_address), url).ToString() })));
@@ -115,6 +119,8 @@ public sealed class WebEngine
                 _engine.Execute(Browser);
                 foreach (Match script in Regex.Matches(html ?? "", "<script[^>]*>(.*?)</script>", RegexOptions.Singleline | RegexOptions.IgnoreCase))
                     Run(() => _engine.Execute(script.Groups[1].Value));
+                if (Regex.Match(html ?? "", "<body[^>]*\\sonload\\s*=\\s*(['\"])(.*?)\\1", RegexOptions.Singleline | RegexOptions.IgnoreCase) is { Success: true } onload)
+                    Run(() => _engine.Execute(onload.Groups[2].Value));
                 Changed();
             }
             MainThread.BeginInvokeOnMainThread(() =>
@@ -151,14 +157,16 @@ public sealed class WebEngine
         }
         catch (Exception e)
         {
-            Console.Error.WriteLine($"(page script error) {e.Message}");
+            if (_errors.Add(e.Message))
+                Console.Error.WriteLine($"(page script error) {e.Message}");
         }
     }
 
-    // Reads the page's text after a script ran.
+    // Reads the page's text after a script ran; a chart page adds a line: "(chart: <n> points, newest [x, y])".
     void Changed()
     {
-        _text = _engine.Evaluate("String(document.body.innerText)").ToString();
+        _text = _engine.Evaluate("String(document.body.innerText) + (typeof Dygraph == 'function' && Array.isArray(window.data) ? '\\n(chart: ' + data.length + ' points' + " +
+            "(data.length ? ', newest [' + data[data.length - 1].join(', ') + ']' : '') + ')' : '')").ToString();
     }
 
     // A request to the page's server; "status\ntext" (a binary body as one character a byte).
