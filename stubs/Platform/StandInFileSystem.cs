@@ -18,7 +18,9 @@ class StandInFileSystem : IFileSystem
   public string CacheDirectory { get; }
   public string AppDataDirectory { get; }
 
-  public Task<Stream> OpenAppPackageFileAsync(string filename) => Task.FromResult<Stream>(File.OpenRead(Path.Combine(_packageFolder, filename)));
+  // Android answers FileNotFoundException for any package file it lacks, in a missing folder too.
+  public Task<Stream> OpenAppPackageFileAsync(string filename) => Task.FromResult<Stream>(File.Exists(Path.Combine(_packageFolder, filename))
+    ? File.OpenRead(Path.Combine(_packageFolder, filename)) : throw new FileNotFoundException("No package file " + filename, filename));
 
   public Task<bool> AppPackageFileExistsAsync(string filename) => Task.FromResult(File.Exists(Path.Combine(_packageFolder, filename)));
 }
