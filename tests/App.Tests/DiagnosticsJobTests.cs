@@ -81,42 +81,65 @@ public class DiagnosticsJobTests
         host.Expect("(web page: https://www.google.com/search?q=automotive+diagnostic+trouble+code+P0420)");
     }
 
+    // The customize panel of the n-th gauge.
+    static void Customize(HostSession host, int n)
+    {
+        host.Send("tap EDIT");
+        host.Expect("Customize");
+        host.Send($"tap editicon.png#{n}");
+        host.Expect("Display Type");
+    }
+
+    // The newest x of the printed chart line whose newest point has the value given.
+    static int ChartNewest(HostSession host, string value)
+    {
+        var chart = System.Text.RegularExpressions.Regex.Match(host.Expect($", {value}])"), @"\(chart: \d+ points, newest \[(\d+), " + value);
+        Assert.True(chart.Success);
+        return int.Parse(chart.Groups[1].Value);
+    }
+
     [Fact]
-    public void Job34_GaugesShowTheVehiclesSpeedAndRpm()
+    public void Job34_GaugesShowTheVehiclesSpeedAndRpm_TheGraphItsNewestPoint()
     {
         using var host = Gauges(HostSession.ReturningUser());
         host.Send("speed 100");
         host.Expect("62 MPH");
-        host.Send("rpm 3000");
-        host.Expect("3,000 RPM");
+        host.Send("rpm 2400");
+        host.Expect("2,400 RPM");
+        int at2400 = ChartNewest(host, "2400");
+        host.Send("rpm 1700");
+        Assert.True(ChartNewest(host, "1700") > at2400);
     }
 
     [Fact]
-    public void Job35_UnitsChangedAndAGaugeDeletedAreKeptAcrossARestart()
+    public void Job35_AGraphTakesAnotherParameterAndTypeAtOnce_ItsDataColourIsKeptAcrossARestart()
     {
         string restart = HostSession.ReturningUser();
         using (var host = Gauges(HostSession.ReturningUser()))
         {
-            host.Send("tap EDIT");
-            host.Expect("Customize");
-            host.Send("tap editicon.png#1");
-            host.Expect("[ KPH ]");
-            host.Send("tap KPH");
+            // The RPM graph follows the vehicle's speed once its parameter is Vehicle Speed.
+            Customize(host, 3);
+            host.Send("tap RPM#1");
+            host.Expect("[ Vehicle Speed ]");
+            host.Send("tap Vehicle Speed");
+            host.Send("speed 100");
+            ChartNewest(host, "62");
+            // Turned digital, with a yellow reading, it shows so at once.
+            Customize(host, 3);
+            host.Send("tap DIGITAL");
+            host.Send("tap Data Color");
+            host.Send("tap Yellow");
+            host.Expect("(*) Yellow");
             host.Send("tap DONE");
-            host.Expect("0 KPH");
-            host.Send("tap EDIT");
-            host.Expect("Customize");
-            host.Send("tap trash.png");
-            host.Expect("Are you sure you want to delete this gauge?");
-            host.Send("tap Yes");
-            host.Send("tap DONE");
-            Assert.DoesNotContain("Eng Coolant Temp", host.Expect("[ EDIT ]"));
+            var screen = host.Expect("[ EDIT ]");
+            Assert.Contains("Vehicle Speed\n62 MPH\nEng Coolant Temp", screen);
             File.Copy(Path.Combine(host.DataFolder, "AppData", "Preferences.json"), Path.Combine(restart, "AppData", "Preferences.json"), true);
         }
 
         using var restarted = Gauges(restart);
-        var screen = restarted.Expect("0 KPH");
-        Assert.DoesNotContain("Eng Coolant Temp", screen);
+        Customize(restarted, 3);
+        restarted.Send("tap Data Color");
+        restarted.Expect("(*) Yellow");
     }
 
     [Fact]
