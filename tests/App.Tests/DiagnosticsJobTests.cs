@@ -124,7 +124,7 @@ public class DiagnosticsJobTests
     }
 
     [Fact]
-    public void Job35_AGraphTakesAnotherParameterAndTypeAtOnce_ItsDataColourIsKeptAcrossARestart()
+    public void Job35_AGraphTakesAnotherParameter_ADialTurnsDigitalAtOnce_ItsColourAndADeletionAreKeptAcrossARestart()
     {
         string restart = HostSession.ReturningUser();
         using (var host = Gauges(HostSession.ReturningUser()))
@@ -136,20 +136,27 @@ public class DiagnosticsJobTests
             host.Send("tap Vehicle Speed");
             host.Send("speed 100");
             ChartNewest(host, "62");
-            // Turned digital, with a yellow reading, it shows so at once.
-            Customize(host, 3);
+            // The RPM dial turned digital, with a yellow reading, shows so at once.
+            Customize(host, 2);
             host.Send("tap DIGITAL");
             host.Send("tap Data Color");
             host.Send("tap Yellow");
             host.Expect("(*) Yellow");
             host.Send("tap DONE");
-            var screen = host.Expect("[ EDIT ]");
-            Assert.Contains("Vehicle Speed\n62 MPH\nEng Coolant Temp", screen);
+            Assert.Contains("Engine RPM\n750 RPM\n", host.Expect("[ EDIT ]"));
+            host.Send("tap EDIT");
+            host.Expect("Customize");
+            host.Send("tap trash.png");
+            host.Expect("Are you sure you want to delete this gauge?");
+            host.Send("tap Yes");
+            host.Send("tap DONE");
+            Assert.DoesNotContain("Eng Coolant Temp", host.Expect("[ EDIT ]"));
             File.Copy(Path.Combine(host.DataFolder, "AppData", "Preferences.json"), Path.Combine(restart, "AppData", "Preferences.json"), true);
         }
 
         using var restarted = Gauges(restart);
-        Customize(restarted, 3);
+        Assert.DoesNotContain("Eng Coolant Temp", restarted.Expect("Engine RPM\n750 RPM\n"));
+        Customize(restarted, 2);
         restarted.Send("tap Data Color");
         restarted.Expect("(*) Yellow");
     }
