@@ -138,13 +138,13 @@ public class DfuTarget : StandInPeripheral, IPeripheral
                 return;
             }
             _restarted = true;
-        }
-        if (_imageSize > 0 && _executed == _imageSize)
-        {
-            _plx.BleVersion = _version;
+            if (_imageSize > 0 && _executed == _imageSize)
+            {
+                _plx.BleVersion = _version;
+            }
+            BleRadio.Replace(this, _plx);
         }
         _status.OnNext(ConnectionState.Disconnected);
-        BleRadio.Replace(this, _plx);
     }
 
 

@@ -529,10 +529,10 @@ public class BleCentral : IBleCentral
                 dfu.Start(null, tempFilename, progressCallback, error, commandCallback, finished);
             }
             await ended.Task;
-            // The target restarts as the PLX.
+            // The target restarts as the PLX: that PLX is taken, never the target.
             Disconnect();
             until = DateTime.UtcNow.AddSeconds(30);
-            await GetConnectedDevice(plxName, _ => DateTime.UtcNow < until);
+            await GetConnectedDevice(plxName, _ => DateTime.UtcNow < until, result => result.Peripheral.Name == plxName ? result : null);
         }
         _dfu = null;
         finishedCallback?.Invoke();
