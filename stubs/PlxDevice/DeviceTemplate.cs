@@ -40,6 +40,10 @@ public static class DeviceTemplate
                 ? BitConverter.GetBytes(float.Parse(real.Value, CultureInfo.InvariantCulture))
                 : BitConverter.GetBytes(int.Parse((string)word.Attribute("int")!, CultureInfo.InvariantCulture));
             module.SetMemory(extension, address, value);
+            if (extension == Phaser_Types.ext.WiFi_Socket)
+            {
+                module.SettingDefaults[address] = value;
+            }
         }
     }
 

@@ -112,6 +112,12 @@ public class PcpModule
     /// </summary>
     public TimeSpan RegenTime { get; set; } = TimeSpan.FromMinutes(30);
 
+    /// <summary>
+    /// The feature settings' start values (WiFi_Socket word index, value), the template's: a new
+    /// calibration puts them back.
+    /// </summary>
+    public Dictionary<uint, byte[]> SettingDefaults { get; } = new();
+
     DateTime? _regenStart;
     Timer _regenWatch;
 

@@ -311,6 +311,15 @@ public class PcpStation
                 Info.FirmwareVersion[station] = version;
                 break;
             case ext.EEPROM:
+                if (version != Info.CalibrationVersion[station])
+                {
+                    // A new calibration: the feature settings start over from its defaults.
+                    _memories.Remove(ext.WiFi_Socket);
+                    foreach (var (address, value) in _module.SettingDefaults)
+                    {
+                        Memory(ext.WiFi_Socket).Write(address * Unit(ext.WiFi_Socket), value);
+                    }
+                }
                 Info.CalibrationVersion[station] = version;
                 break;
             case ext.FPGA:
