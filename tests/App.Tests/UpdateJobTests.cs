@@ -28,37 +28,34 @@ public class UpdateJobTests
     public void Job47_SettingsChangedBeforeTheUpdate_AreBackAfterIt()
     {
         using var host = new HostSession(HostSession.ReturningUser(), true, "--aux");
-        host.Expect("[ Tire Size ]", 30);
-        host.Send("tap Tire Size");
-        host.Expect("33.0 in");
-        for (int tenths = 331; tenths <= 345; tenths++)
-        {
-            host.Send("tap +");
-            host.Expect($"{tenths / 10}.{tenths % 10} in");
-        }
-        foreach (var (command, expect) in new[] { ("tap UPDATE TIRE SIZE", "Modification Was Successful"), ("tap OK", "[ UPDATE TIRE SIZE ]"), ("tap HOME", "[ Axle Lock ]"),
-            ("tap Axle Lock", "WARNING"), ("tap OK", "[ DISABLED ] (selected)"), ("tap ENABLED", "[ Update ]"), ("tap Update", "[ Axle Lock ]"), ("tap menu_icon_white.png", "[ CHECK FOR UPDATES ]") })
+        void Do(string command, string expect, int seconds = 20)
         {
             host.Send(command);
-            host.Expect(expect);
+            host.Expect(expect, seconds);
         }
+        host.Expect("[ Tire Size ]", 30);
+        Do("tap Tire Size", "33.0 in");
+        for (int tenths = 331; tenths <= 345; tenths++)
+        {
+            Do("tap +", $"{tenths / 10}.{tenths % 10} in");
+        }
+        Do("tap UPDATE TIRE SIZE", "Modification Was Successful");
+        Do("tap OK", "[ UPDATE TIRE SIZE ]");
+        Do("tap HOME", "[ Axle Lock ]");
+        Do("tap Axle Lock", "WARNING");
+        Do("tap OK", "[ DISABLED ] (selected)");
+        Do("tap ENABLED", "[ Update ]");
+        Do("tap Update", "[ Axle Lock ]");
+        Do("tap menu_icon_white.png", "[ CHECK FOR UPDATES ]");
 
-        host.Send("tap CHECK FOR UPDATES");
-        host.Expect("Turn the ignition off", 180);
-        host.Send("key off");
-        host.Expect("Turn the ignition on", 30);
-        host.Send("key on");
-        host.Expect("[ Back ]", 60);
-        host.Send("tap Back");
-        host.Expect("[ Axle Lock ]", 60);
+        Do("tap CHECK FOR UPDATES", "Turn the ignition off", 180);
+        Do("key off", "Turn the ignition on", 30);
+        Do("key on", "[ Back ]", 60);
+        Do("tap Back", "[ Axle Lock ]", 60);
 
-        host.Send("tap Tire Size");
-        host.Expect("34.5 in", 30);
-        host.Send("tap HOME");
-        host.Expect("[ Axle Lock ]");
-        host.Send("tap Axle Lock");
-        host.Expect("WARNING");
-        host.Send("tap OK");
-        host.Expect("[ ENABLED ] (selected)", 30);
+        Do("tap Tire Size", "34.5 in", 30);
+        Do("tap HOME", "[ Axle Lock ]");
+        Do("tap Axle Lock", "WARNING");
+        Do("tap OK", "[ ENABLED ] (selected)", 30);
     }
 }
