@@ -142,9 +142,9 @@ public class DfuTarget : StandInPeripheral, IPeripheral
             {
                 _plx.BleVersion = _version;
             }
+            _status.OnNext(ConnectionState.Disconnected);
             BleRadio.Replace(this, _plx);
         }
-        _status.OnNext(ConnectionState.Disconnected);
     }
 
 
