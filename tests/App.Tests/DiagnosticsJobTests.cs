@@ -119,6 +119,9 @@ public class DiagnosticsJobTests
         host.Send("rpm 2400");
         host.Expect("2,400 RPM");
         int at2400 = ChartNewest(host, "2400");
+        // The RPM dial's canvas draws its ticks, labels and arc.
+        using (var dial = SkiaSharp.SKBitmap.Decode(Path.Combine(host.DataFolder, "AppData", "CircularProgressBar-1.png")))
+            Assert.Contains(dial.Pixels, pixel => pixel.Alpha != 0);
         host.Send("rpm 1700");
         Assert.True(ChartNewest(host, "1700") > at2400);
     }
