@@ -60,8 +60,11 @@ namespace Parallax.Models
                         {
                             Feature axleStock = Feature.FeatureList["AxleStock"];
 
-                            axleRatios.Add(await axleStock.ReadFloat());
-                            axleRatios.Add(await axleMod.ReadFloat());
+                            float stock = await axleStock.ReadFloat();
+                            float mod = await axleMod.ReadFloat();
+
+                            axleRatios.Add(stock);
+                            axleRatios.Add(mod);
                         }
                         else
                         {
@@ -104,8 +107,8 @@ namespace Parallax.Models
                     if (Feature.FeatureList.ContainsKey("AxleStock") == false)
                     {
                         // Thousandths in big-endian byte order to match the integer read path; for
-                        // example 3.73 becomes 3730, and float rounding can yield 3729.
-                        int value = (int)(Mod * 1000.0f);
+                        // example 3.73 becomes 3730, rounded to the nearest thousandth.
+                        int value = (int)Math.Round(Mod * 1000.0f);
 
                         byte[] temp = BitConverter.GetBytes(value);
                         Array.Reverse(temp);
