@@ -440,7 +440,14 @@ namespace Parallax.Models
                                     if (_featureList.ContainsKey(alias))
                                     {
                                         feature = _featureList[alias];
-                                        feature.WriteIDAddress = address;
+                                        if (name.Contains("read"))
+                                        {
+                                            feature.ReadIDAddress = address;
+                                        }
+                                        else
+                                        {
+                                            feature.WriteIDAddress = address;
+                                        }
                                         // The IDs are fetched only once both halves are known.
                                         // Whichever entry comes second triggers the fetch.
                                         if (feature.ReadIDAddress != 0 && feature.WriteIDAddress != 0)
@@ -451,8 +458,8 @@ namespace Parallax.Models
                                     }
                                     else
                                     {
-                                        feature.Minimum = (float)Double.Parse(item.InterfaceValues.Minimum);
-                                        feature.Maximum = (float)Double.Parse(item.InterfaceValues.Maximum);
+                                        feature.Minimum = (float)Double.Parse(item.InterfaceValues.Minimum, System.Globalization.CultureInfo.InvariantCulture);
+                                        feature.Maximum = (float)Double.Parse(item.InterfaceValues.Maximum, System.Globalization.CultureInfo.InvariantCulture);
                                         feature.Step = (int)item.Configuration.AdjustmentIncrement.Minor;
                                         if (name.Contains("read"))
                                         {
@@ -507,8 +514,8 @@ namespace Parallax.Models
                                         feature.BitMask = (int)Math.Pow(2, item.MemoryInfo.BitMask.StartBit);
                                     }
 
-                                    feature.Minimum = (float)Double.Parse(item.Configuration.ValidValues.Minimum);
-                                    feature.Maximum = (float)Double.Parse(item.Configuration.ValidValues.Maximum);
+                                    feature.Minimum = (float)Double.Parse(item.Configuration.ValidValues.Minimum, System.Globalization.CultureInfo.InvariantCulture);
+                                    feature.Maximum = (float)Double.Parse(item.Configuration.ValidValues.Maximum, System.Globalization.CultureInfo.InvariantCulture);
 
                                     if (item.MemoryInfo.DataType != null)
                                     {
@@ -740,7 +747,7 @@ namespace Parallax.Models
         /// <summary>
         /// An enable of 0 clears every recall bit and 1 sets every one, keeping the other bits from
         /// the saved words. Any other value is written as given. Only the first feature's address
-        /// is written, and only when the list has one to three entries.
+        /// is written, and only when the list has one to four entries.
         /// </summary>
         public static async Task<bool> WriteRecallFeatures(int enable)
         {
@@ -769,7 +776,7 @@ namespace Parallax.Models
                 enable = savedFeatures | enableAll;
             }
 
-            if (RecallFeatureList.Count > 0 && RecallFeatureList.Count < 4)
+            if (RecallFeatureList.Count > 0 && RecallFeatureList.Count <= 4)
             {
                 Feature feature = RecallFeatureList[0];
                 byte[] value = BitConverter.GetBytes(enable);
@@ -1264,6 +1271,7 @@ namespace Parallax.Models
                         status = await Parallax.UploadInt(ext.PCP_Dyno_Command, 0);
                         if ((status != (int)interface_status.Command_Success &&
                              status != (int)interface_status.Write_Success &&
+                             status != (int)interface_status.Read_Complete &&
                              status != (int)interface_status.Read_Cancelled)
                             || status == -1)
                         {
