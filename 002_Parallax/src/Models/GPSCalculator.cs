@@ -17,9 +17,9 @@ public class GPSCalculator
 		// Time is in hours so that miles divided by it gives mph; for example, 0.01 mi in 36 s
 		// (0.01 h) gives 1 mph.
 		time = (newLatLong.Timestamp - _previousLatLong.Timestamp).TotalHours;
-		// An unmoved fix, zero elapsed time or accuracy worse than 10 repeats the last speed
-		// without replacing the stored fix.
-		if ((newLatLong.Latitude == _previousLatLong.Latitude && newLatLong.Longitude == _previousLatLong.Longitude) || (time == 0) || (newLatLong.Accuracy.Value > 10)) {
+		// An unmoved fix, zero elapsed time or an accuracy that is missing or worse than 10
+		// repeats the last speed without replacing the stored fix.
+		if ((newLatLong.Latitude == _previousLatLong.Latitude && newLatLong.Longitude == _previousLatLong.Longitude) || (time == 0) || (newLatLong.Accuracy == null || newLatLong.Accuracy.Value > 10)) {
 			return _previousSpeed;
 		}
 		distance = _previousLatLong.CalculateDistance(newLatLong,DistanceUnits.Miles);
