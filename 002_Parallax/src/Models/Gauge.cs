@@ -73,7 +73,7 @@ namespace Parallax.Models
                     mode1 = pid.CAN.ValueByteArray[1];
                     // A two-byte ID is used only when the PID has a CAN value. The length byte
                     // then becomes 3, and the second ID byte fills slot 7.
-                    if (pid.ID.Length > 1)
+                    if (pid.ID.Length > 4)
                     {
                         length = 0x03;
                         id = pid.IDBytes[0];
