@@ -52,6 +52,8 @@ namespace Parallax.Models
                     Data = new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x80, 0x01 }
                 };
 
+                bool requestEchoSeen = false;
+
                 // Handler return values: -1 ends the exchange; 0 keeps waiting for more frames.
                 // Timeout is 5000.
                 if (!BleCentral.Instance.SendReceive((CANMessage canMessage) =>
@@ -62,6 +64,13 @@ namespace Parallax.Models
                         BleCentral.Instance.StatusMessage = "Error processing read Start Stop can message: " + canMessage.Error;
                         callback(Results.Error);
                         return -1;
+                    }
+
+                    // The first copy of our own request echoed on the bus is not the reply.
+                    if (!requestEchoSeen && canMessage.Compare(0x137, new byte[] { 0, 0, 0, 0, 0, 0, 0, 0x80 }))
+                    {
+                        requestEchoSeen = true;
+                        return 0;
                     }
 
                     // The reply frame reuses ID 0x137 with the first six data bytes zero. Bit 0 of
