@@ -590,6 +590,10 @@ public class AutoTireAdjustViewModel : BaseViewModel {
                 } else if (tireSizeList.Count == 1) {
                     TireSize = (float)tireSizeList[0];
                 }
+            } else {
+                await Instance.MessageBoxAsync("Error", "Unable to read the current tire size from the vehicle.");
+
+                return;
             }
         }
 
@@ -623,9 +627,9 @@ public class AutoTireAdjustViewModel : BaseViewModel {
                         var seconds = ts.TotalSeconds;
 
                         if (seconds > 60) {
-                            _requiredRatioCount -= 3;
+                            _requiredRatioCount = Math.Max(_requiredRatioCount - 3, 1f);
                         } else if (seconds > 20) {
-                            _requiredRatioCount -= 1.0f;
+                            _requiredRatioCount = Math.Max(_requiredRatioCount - 1.0f, 1f);
                         }
 
                         StatusMessage = $"Required count: {_requiredRatioCount}";
