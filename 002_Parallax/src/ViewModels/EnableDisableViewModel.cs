@@ -125,9 +125,15 @@ namespace Parallax.ViewModels
 							{
 								await MainPageViewModel.Instance.SetBusyWithWait(true);
 
-								bool enabledDisableStatus = await ReadFeatureEnabledDisabledStatus();
+								try
+								{
+									bool enabledDisableStatus = await ReadFeatureEnabledDisabledStatus();
 
-								EnabledDisabled = enabledDisableStatus ? "ENABLED" : "DISABLED";
+									EnabledDisabled = enabledDisableStatus ? "ENABLED" : "DISABLED";
+								}
+								catch (Exception)
+								{
+								}
 							}
 						}
 
@@ -180,7 +186,13 @@ namespace Parallax.ViewModels
 						{
 							if ((WriteFeatureEnabledDisabledStatus != null) && (MainPageViewModel.Instance != null))
 							{
-								await WriteFeatureEnabledDisabledStatus(EnabledDisabled.Equals("ENABLED"));
+								try
+								{
+									await WriteFeatureEnabledDisabledStatus(EnabledDisabled.Equals("ENABLED"));
+								}
+								catch (Exception)
+								{
+								}
 							}
 						}
 
