@@ -1360,7 +1360,7 @@ namespace Parallax.ViewModels
             {
                 if (_addEditDoneCommand == null)
                 {
-                    _addEditDoneCommand = new Command<PID>((pid) =>
+                    _addEditDoneCommand = new Command<PID>(async (pid) =>
                     {
                         AddModeIsVisible = false;
                         EditModeIsVisible = false;
@@ -1372,7 +1372,8 @@ namespace Parallax.ViewModels
                         // persist gauges
                         SaveGauges();
 
-                        StartDaqing();
+                        await StopDaqing();
+                        await StartDaqing();
 
                         SelectedGauge = null;
                     });
