@@ -299,7 +299,7 @@ namespace Parallax.ViewModels
                     }
                     // The clamped value is written back to the entry, but MaxCruiseSpeed is not
                     // changed on this path.
-                    entry.Text = value.ToString();
+                    entry.Text = (MaxCruiseUnitsSetting.Equals("MIFT") ? value : (int)Math.Round(value * 1.60934, 0)).ToString();
                     entry.Focus();
                 }
                 else
