@@ -22,6 +22,8 @@ namespace Parallax.ViewModels
 
         private object _powerLevelReadLocker = new object();
         private bool _readingPowerLevel = false;
+        private int _levelWritesPending = 0;
+        private bool _levelWriteWasBusy = false;
 
         #region Main Screen
 
@@ -81,9 +83,9 @@ namespace Parallax.ViewModels
         public async Task RefreshPowerLevel()
         {
             // This lock only guards the flag check, so a second call made while a read is in
-            // progress returns at once instead of reading in parallel. The flag is cleared after
-            // the finally block, so an exception thrown inside the try leaves it set and blocks
-            // later refreshes.
+            // progress returns at once instead of reading in parallel. The flag is cleared in
+            // the finally block, so an exception thrown inside the try does not block later
+            // refreshes.
             lock (_powerLevelReadLocker)
             {
                 // Return if already reading power level
@@ -181,19 +183,18 @@ namespace Parallax.ViewModels
                 }
 
                 RefreshPowerLevelIsChecked();
-
-                // This runs only on the success path. If a read throws, the busy indicator set
-                // above stays on.
-                MainPageViewModel.Instance.BusyIndicator = false;
             }
             finally
             {
                 PowerLevelList.SuppressNotification = false;
-            }
 
-            lock (_powerLevelReadLocker)
-            {
-                _readingPowerLevel = false;
+                // This also runs when a read throws, so the busy indicator set above is cleared.
+                MainPageViewModel.Instance.BusyIndicator = false;
+
+                lock (_powerLevelReadLocker)
+                {
+                    _readingPowerLevel = false;
+                }
             }
         }
 
@@ -226,14 +227,22 @@ namespace Parallax.ViewModels
                     if (PowerLevelWrite != null)
                     {
                         // The write runs in the background and is not awaited. Fast repeated
-                        // changes can start writes that overlap, and each one restores the busy
-                        // state it saw when it started.
+                        // changes can start writes that overlap; the busy state seen before the
+                        // first of them is restored when the last one ends.
                         Task.Run(async () =>
                         {
-                            var wasBusy = MainPageViewModel.Instance.BusyIndicator;
+                            lock (_powerLevelReadLocker)
+                            {
+                                if (_levelWritesPending++ == 0)
+                                    _levelWriteWasBusy = MainPageViewModel.Instance.BusyIndicator;
+                            }
                             MainPageViewModel.Instance.BusyIndicator = true;
                             await PowerLevelWrite.WriteInt(_level, true, 0);
-                            MainPageViewModel.Instance.BusyIndicator = wasBusy;
+                            lock (_powerLevelReadLocker)
+                            {
+                                if (--_levelWritesPending == 0)
+                                    MainPageViewModel.Instance.BusyIndicator = _levelWriteWasBusy;
+                            }
                         });
                     }
 
@@ -1414,12 +1423,13 @@ namespace Parallax.ViewModels
                                     // The six-entry address list is indexed by the tapped row's
                                     // Value, so this path expects 0..5; the rows from APP-only
                                     // mode carry Values 6 and 7.
+                                    APPLevel = Feature.FeatureList["APP"];
                                     APPLevel.EEPROMAddress = APPLevel.APPLevelAddressList[powerLevel];
                                     var level = await APPLevel.ReadInt(true, 0);
-                                    // A raw level outside 0..8 is reported to analytics and
+                                    // A raw level outside 0..7 is reported to analytics and
                                     // treated as 0 so the optionList lookup below cannot go out of
-                                    // range.
-                                    if (level < 0 || level >= optionList.Count)
+                                    // range or reach the CANCEL entry.
+                                    if (level < 0 || level >= optionList.Count - 1)
                                     {
                                         MainPageViewModel.Instance.AnalyticsTrackEvent("Bad APP Level", new Dictionary<string, string> { { "Bad APP Level", $"{level}" } });
                                         level = 0;
@@ -1433,7 +1443,7 @@ namespace Parallax.ViewModels
                                     selectedOptionIndex = int.Parse(optionList[Math.Max(level, 0)].Value);
                                     // This clamps to Count, not Count - 1, so it bounds the index
                                     // at 9 rather than to a valid item; with raw levels limited to
-                                    // 0..8 it never changes the value, because the Values top out
+                                    // 0..7 it never changes the value, because the Values top out
                                     // at 7.
                                     selectedOptionIndex = Math.Min(optionList.Count, selectedOptionIndex);
                                 }
@@ -1456,6 +1466,8 @@ namespace Parallax.ViewModels
                                             // address set on the line before.
                                             var bytes = BitConverter.GetBytes(sensitivityLevel);
                                             await APPLevel.WriteBytes(bytes, true);
+                                            if (_levels != null && powerLevel < _levels.Count)
+                                                _levels[powerLevel] = sensitivityLevel;
                                             UpdateAPPLevelDisplay(powerLevel, sensitivityLevel);
                                         });
                                         // This reads 'level', the command argument, not the value
