@@ -375,7 +375,7 @@ namespace Parallax.ViewModels
                             val = max;
                         }
 
-                        entry.Text = val.ToString();
+                        entry.Text = (SpeedLimiterUnitsSetting.Equals("MIFT") ? val : (int)Math.Round(val * 1.60934, 0)).ToString();
                         entry.Focus();
                     }
                 else
