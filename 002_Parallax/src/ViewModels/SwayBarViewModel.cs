@@ -46,8 +46,7 @@ namespace Parallax.ViewModels
         }
 
         /// <summary>
-        /// Changed by the switch command without writing to the vehicle; WriteSwayBar sends the
-        /// change.
+        /// Changed by the switch command, which then calls WriteSwayBar to send the change.
         /// </summary>
         private bool _swayBar { get; set; }
 
@@ -57,9 +56,10 @@ namespace Parallax.ViewModels
             {
                 return new Command(() =>
                 {
-                    // Toggling changes only the local state; nothing here calls WriteSwayBar.
+                    // Toggling changes the local state and then writes it to the vehicle.
                     _swayBar = !_swayBar;
                     SafePropertyChanged("SwayBarIsToggled");
+                    WriteSwayBar();
                 });
             }
         }
