@@ -726,7 +726,7 @@ public class TPMSEnabledViewModel : BaseViewModel
             // write TPMS Enabled settings              
             CANMessage message2 = new CANMessage               {
                 ID = 0x620, Data = [0x21, screenSettings,
-                    screenSettings, screenSettings, screenSettings,
+                    tpmsEnabledReplyMessage[5], tpmsEnabledReplyMessage[6], tpmsEnabledReplyMessage[7],
                     tpmsEnabledReplyMessage[8], tpmsEnabledReplyMessage[9],
                     tpmsEnabledReplyMessage[10], 0x01] };
 
