@@ -152,7 +152,7 @@ namespace Parallax.ViewModels
                     // Does nothing before a level is chosen; a null curve name would throw in
                     // ContainsKey.
                     if (this.ThrottleSensitivityView != null && _levelEntries != null 
-                        && _levelEntries.ContainsKey(this.ThrottleCurveName))
+                        && this.ThrottleCurveName != null && _levelEntries.ContainsKey(this.ThrottleCurveName))
                     {
                         _levelEntries[this.ThrottleCurveName] = ThrottleSensitivityView.Entries;
                         MainPageViewModel.Instance.MessageBox("INFORMATION", $"{this.ThrottleCurveName} throttle curve has been updated.");
