@@ -12,7 +12,7 @@ namespace Parallax.Views;
 public partial class CircularProgressBar : ContentView
 {
     public static readonly BindableProperty ProgressProperty =
-        BindableProperty.Create(nameof(Progress), typeof(double), typeof(CircularProgressBar), default(double), propertyChanged: OnProgressPropertyChanged, defaultBindingMode: BindingMode.TwoWay);
+        BindableProperty.Create(nameof(Progress), typeof(double), typeof(CircularProgressBar), default(double), propertyChanged: OnProgressPropertyChanged, defaultBindingMode: BindingMode.TwoWay, coerceValue: (bindable, value) => Math.Max(0d, Math.Min(100d, (double)value)));
 
     public static readonly BindableProperty ColorProperty =
         BindableProperty.Create(nameof(Color), typeof(Color), typeof(CircularProgressBar), Color.FromArgb("#00000000"), propertyChanged: OnColorPropertyChanged, defaultBindingMode: BindingMode.TwoWay);
@@ -98,6 +98,7 @@ public partial class CircularProgressBar : ContentView
     {
         CircularProgressBar progressBar = (CircularProgressBar)bindable;
         // Resetting _easing restarts the interpolation from _currentProgress.
+        progressBar._currentProgress = progressBar._value;
         progressBar._easing = 0;
         progressBar?.canvas?.InvalidateSurface();
     }
