@@ -268,8 +268,8 @@ namespace Parallax.Views
         -webkit-tap-highlight-color: rgba(255, 255, 255, 0);
       }}
       #chartContainer {{
-        width: 100%%;
-        height: 100%%;
+        width: 100%;
+        height: 100%;
         position: absolute;
         left: 0px;
         top: 0px;
