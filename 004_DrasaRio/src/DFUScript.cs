@@ -198,6 +198,13 @@ namespace DrasaRio
                         StatusMessage = "EXT_ERROR_FW_VERSION_FAILURE";
                         finishedCallback?.Invoke();
                     }
+                    else if (!success)
+                    {
+                        errorCallback?.Invoke(-1);
+                        UpdateInProgress = false;
+                        StatusMessage = "Init Packet failed";
+                        finishedCallback?.Invoke();
+                    }
                     else
                     {
                         StatusMessage = "Init Packet Sent";
@@ -207,12 +214,14 @@ namespace DrasaRio
                             if (!b)
                             {
                                 errorCallback?.Invoke(-1);
+                                UpdateInProgress = false;
                             }
                             else
                             {
                                 UpdateInProgress = false;
                                 StatusMessage = "Firmware Sent";
                             }
+                            finishedCallback?.Invoke();
                         });
                     }
                 });
@@ -522,6 +531,7 @@ namespace DrasaRio
                                                     else
                                                     {
                                                         StatusMessage = "CRC does not match! Max retries exceeded.";
+                                                        callback(false);
                                                     }
                                                 }
                                             });

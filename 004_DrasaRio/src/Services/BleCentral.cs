@@ -492,15 +492,7 @@ public class BleCentral : IBleCentral
         string plxName = _peripheral.Name;
         // true: the image was sent or refused (the script then calls finished); false: failed.
         var ended = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-        var dfu = _dfu = new DFUScript(status =>
-            {
-                StatusMessage = status;
-                // The script calls no finished callback after the image.
-                if (status == "Firmware Sent")
-                {
-                    ended.TrySetResult(true);
-                }
-            },
+        var dfu = _dfu = new DFUScript(status => StatusMessage = status,
             (service, characteristic, bytes, withResponse, written) => _peripheral.WriteCharacteristic(service, characteristic, bytes, withResponse)
                 .Subscribe(_ => written(characteristic), ex => written(ex.ToString())),
             (seconds, then) => Task.Delay(TimeSpan.FromSeconds(seconds)).ContinueWith(_ => then()),
