@@ -60,13 +60,14 @@ namespace DrasaRio
                 }
             }
             } catch (Exception ex) {
-                // Any exception is only logged, and the method still falls through to return true.
+                // Any exception is logged and the permissions are reported as not granted.
                 System.Console.WriteLine("Permissions exception: " + ex.Message);
+                return false;
             }
 
 
-            // Outside check-only mode the result is always true; it is reached only once the loops
-            // end or an exception has been caught.
+            // Outside check-only mode the result is true; it is reached only once the loops
+            // end.
             return true;
         }
 
