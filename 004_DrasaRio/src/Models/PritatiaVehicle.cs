@@ -328,12 +328,13 @@ namespace DrasaRio.Models
 		{
             bool success = false;
 
-			// Returns true only when DAQ was not running. Stopping an active DAQ returns false.
+			// Returns true whether or not DAQ was running.
 			if(_isDaqing)
 			{
 				await _zeusDevice.OpenBlockCAN(false);
 				_processDAQMessage = null;
 				_isDaqing = false;
+				success = true;
 
                 await Task.Delay(200);
             }
