@@ -20,7 +20,7 @@ namespace SelveZa
     [Activity(Theme = "@style/Maui.SplashTheme", MainLauncher = true, LaunchMode = LaunchMode.SingleTop, ConfigurationChanges = ConfigChanges.ScreenSize | ConfigChanges.Orientation | ConfigChanges.UiMode | ConfigChanges.ScreenLayout | ConfigChanges.SmallestScreenSize | ConfigChanges.Density)]
     [Android.App.IntentFilter(new string[] { "android.hardware.usb.action.USB_DEVICE_ATTACHED" })]
     [Android.App.IntentFilter(new string[] { "android.hardware.usb.action.USB_DEVICE_DETACHED" })]
-    public class MainActivity : AndroidX.AppCompat.App.AppCompatActivity
+    public class MainActivity : Microsoft.Maui.MauiAppCompatActivity
     {
 
     }
