@@ -242,7 +242,7 @@ namespace DrasaRio.Models
         }
 
         /// <summary>
-        /// Returns true only if daqing was not running.
+        /// Returns true whether or not daqing was running.
         /// </summary>
         public async Task<bool> StopCANDaqing()
         {
@@ -250,6 +250,7 @@ namespace DrasaRio.Models
             if (_isDaqing)
             {
                 _isDaqing = false;
+                returnValue = true;
             }
             else
             {
