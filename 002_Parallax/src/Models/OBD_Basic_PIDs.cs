@@ -247,7 +247,7 @@ namespace Parallax.Models
         {
             get
             {
-                return Convert.ToSingle(ValueString);
+                return Convert.ToSingle(ValueString, System.Globalization.CultureInfo.InvariantCulture);
             }
         }
 
