@@ -407,7 +407,8 @@ namespace DrasaRio.Models
 
         /// <summary>
         /// If the index is out of range or the text does not parse, returns zero converted to T.
-        /// For string this gives "0", not null. float parsing follows the current culture.
+        /// For string this gives "0", not null. float parsing takes a dot as the decimal point
+        /// whatever the phone's culture.
         /// </summary>
         public T FieldData<T>(int index)
         {
@@ -433,7 +434,7 @@ namespace DrasaRio.Models
                 else if (typeof(T) == typeof(float))
                 {
                     float value = 0;
-                    if (float.TryParse(valueString, out value))
+                    if (float.TryParse(valueString, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out value))
                     {
                         return (T)Convert.ChangeType(value, typeof(T));
                     }
