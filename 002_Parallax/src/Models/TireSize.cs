@@ -98,8 +98,11 @@ namespace Parallax.Models
                         {
                             var stockTire = Feature.FeatureList["TireSizeStock"];
 
-                            returnValue.Add(await stockTire.ReadFloat(true));
-                            returnValue.Add(await modTire.ReadFloat(true));
+                            float stock = await stockTire.ReadFloat(true);
+                            float mod = await modTire.ReadFloat(true);
+
+                            returnValue.Add(stock);
+                            returnValue.Add(mod);
                         }
                         else
                         {
