@@ -39,8 +39,8 @@ namespace Parallax.Models
             bool result = false;
             if (Feature.FeatureList.ContainsKey("TransferCase")) {
                 Feature feature = Feature.FeatureList["TransferCase"];
-                // Scaled by 1000 and truncated toward zero, so 2.5 becomes 2500.
-                int temp = (int)(value * 1000.0f);
+                // Scaled by 1000 and rounded to the nearest thousandth, so 2.5 becomes 2500.
+                int temp = (int)Math.Round(value * 1000.0f);
                 byte[] data = BitConverter.GetBytes(temp);
                 // BitConverter uses host byte order (little-endian here), so the reverse sends
                 // big-endian: 2500 goes out as 00 00 09 C4.
