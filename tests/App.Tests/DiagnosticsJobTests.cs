@@ -4,7 +4,7 @@ using Xunit;
 namespace App.Tests;
 
 /// <summary>
-/// Jobs 30-36 (diagnostics and gauges), each from the program's start in the host example, typed as
+/// Diagnostics and gauges, each from the program's start in the host example, typed as
 /// a user would, over the stand-in PLX module and its vehicle.
 /// </summary>
 public class DiagnosticsJobTests
@@ -28,7 +28,7 @@ public class DiagnosticsJobTests
     }
 
     [Fact]
-    public void Job30_ReadTroubleCodesListsTheHeldCodesUnderTheirGroup()
+    public void ReadTroubleCodesListsTheHeldCodesUnderTheirGroup()
     {
         using var host = Diagnostics();
         host.Send("tap READ TROUBLE CODES");
@@ -47,7 +47,7 @@ public class DiagnosticsJobTests
     }
 
     [Fact]
-    public void Job31_ClearTroubleCodesEmptiesTheList()
+    public void ClearTroubleCodesEmptiesTheList()
     {
         using var host = Diagnostics();
         host.Send("tap CLEAR TROUBLE CODES");
@@ -61,7 +61,7 @@ public class DiagnosticsJobTests
     }
 
     [Fact]
-    public void Job32_EmissionsReadinessShowsEachMonitorsState_AndAClearMakesTheSupportedOnesNotReady()
+    public void EmissionsReadinessShowsEachMonitorsState_AndAClearMakesTheSupportedOnesNotReady()
     {
         using var host = Diagnostics();
         host.Send("tap CHECK EMISSIONS READINESS");
@@ -84,7 +84,7 @@ public class DiagnosticsJobTests
     }
 
     [Fact]
-    public void Job33_ATroubleCodeOpensItsWebHelp()
+    public void ATroubleCodeOpensItsWebHelp()
     {
         using var host = Diagnostics();
         host.Send("tap READ TROUBLE CODES");
@@ -111,7 +111,7 @@ public class DiagnosticsJobTests
     }
 
     [Fact]
-    public void Job34_GaugesShowTheVehiclesSpeedAndRpm_TheGraphItsNewestPoint()
+    public void GaugesShowTheVehiclesSpeedAndRpm_TheGraphItsNewestPoint()
     {
         using var host = Gauges(HostSession.ReturningUser());
         host.Send("speed 100");
@@ -127,7 +127,7 @@ public class DiagnosticsJobTests
     }
 
     [Fact]
-    public void Job35_AGraphTakesAnotherParameter_ADialTurnsDigitalAtOnce_ItsColourAndADeletionAreKeptAcrossARestart()
+    public void AGraphTakesAnotherParameter_ADialTurnsDigitalAtOnce_ItsColourAndADeletionAreKeptAcrossARestart()
     {
         string restart = HostSession.ReturningUser();
         using (var host = Gauges(HostSession.ReturningUser()))
@@ -165,7 +165,7 @@ public class DiagnosticsJobTests
     }
 
     [Fact]
-    public void Job36_RecordTwiceWritesTheDataLogAndSendMailsIt()
+    public void RecordTwiceWritesTheDataLogAndSendMailsIt()
     {
         using var host = Gauges(HostSession.ReturningUser());
         host.Send("tap RECORD");

@@ -3,7 +3,7 @@ using Xunit;
 namespace App.Tests;
 
 /// <summary>
-/// Jobs 9-21, the feature screens over the module's template features, each typed into the host
+/// The feature screens over the module's template features, each typed into the host
 /// example as a returning user would: the screen reads the stand-in module's value, takes a change,
 /// UPDATE writes it, and reopening reads the new value back; then the errors the code handles.
 /// The app is one set of static view models per process (brand fixed at start), so each session is
@@ -36,7 +36,7 @@ public class FeatureJobTests
     }
 
     [Fact]
-    public void Jobs9To11_TireSizeAxleAndTransferCaseReadBackTheirWrites()
+    public void TireSizeAxleAndTransferCaseReadBackTheirWrites()
     {
         using var host = Start();
         Do(host, "tap Tire Size", "33.0 in");
@@ -67,7 +67,7 @@ public class FeatureJobTests
     }
 
     [Fact]
-    public void Jobs12And13_MaxCruiseAndSpeedLimiterReadBackTheirWrites()
+    public void MaxCruiseAndSpeedLimiterReadBackTheirWrites()
     {
         using var host = Start();
         Do(host, "tap Max Cruise", "<: 100>");
@@ -82,7 +82,7 @@ public class FeatureJobTests
     }
 
     [Fact]
-    public void Job14_TpmsEnabledWithItsThresholdsKeepsTheThresholdRow()
+    public void TpmsEnabledWithItsThresholdsKeepsTheThresholdRow()
     {
         using var host = Start();
         var screen = Do(host, "tap TPMS", "PRESSURE THRESHOLD");
@@ -99,7 +99,7 @@ public class FeatureJobTests
     }
 
     [Fact]
-    public void Job15_TurboTimerWritesBothModesAndRefusesATimeOutsideItsRange()
+    public void TurboTimerWritesBothModesAndRefusesATimeOutsideItsRange()
     {
         using var host = Start();
         Do(host, "tap Turbo Timer", "<Time Threshold: 5>");
@@ -115,7 +115,7 @@ public class FeatureJobTests
     }
 
     [Fact]
-    public void Job16_LightingOptionsReadBackEachSetting()
+    public void LightingOptionsReadBackEachSetting()
     {
         using var host = Start();
         Do(host, "tap Lighting Options", "<: NO DAYTIME RUNNING LIGHTS>");
@@ -129,7 +129,7 @@ public class FeatureJobTests
     }
 
     [Fact]
-    public void Jobs17And18_RegenRunsUntilTheBrakeAndThePowerLevelReadsBack()
+    public void RegenRunsUntilTheBrakeAndThePowerLevelReadsBack()
     {
         using var host = Start();
         Do(host, "tap Power Level", "[ POWER LEVEL 3 ]");
@@ -157,7 +157,7 @@ public class FeatureJobTests
     }
 
     [Fact]
-    public void Job19_BoostByGearOnTheDinanBrandReadsBackAGearsBoost()
+    public void BoostByGearOnTheDinanBrandReadsBackAGearsBoost()
     {
         using var host = Start("DINANPCU");
         Do(host, "tap BOOST BY GEAR", "[ Gear 8 ]");
@@ -170,7 +170,7 @@ public class FeatureJobTests
     }
 
     [Fact]
-    public void Job18_FuelSettingsPerLevelOnTheCompBrandReadBack()
+    public void FuelSettingsPerLevelOnTheCompBrandReadBack()
     {
         using var host = Start("COMP");
         // EDIT of power level 2 (after the "Edit" labels of STOCK and levels 1 and 2, and level 1's EDIT).
@@ -191,7 +191,7 @@ public class FeatureJobTests
     }
 
     [Fact]
-    public void Jobs20And21_AToggleReadsBackAndTheStatusTilesReadTheModule()
+    public void AToggleReadsBackAndTheStatusTilesReadTheModule()
     {
         using var host = Start();
         Do(host, "tap Sway Bar", "[ DISABLED ] (selected)");
@@ -211,7 +211,7 @@ public class FeatureJobTests
     }
 
     [Fact]
-    public void Job20_FogHiBeamsOnAModuleWithoutDrlFeaturesReadsBackItsInvertedWrite()
+    public void FogHiBeamsOnAModuleWithoutDrlFeaturesReadsBackItsInvertedWrite()
     {
         using var host = Start("EZX", "[ Fog/Hi Beams ]");
         Do(host, "tap Fog/Hi Beams", "[ ENABLED ] (selected)");

@@ -3,12 +3,12 @@ using Xunit;
 namespace App.Tests;
 
 /// <summary>
-/// Jobs 37-40, the info menu, its help and the analytics, from the program's start in the host example.
+/// The info menu, its help and the analytics, from the program's start in the host example.
 /// </summary>
 public class InfoJobTests
 {
     [Fact]
-    public void Job37_InfoMenuShowsTheModulesVinAndFirmwareAndKeepsAUnitAcrossARestart()
+    public void InfoMenuShowsTheModulesVinAndFirmwareAndKeepsAUnitAcrossARestart()
     {
         string copy = HostSession.NewDataFolder();
         using (var host = new HostSession(HostSession.ReturningUser()))
@@ -37,7 +37,7 @@ public class InfoJobTests
     }
 
     [Fact]
-    public void Job38_AScreensHelpTopicOpensAndCloses()
+    public void AScreensHelpTopicOpensAndCloses()
     {
         using var host = new HostSession(HostSession.ReturningUser());
         host.Expect("[ Turbo Timer ]");
@@ -51,7 +51,7 @@ public class InfoJobTests
     }
 
     [Fact]
-    public void Job39_AppLogsAreSentByEmailAndCleared()
+    public void AppLogsAreSentByEmailAndCleared()
     {
         using var host = new HostSession(HostSession.ReturningUser());
         host.Expect("[ Tire Size ]");
@@ -69,7 +69,7 @@ public class InfoJobTests
     }
 
     [Fact]
-    public void Job40_EventsArePostedAndTheBufferEmptied_KeptWhileTheServerAnswersAnError()
+    public void EventsArePostedAndTheBufferEmptied_KeptWhileTheServerAnswersAnError()
     {
         using var host = new HostSession(HostSession.NewDataFolder(), deviceInRange: false);
         string buffer = Path.Combine(host.DataFolder, ".local", "share", "AnalyticsEvents.txt");

@@ -4,12 +4,12 @@ using Xunit;
 namespace App.Tests;
 
 /// <summary>
-/// Jobs 1-8 of the app, each from the program's start in the host example, typed as a user would.
+/// The app's start, its home screen and its common controls, each from the program's start in the host example, typed as a user would.
 /// </summary>
 public class JobTests
 {
     [Fact]
-    public void Job1_FirstStartShowsTheLicence()
+    public void FirstStartShowsTheLicence()
     {
         using var host = new HostSession(HostSession.NewDataFolder());
         var screen = host.Expect("[ ACCEPT ]");
@@ -17,7 +17,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job2_AcceptStoresItAndStartsTheSearch()
+    public void AcceptStoresItAndStartsTheSearch()
     {
         using (var host = new HostSession(HostSession.NewDataFolder(), deviceInRange: false))
         {
@@ -29,7 +29,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job3_FirstConnectionSavesTheDeviceAndOffersTheUpdate()
+    public void FirstConnectionSavesTheDeviceAndOffersTheUpdate()
     {
         using var host = new HostSession(HostSession.NewDataFolder());
         host.Expect("[ ACCEPT ]");
@@ -41,7 +41,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job4_ReturningUserReadsTheDeviceTemplateAndListsTheTiles()
+    public void ReturningUserReadsTheDeviceTemplateAndListsTheTiles()
     {
         using var host = new HostSession(HostSession.ReturningUser());
         var screen = host.Expect("[ Tire Size ]");
@@ -53,7 +53,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job5_NoDeviceScreen_ForgetDeviceThenDemoModeListsEveryTile()
+    public void NoDeviceScreen_ForgetDeviceThenDemoModeListsEveryTile()
     {
         using var host = new HostSession(HostSession.ReturningUser(), deviceInRange: false);
         host.Expect("[ FORGET DEVICE ]", 30);
@@ -76,7 +76,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job6_HeaderMenuOpensAndClosesTheInfoMenu()
+    public void HeaderMenuOpensAndClosesTheInfoMenu()
     {
         using var host = new HostSession(HostSession.ReturningUser());
         Assert.Contains("(bluetooth_status_on.png)", host.Expect("[ Tire Size ]"));
@@ -87,7 +87,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job7_TileOpensItsScreenAndBackReturnsHome()
+    public void TileOpensItsScreenAndBackReturnsHome()
     {
         using var host = new HostSession(HostSession.ReturningUser());
         host.Expect("[ Gear Ratio ]");
@@ -101,7 +101,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job8_MessageBoxClosesWithOk()
+    public void MessageBoxClosesWithOk()
     {
         using var host = new HostSession(HostSession.NewDataFolder());
         host.Expect("[ DECLINE ]");

@@ -4,7 +4,7 @@ using Xunit;
 namespace App.Tests;
 
 /// <summary>
-/// Jobs 22-29 (raw CAN to the vehicle's ECUs and the local screens), each from the program's start
+/// The screens that send raw CAN to the vehicle's ECUs, and the local screens, each from the program's start
 /// in the host example as a returning user, typed as a user would.
 /// </summary>
 public class RawCanJobTests
@@ -19,7 +19,7 @@ public class RawCanJobTests
     }
 
     [Fact]
-    public void Job22_TpmsSwitchReadsTheVehicleATapChangesItAndAReReadAgrees()
+    public void TpmsSwitchReadsTheVehicleATapChangesItAndAReReadAgrees()
     {
         using var host = MoreMenu();
         host.Send("tap TIRE OPTIONS");
@@ -36,7 +36,7 @@ public class RawCanJobTests
     }
 
     [Fact]
-    public void Job22_WithTheEngineOffTheTpmsSwitchRefusesAndGoesBack()
+    public void WithTheEngineOffTheTpmsSwitchRefusesAndGoesBack()
     {
         using var host = MoreMenu();
         host.Send("tap TIRE OPTIONS");
@@ -49,7 +49,7 @@ public class RawCanJobTests
     }
 
     [Fact]
-    public void Job23_SplashScreenWrittenIsWhatTheNextReadShows()
+    public void SplashScreenWrittenIsWhatTheNextReadShows()
     {
         using var host = MoreMenu();
         host.Send("tap SPLASH SCREENS");
@@ -80,7 +80,7 @@ public class RawCanJobTests
     }
 
     [Fact]
-    public void Job24_BrakePedalRelearnIsLearnedWithNoStepTimingOut()
+    public void BrakePedalRelearnIsLearnedWithNoStepTimingOut()
     {
         using var host = StartBrakePedalRelearn(800);
         host.Expect("Do NOT Press Brake Pedal. Calibration Will Begin After Pressing OK.");
@@ -95,7 +95,7 @@ public class RawCanJobTests
     }
 
     [Fact]
-    public void Job24_WithTheEngineOffTheRelearnRefusesAndKeepsItsStartPanel()
+    public void WithTheEngineOffTheRelearnRefusesAndKeepsItsStartPanel()
     {
         using var host = StartBrakePedalRelearn(0);
         var screen = host.Expect("Engine must be on to perform Brake Pedal Relearn");
@@ -104,7 +104,7 @@ public class RawCanJobTests
     }
 
     [Fact]
-    public void Job25_EngineOptionsShowsTheStatesReadFromTheVehicle()
+    public void EngineOptionsShowsTheStatesReadFromTheVehicle()
     {
         using var host = MoreMenu();
         host.Send("tap DRIVETRAIN");
@@ -117,7 +117,7 @@ public class RawCanJobTests
     }
 
     [Fact]
-    public void Job27_AbsInitializationAndCamCrankSyncEachComplete()
+    public void AbsInitializationAndCamCrankSyncEachComplete()
     {
         using var host = MoreMenu();
         host.Send("tap ABS INITIALIZATION");
@@ -134,7 +134,7 @@ public class RawCanJobTests
     }
 
     [Fact]
-    public void Job29_PowerLevelsOpensTheThrottleCurvesAndUpdateConfirmsTheChosenOne()
+    public void PowerLevelsOpensTheThrottleCurvesAndUpdateConfirmsTheChosenOne()
     {
         using var host = new HostSession(HostSession.ReturningUser());
         host.Expect("[ Power Level ]");

@@ -3,7 +3,7 @@ using Xunit;
 namespace App.Tests;
 
 /// <summary>
-/// Job 48, the auto tire-size wizard, from the program's start in the host example: the vehicle's
+/// The auto tire-size wizard, from the program's start in the host example: the vehicle's
 /// speed comes from the stand-in vehicle's speed PID, the GPS speed from the phone's GPS stand-in.
 /// </summary>
 public class TireWizardJobTests
@@ -23,7 +23,7 @@ public class TireWizardJobTests
     }
 
     [Fact]
-    public void Job48_WizardComputesTheSizeFromVehicleAndGpsSpeedsAndWritesIt()
+    public void WizardComputesTheSizeFromVehicleAndGpsSpeedsAndWritesIt()
     {
         // 64 km/h reads 40 MPH; the GPS moves at 66 km/h (41.01 MPH): 2.525 % faster.
         using var host = OpenWizard(64);
@@ -44,7 +44,7 @@ public class TireWizardJobTests
     }
 
     [Fact]
-    public void Job48_BelowTheMinimumSpeedTheWizardWaitsAndCancelReturns()
+    public void BelowTheMinimumSpeedTheWizardWaitsAndCancelReturns()
     {
         using var host = OpenWizard(30);
         host.Send("tap OK");

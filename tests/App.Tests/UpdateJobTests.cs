@@ -3,13 +3,13 @@ using Xunit;
 namespace App.Tests;
 
 /// <summary>
-/// The module update (jobs 41, 47) from the host example: the web engine loads the stand-in update
+/// The module update, and the settings restored after it, from the host example: the web engine loads the stand-in update
 /// server's page and runs its scripts over the app's bridge.
 /// </summary>
 public class UpdateJobTests
 {
     [Fact]
-    public void Job41_CheckForUpdates_LoadsTheServersPage_WhichShowsTheUserAndTheModulesVersions()
+    public void CheckForUpdates_LoadsTheServersPage_WhichShowsTheUserAndTheModulesVersions()
     {
         using var host = new HostSession(HostSession.ReturningUser());
         host.Expect("[ Tire Size ]");
@@ -25,7 +25,7 @@ public class UpdateJobTests
 
     // The new calibration puts the module's settings back to its defaults; Back writes the user's back.
     [Fact]
-    public void Job47_SettingsChangedBeforeTheUpdate_AreBackAfterIt()
+    public void SettingsChangedBeforeTheUpdate_AreBackAfterIt()
     {
         using var host = new HostSession(HostSession.ReturningUser(), true, "--aux");
         void Do(string command, string expect, int seconds = 20)

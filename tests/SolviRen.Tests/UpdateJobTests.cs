@@ -120,7 +120,7 @@ public class UpdateJobTests : IDisposable
     byte[] ServerFile(string path) => Firmware.Content(Firmware.Files.Single(f => f.Path == path));
 
     [Fact]
-    public void Job41_OpenUpdate_LoadsTheSetServerPage_AndReportsTheDeviceState()
+    public void OpenUpdate_LoadsTheSetServerPage_AndReportsTheDeviceState()
     {
         OpenUpdate();
         Assert.Equal(ServerUrl, ((UrlWebViewSource)_page.Source).Url);
@@ -140,7 +140,7 @@ public class UpdateJobTests : IDisposable
     [InlineData("/pulsar3.FPGA")]
     [InlineData("/module.CAL")]
     [InlineData("/module.PIC2")]
-    public void Job42_ServerFile_Installs_AndTheModuleRunsItsVersion(string path)
+    public void ServerFile_Installs_AndTheModuleRunsItsVersion(string path)
     {
         OpenUpdate();
 
@@ -158,7 +158,7 @@ public class UpdateJobTests : IDisposable
     }
 
     [Fact]
-    public void Job42_FileThatIsNoImage_IsRefused()
+    public void FileThatIsNoImage_IsRefused()
     {
         OpenUpdate();
 
@@ -170,7 +170,7 @@ public class UpdateJobTests : IDisposable
     }
 
     [Fact]
-    public void Job42_ImageTheModuleFindsACrcMismatchIn_Fails()
+    public void ImageTheModuleFindsACrcMismatchIn_Fails()
     {
         OpenUpdate();
         // the last segment lies apart from the others: the app's header covers the data as joined,
@@ -185,7 +185,7 @@ public class UpdateJobTests : IDisposable
     }
 
     [Fact]
-    public void Job43_ErrorLog_Uploads_ThenIsEmpty()
+    public void ErrorLog_Uploads_ThenIsEmpty()
     {
         OpenUpdate();
         string log = _module.ErrorLog;
@@ -199,7 +199,7 @@ public class UpdateJobTests : IDisposable
     }
 
     [Fact]
-    public void Job44_PowerOff_WaitsForTheIgnitionOff_PowerOn_ForOn()
+    public void PowerOff_WaitsForTheIgnitionOff_PowerOn_ForOn()
     {
         OpenUpdate();
 
@@ -216,7 +216,7 @@ public class UpdateJobTests : IDisposable
     }
 
     [Fact]
-    public void Job45_ClearDTCs_AfterAnAuxInstall_TakesBothStationsOutOfTheBootloader()
+    public void ClearDTCs_AfterAnAuxInstall_TakesBothStationsOutOfTheBootloader()
     {
         OpenUpdate();
         Download("/Aux/module.XMC", ServerFile("/Aux/module.XMC"));
@@ -232,7 +232,7 @@ public class UpdateJobTests : IDisposable
     }
 
     [Fact]
-    public void Job46_LoginSaved_IsLoadedOnTheNextStart()
+    public void LoginSaved_IsLoadedOnTheNextStart()
     {
         OpenUpdate();
         _page.InvokeAction("{\"Function\":\"SaveUser\",\"Json\":\"{\\\"email\\\":\\\"dana.driver@example.com\\\",\\\"firstName\\\":\\\"Dana\\\"}\"}");
@@ -248,7 +248,7 @@ public class UpdateJobTests : IDisposable
     }
 
     [Fact]
-    public void Job47_FinishUpdate_ShowsBack_WhichRunsTheAppsBackAction()
+    public void FinishUpdate_ShowsBack_WhichRunsTheAppsBackAction()
     {
         OpenUpdate();
 
