@@ -21,7 +21,7 @@ namespace DrasaRio
 
             for (UInt32 i = 0; i < size; i++)
             {
-                Value ^= (UInt32)(p_data[i]);
+                Value ^= p_data[i];
 
                 for (UInt32 j = 8; j > 0; j--)
                 {

@@ -48,11 +48,11 @@ namespace DrasaRio
         public static int DEFAULT_PRN_VALUE = 12;
         public int MTU;
 
-        private byte[] OP_CODE_ENTER_BOOTLOADER = { (byte)OP_CODE_ENTER_BOOTLOADER_KEY };
+        private byte[] OP_CODE_ENTER_BOOTLOADER = { OP_CODE_ENTER_BOOTLOADER_KEY };
         /// <summary>
         /// The second byte is the name length (11), followed by the ASCII name characters.
         /// </summary>
-        private byte[] OP_CODE_ENTER_DFU_DEVICE_NAME = { (byte)OP_CODE_ENTER_DFU_DEVICE_NAME_KEY, 11, (byte)'H', (byte)'l', (byte)'l', (byte)'y', (byte)'D', (byte)'F', (byte)'U', (byte)'T', (byte)'a', (byte)'r', (byte)'g' };
+        private byte[] OP_CODE_ENTER_DFU_DEVICE_NAME = { OP_CODE_ENTER_DFU_DEVICE_NAME_KEY, 11, (byte)'H', (byte)'l', (byte)'l', (byte)'y', (byte)'D', (byte)'F', (byte)'U', (byte)'T', (byte)'a', (byte)'r', (byte)'g' };
 
         private static byte DFU_STATUS_SUCCESS = 0x01;
 
@@ -71,12 +71,12 @@ namespace DrasaRio
         private static byte OP_CODE_SELECT_OBJECT_KEY = 0x06;
         private static byte OP_CODE_SELECT_RESPONSE_CODE_KEY = 0x60;
 
-        private static byte[] OP_CODE_CREATE_COMMAND = { (byte)OP_CODE_CREATE_KEY, OBJECT_COMMAND, 0x00, 00, 00, 00 };
-        private static byte[] OP_CODE_CREATE_DATA = { (byte)OP_CODE_CREATE_KEY, OBJECT_DATA, 0x00, 00, 00, 00 };
-        private static byte[] OP_CODE_PACKET_RECEIPT_NOTIF_REQ = { (byte)OP_CODE_PACKET_RECEIPT_NOTIF_REQ_KEY, 0x00, 0x00 };
-        private static byte[] OP_CODE_CALCULATE_CHECKSUM = { (byte)OP_CODE_CALCULATE_CHECKSUM_KEY };
-        private static byte[] OP_CODE_EXECUTE = { (byte)OP_CODE_EXECUTE_KEY };
-        private static byte[] OP_CODE_SELECT_OBJECT = { (byte)OP_CODE_SELECT_OBJECT_KEY, 0x00 };
+        private static byte[] OP_CODE_CREATE_COMMAND = { OP_CODE_CREATE_KEY, OBJECT_COMMAND, 0x00, 00, 00, 00 };
+        private static byte[] OP_CODE_CREATE_DATA = { OP_CODE_CREATE_KEY, OBJECT_DATA, 0x00, 00, 00, 00 };
+        private static byte[] OP_CODE_PACKET_RECEIPT_NOTIF_REQ = { OP_CODE_PACKET_RECEIPT_NOTIF_REQ_KEY, 0x00, 0x00 };
+        private static byte[] OP_CODE_CALCULATE_CHECKSUM = { OP_CODE_CALCULATE_CHECKSUM_KEY };
+        private static byte[] OP_CODE_EXECUTE = { OP_CODE_EXECUTE_KEY };
+        private static byte[] OP_CODE_SELECT_OBJECT = { OP_CODE_SELECT_OBJECT_KEY, 0x00 };
 
         private byte extendedErrorCode = 0;
 
@@ -193,7 +193,7 @@ namespace DrasaRio
                     // firmware-version rejection ends the update instead of sending the image.
                     if (extendedErrorCode == SecureDfuError.EXT_ERROR_FW_VERSION_FAILURE)
                     {
-                        errorCallback?.Invoke((int)SecureDfuError.EXT_ERROR_FW_VERSION_FAILURE);
+                        errorCallback?.Invoke(SecureDfuError.EXT_ERROR_FW_VERSION_FAILURE);
                         UpdateInProgress = false;
                         StatusMessage = "EXT_ERROR_FW_VERSION_FAILURE";
                         finishedCallback?.Invoke();
@@ -468,10 +468,10 @@ namespace DrasaRio
 
                                                         if (ProgressCallback != null)
                                                         {
-                                                            float pc = (float)totalBytes;
+                                                            float pc = totalBytes;
                                                             // Progress is based on bytes remaining. With 100000
                                                             // total and 25000 left, it reports 75.
-                                                            pc = (float)(totalBytes - binFileBytes.Size) / (float)totalBytes;
+                                                            pc = (float)(totalBytes - binFileBytes.Size) / totalBytes;
                                                             ProgressCallback((int)(pc * 100.0f));
                                                         }
                                                         // binFileBytes.Size is treated as the bytes still to

@@ -145,7 +145,7 @@ namespace PhaserBootloaderLibrary
         {
             // The last segment has no successor, so it counts as contiguous. The sum is taken as
             // long so address plus length cannot overflow uint.
-            var result = ( nextSegment != null ? ((long)segment.Address + segment.Data.Length) == (long)nextSegment.Address : true);
+            var result = ( nextSegment != null ? (segment.Address + segment.Data.Length) == nextSegment.Address : true);
             if( !result )
             {
                 throw new Exception("Eeprom Addresses aren't contiguous 0x" + segment.Address.ToString("X2") + " to 0x" + (nextSegment != null ? nextSegment.Address.ToString("X2") : null));

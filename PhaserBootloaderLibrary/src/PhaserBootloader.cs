@@ -370,7 +370,7 @@ namespace PhaserBootloaderLibrary
 									{
 										// extract the high and low WORD for the X and Y size values
 										newBlockSizeX = (int)(blockSize & 0xFFFF0000) >> 16;
-										newBlockSizeY = (int)(blockSize & 0x0000FFFF);
+										newBlockSizeY = blockSize & 0x0000FFFF;
 
 										if (await CANDevice.ProgramBlocks(bytes, newBlockSizeX, newBlockSizeY, useSalsa, !useLegacySetMTA))
 										{
@@ -457,7 +457,7 @@ namespace PhaserBootloaderLibrary
 		{
 			if (await CANDevice.SetMTA(Phaser_Types.ext.EEPROM, 8))
 			{
-				if (await CANDevice.Program(BitConverter.GetBytes((UInt32)(set ? 0xEFBE0000 : 0U)), false))
+				if (await CANDevice.Program(BitConverter.GetBytes(set ? 0xEFBE0000 : 0U), false))
 				{
 					//check the read back value
 					int eepromFlag = await CANDevice.UploadInt(Phaser_Types.ext.EEPROM, 8);
@@ -473,7 +473,7 @@ namespace PhaserBootloaderLibrary
 
 			if (await CANDevice.SetMTA(Phaser_Types.ext.EEPROM, 8))
 			{
-				if (await CANDevice.Program(BitConverter.GetBytes((UInt32)(set ? 0xADDE : 0U)), false))
+				if (await CANDevice.Program(BitConverter.GetBytes(set ? 0xADDE : 0U), false))
 				{
 					return true;
 				}
@@ -646,7 +646,7 @@ namespace PhaserBootloaderLibrary
 					progressMessageAction?.Invoke($"Processing {segmentCount} segments");
 					foreach (var segment in image.SegmentList)
 					{
-						progressAction?.Invoke((int)Math.Round((float)currentSegmentIndex++ / (float)segmentCount * 100.0f, 0));
+						progressAction?.Invoke((int)Math.Round((float)currentSegmentIndex++ / segmentCount * 100.0f, 0));
 						if (await CANDevice.SetMTA(extension, (int)(segment.Address / 4)))
 						{
 							var bytes = segment.Data.Clone() as byte[];

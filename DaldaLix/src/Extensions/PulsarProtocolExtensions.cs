@@ -45,7 +45,7 @@ namespace DaldaLix.Extensions
 							break;
 						case 'F':
 							// Logic images are always flashed assuming a 64 MB part.
-							image = new Image(new AlteraFPGAFlash((AlteraFPGAFlash.FlashSize)(AlteraFPGAFlash.FlashSize.FLASH_SIZE_64MB)), (byte)LocationType.Main);
+							image = new Image(new AlteraFPGAFlash(AlteraFPGAFlash.FlashSize.FLASH_SIZE_64MB), (byte)LocationType.Main);
 							break;
 						case 'E':
 							image = new Image(new EEPROM(isParallax), (byte)LocationType.Main);

@@ -80,8 +80,8 @@ public class AmpereEVVehicle : IOemVehicle
                 commandIndex++,
                 txId,
                 new byte[1], // Request bytes
-                (byte)length,
-                (byte)offset,
+                length,
+                offset,
                 (byte)(commandIndex + 2)));
 
             // Convert speed to proper units

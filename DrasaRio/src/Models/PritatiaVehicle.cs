@@ -189,7 +189,7 @@ namespace DrasaRio.Models
             // frame was seen.
             await _zeusDevice.OpenBlockCAN(false);
             await Task.Delay(50);
-            await _zeusDevice.SetCANFilter(true, false, ZeusEsp32Message.CANFilterTypes.List, (List<uint>)null);
+            await _zeusDevice.SetCANFilter(true, false, ZeusEsp32Message.CANFilterTypes.List, null);
 
             return _vin;
 		}

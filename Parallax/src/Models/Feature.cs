@@ -312,7 +312,7 @@ namespace Parallax.Models
                         using (Stream reader = File.OpenRead(templateFile))
                         {
                             Template uploadTemplateData = (Template)uploadTemplateSerializer.Deserialize(reader);
-                            Parallax.TemplateVersion = (int)uploadTemplateData.Version;
+                            Parallax.TemplateVersion = uploadTemplateData.Version;
                         }
                     }
                 }
@@ -854,7 +854,7 @@ namespace Parallax.Models
                     byte[] cmd = new byte[] { 0, 0, 0, (byte)address.ReadID };
                     if (await Parallax.WaitForComponent(Parallax.Timeout))
                     {
-                        if (await Parallax.Download(ext.PCP_Dyno_Command, (byte)1, cmd))
+                        if (await Parallax.Download(ext.PCP_Dyno_Command, 1, cmd))
                         {
                             // The value is fetched only after the device reports success for the
                             // read command.
@@ -946,7 +946,7 @@ namespace Parallax.Models
                     byte[] cmd = new byte[] { 0, 0, 0, (byte)ReadID };
                     if (await Parallax.WaitForComponent(Parallax.Timeout))
                     { 
-                        if (await Parallax.Download(ext.PCP_Dyno_Command, (byte)1, cmd))
+                        if (await Parallax.Download(ext.PCP_Dyno_Command, 1, cmd))
                         {
                             if (await VerifyResponse(returnHome, false))
                             {
@@ -997,7 +997,7 @@ namespace Parallax.Models
                 byte[] cmd = new byte[] { 0, 0, 0, (byte)ReadID };
                 if (await Parallax.WaitForComponent(Parallax.Timeout))
                 {
-                    if (await Parallax.Download(ext.PCP_Dyno_Command, (byte)1, cmd))
+                    if (await Parallax.Download(ext.PCP_Dyno_Command, 1, cmd))
                     {
                         if (await VerifyResponse(returnHome, false))
                         {
@@ -1068,10 +1068,10 @@ namespace Parallax.Models
             {
                 WasBusy = MainPageViewModel.Instance.BusyIndicator;
                 MainPageViewModel.Instance.BusyIndicator = true;
-                if (await Parallax.Download(ext.PCP_Dyno_Command, (byte)3, value))
+                if (await Parallax.Download(ext.PCP_Dyno_Command, 3, value))
                 {
                     byte[] cmd = new byte[] { 0, 0, 0, (byte)WriteID };
-                    if (await Parallax.Download(ext.PCP_Dyno_Command, (byte)1, cmd))
+                    if (await Parallax.Download(ext.PCP_Dyno_Command, 1, cmd))
                     {
                         await CheckKeyCycle();
                         if (await VerifyResponse(returnHome, false))
@@ -1128,10 +1128,10 @@ namespace Parallax.Models
                 // The command path takes the value with its bytes reversed, while the direct
                 // EEPROM path gets the bytes unchanged.
                 Array.Reverse(data);
-                if (await Parallax.Download(ext.PCP_Dyno_Command, (byte)3, data))
+                if (await Parallax.Download(ext.PCP_Dyno_Command, 3, data))
                 {
                     byte[] cmd = new byte[] { 0, 0, 0, (byte)feature.WriteID };
-                    if (await Parallax.Download(ext.PCP_Dyno_Command, (byte)1, cmd))
+                    if (await Parallax.Download(ext.PCP_Dyno_Command, 1, cmd))
                     {
                         // Key cycle prompts must finish before the final status is checked,
                         // because the device reports success only after the cycle.
@@ -1159,10 +1159,10 @@ namespace Parallax.Models
             {
                 WasBusy = MainPageViewModel.Instance.BusyIndicator;
                 MainPageViewModel.Instance.BusyIndicator = true;
-                if (await Parallax.Download(ext.PCP_Dyno_Command, (byte)3, value))
+                if (await Parallax.Download(ext.PCP_Dyno_Command, 3, value))
                 {
                     byte[] cmd = new byte[] { 0, 0, 0, (byte)WriteID };
-                    if (await Parallax.Download(ext.PCP_Dyno_Command, (byte)1, cmd))
+                    if (await Parallax.Download(ext.PCP_Dyno_Command, 1, cmd))
                     {
                         await CheckKeyCycle();
                         if (await VerifyResponse(returnHome, WasBusy))

@@ -598,7 +598,7 @@ namespace Parallax.Models
                     }
                     else
                     {
-                        data = (byte)pidMessage.Data[7];
+                        data = pidMessage.Data[7];
                     }
                 }
                 else

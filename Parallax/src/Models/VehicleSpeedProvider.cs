@@ -69,7 +69,7 @@ namespace Parallax.Models
 					// 62.
 					action(
 						(int)MathF.Round(
-							(float)pidMessage.Data[7] * _multiplier + _offset,
+							pidMessage.Data[7] * _multiplier + _offset,
 							_decimals)
 						);
 				}

@@ -533,7 +533,7 @@ public class AutoTireAdjustViewModel : BaseViewModel {
                         StatusMessage = $"2 Deviation: {deviation} Minimum: {_deviationMinimum}";
                     }
 
-                    CycleProgress = (float)_finalRatioList.Count / _requiredRatioCount;
+                    CycleProgress = _finalRatioList.Count / _requiredRatioCount;
 
                     if (CycleProgress >= 1.0) {
                         StopSpeedCapture();

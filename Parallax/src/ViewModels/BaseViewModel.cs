@@ -258,7 +258,7 @@ namespace Parallax.ViewModels
         {
             get
             {
-                string savedDevice = PreferenceManager.Get("SavedDeviceName", (string)null);
+                string savedDevice = PreferenceManager.Get("SavedDeviceName", null);
                 // IsClearDeviceButtonEnabled compares against this exact text, so both must change
                 // together.
                 return string.IsNullOrEmpty(savedDevice) ? "No device saved" : savedDevice;
@@ -277,14 +277,14 @@ namespace Parallax.ViewModels
                 return new Command(async () =>
                 {
                     // Every "PLX" is removed from the saved name before it is shown.
-                    string sn = PreferenceManager.Get("SavedDeviceName", (string)null).Replace("PLX", "");
+                    string sn = PreferenceManager.Get("SavedDeviceName", null).Replace("PLX", "");
                     var clrMsg = string.Format("Are you sure you wish to clear the device you have saved?\r\n\r\n Serial Number: {0}", sn);
 
                     bool result = await MainPageViewModel.Instance.MessageBoxAsync("WARNING", clrMsg,
                         "Yes", "No");
                     if (!result)
                     {
-                        TelviRen.Services.PreferenceManager.Set("SavedDeviceName", (string)null);
+                        TelviRen.Services.PreferenceManager.Set("SavedDeviceName", null);
                         // After we deleting the device, set the prefrence to no longer require update.
                         TelviRen.Services.PreferenceManager.Set("UpdateRequired", false);
                         string xmlFilePath = Path.Combine(Microsoft.Maui.Storage.FileSystem.AppDataDirectory, XmlFileName);

@@ -1491,7 +1491,7 @@ namespace Parallax.ViewModels
                                     // 0x96B715. The top two bits are 10, so the letter is B. The
                                     // next two bits are 01, then the nibbles 6, B and 7, then "-",
                                     // then 1 and 5. The result is "B16B7-15".
-                                    dtcCodeValue = (uint)(_dtcList4Bytes[lastDTCIndex] << 16) + (uint)(_dtcList4Bytes[lastDTCIndex + 1] << 8) + (uint)(_dtcList4Bytes[lastDTCIndex + 2]);
+                                    dtcCodeValue = (uint)(_dtcList4Bytes[lastDTCIndex] << 16) + (uint)(_dtcList4Bytes[lastDTCIndex + 1] << 8) + _dtcList4Bytes[lastDTCIndex + 2];
                                     dtcStatusValue = _dtcList4Bytes[lastDTCIndex + 3];
 
                                     if ((dtcCodeValue & 0xC00000) == 0x000000)

@@ -1130,7 +1130,7 @@ public class MainPageViewModel : BaseViewModel
                 {
                     // This maps the elapsed time onto a 1-to-0 bar. For example, with a 5000 ms
                     // timeout and 1250 ms elapsed, the value is (5000 - 1250) / 5000 = 0.75.
-                    this.MessageBoxTimeoutProgress = ((float)timeout - s.ElapsedMilliseconds) / (float)timeout;
+                    this.MessageBoxTimeoutProgress = ((float)timeout - s.ElapsedMilliseconds) / timeout;
                 }
             }
         }
@@ -1518,7 +1518,7 @@ public class MainPageViewModel : BaseViewModel
             {
                 var task2 = Task.Delay(100).ContinueWith(async task =>
                 {
-                    string savedName = TelviRen.Services.PreferenceManager.Get("SavedDeviceName", (string)null);
+                    string savedName = TelviRen.Services.PreferenceManager.Get("SavedDeviceName", null);
                     // The scan is limited to nearby devices by signal strength. The last device
                     // that connected is saved by name and is tried first next time.
                     BleCentral.ProximityScanDistance = -60;

@@ -199,7 +199,7 @@ public partial class CircularProgressBar : ContentView
         if (Spin)
         {
             // This turns 8° per frame, about 1.35 s per full turn.
-            _rotate += (float)(8 * frame);
+            _rotate += 8 * frame;
 
             if (_rotate > 360)
             {

@@ -86,7 +86,7 @@ namespace Parallax.Views
             {
                 // Integer i from 0 to 10 divided by 10 gives 0.0, 0.1 … 1.0; for example i = 3
                 // gives 0.3, labelled "30%".
-                float xValue = (float)i / 10f; // Normalized value between 0 and 1
+                float xValue = i / 10f; // Normalized value between 0 and 1
                 entries.Add(new ChartEntry(xValue)
                 {
                     Color = SKColor.Parse("#2020FF"),
