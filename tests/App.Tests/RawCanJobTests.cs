@@ -109,7 +109,8 @@ public class RawCanJobTests
         using var host = MoreMenu();
         host.Send("tap DRIVETRAIN");
         host.Expect("AUTO START / STOP\n(on)");
-        // The Auto SS switch writes the start-stop state; ENGINE OPTIONS reads it back as disabled.
+        // The Auto SS switch writes the start-stop state; ENGINE OPTIONS reads it back as disabled,
+        // past the echo of its own request.
         host.Send("tap switch");
         host.Expect("AUTO START / STOP\n(off)");
         host.Send("tap ENGINE OPTIONS");
