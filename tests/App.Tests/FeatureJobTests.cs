@@ -198,6 +198,13 @@ public class FeatureJobTests
         Do(host, "tap ENABLED", "[ Update ]");
         Do(host, "tap Update", "[ Sway Bar ]");
         Do(host, "tap Sway Bar", "[ ENABLED ] (selected)");
+        // Button Recall sets the module's four recall bits, which share one word, in one write.
+        Do(host, "tap Back", "[ Button Recall ]");
+        Do(host, "tap Button Recall", "[ DISABLED ] (selected)");
+        Do(host, "tap ENABLED", "[ Update ]");
+        Do(host, "tap Update", "[ Remote Start Duration ]" + Environment.NewLine + "[ MORE ]");
+        // The screen shows its last value until the module's is read; then the button is Back.
+        Do(host, "tap Button Recall", "ENABLED" + Environment.NewLine + "[ Back ]");
         Do(host, "tap Back", "[ PW Status ]");
         // The module reads the pump wire with the engine running only.
         host.Send("rpm 0");
