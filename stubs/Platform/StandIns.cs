@@ -1,6 +1,6 @@
 // Stands in for the Android host's platform layer: installs the MAUI Essentials stand-ins of this folder
 // into MAUI's own seams (DispatcherProvider.SetCurrent, and by reflection the internal setters
-// MainThread.SetCustomImplementation, Preferences.SetDefault, FileSystem.SetCurrent, Connectivity.SetCurrent,
+// MainThread.SetCustomImplementation, Preferences.SetDefault, SecureStorage.SetDefault, FileSystem.SetCurrent, Connectivity.SetCurrent,
 // AppInfo.SetCurrent, VersionTracking.SetDefault, Browser.SetDefault, Email.SetDefault, Geolocation.SetDefault,
 // DeviceInfo.SetCurrent, DeviceDisplay.SetCurrent).
 using System.Reflection;
@@ -43,6 +43,7 @@ public static class StandIns
     _connectivity = new StandInConnectivity();
     CallInternal(typeof(FileSystem), "SetCurrent", fileSystem);
     CallInternal(typeof(Preferences), "SetDefault", preferences);
+    CallInternal(typeof(SecureStorage), "SetDefault", new StandInSecureStorage(Path.Combine(fileSystem.AppDataDirectory, "SecureStorage.json")));
     CallInternal(typeof(Connectivity), "SetCurrent", _connectivity);
     CallInternal(typeof(AppInfo), "SetCurrent", appInfo);
     // MAUI's own version tracking, kept in the stand-in preferences.

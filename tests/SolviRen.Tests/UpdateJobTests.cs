@@ -236,6 +236,8 @@ public class UpdateJobTests : IDisposable
     {
         OpenUpdate();
         _page.InvokeAction("{\"Function\":\"SaveUser\",\"Json\":\"{\\\"email\\\":\\\"dana.driver@example.com\\\",\\\"firstName\\\":\\\"Dana\\\"}\"}");
+        // kept in secure storage, not in the plain preferences
+        Assert.False(Preferences.ContainsKey("loginUser"));
 
         // the next start: a new update screen over the saved preferences
         StandIns.Install(_root, _root);

@@ -171,11 +171,11 @@ namespace DaldaLix.ViewModels
                 };
                 SaveUser = (user) =>
                 {
-                    Microsoft.Maui.Storage.Preferences.Set("loginUser", user);
+                    Microsoft.Maui.Storage.SecureStorage.Default.SetAsync("loginUser", user).GetAwaiter().GetResult();
                 };
                 LoadUser = () =>
                 {
-                    return Microsoft.Maui.Storage.Preferences.Get("loginUser", "");
+                    return Microsoft.Maui.Storage.SecureStorage.Default.GetAsync("loginUser").GetAwaiter().GetResult() ?? "";
                 };
                 Jsonfunctions(HybridWebView);
                 await RegisterDeviceFunctions(vin, isMobileApp);
@@ -211,7 +211,7 @@ namespace DaldaLix.ViewModels
             get
             {
                 IxravoUser ret = null;
-                string data = Microsoft.Maui.Storage.Preferences.Get("loginUser", "");
+                string data = Microsoft.Maui.Storage.SecureStorage.Default.GetAsync("loginUser").GetAwaiter().GetResult();
                 if (!string.IsNullOrEmpty(data))
                 {
                     ret = JsonConvert.DeserializeObject<IxravoUser>(data);
