@@ -6,7 +6,7 @@ using Xunit;
 namespace DrasaRio.Tests;
 
 // DrasaRio's calls with no app caller that need no device: the quick-features mock, seed to key,
-// the bit fields of a CAN id.
+// a ZEUS line read back from its bytes, the bit fields of a CAN id.
 public class LibraryCallTests
 {
     [Fact]
@@ -28,6 +28,16 @@ public class LibraryCallTests
 
         Assert.NotEqual(seed, key);
         Assert.Equal(seed, SecurityCryptography.Decrypt(secret, key));
+    }
+
+    [Fact]
+    public void ZeusMessage_BuiltFromTheBytesOfALine_ReadsTheLineBack()
+    {
+        var line = ZeusMessage.Parse("GCG3, ");
+
+        var back = new ZeusMessage(new ValueMessage() { Data = line.Data });
+
+        Assert.Equal((ZeusMessage.Identifiers.GaugeCalibration, ZeusMessage.Commands.Get, ZeusMessage.GaugeIndexes.Temperature), (back.Identifier, back.Command, back.GaugeIndex));
     }
 
     [Fact]

@@ -75,6 +75,19 @@ public class ZeusLinkTests : IDisposable
     }
 
     [Fact]
+    public async Task ALineTheControllerDoesNotKnow_ComesBackAsAnError_AndAStartupListThatCannotBeMadeThrows()
+    {
+        var reply = await zeus.SendReceiveAsync(new ZeusMessage() { RawStringData = "bogus" }, 500);
+        Assert.StartsWith("Unknown command", reply.Error);
+
+        // The gauge list names a value the Pritatia EFI does not send.
+        var pritatia = new PritatiaVehicle(central);
+        await Assert.ThrowsAnyAsync<Exception>(() => zeus.SendStartupConfiguration(pritatia, Setup,
+            (pid, port) => pid("Fuel Level", 0x7E0, 0x7E8, 0x2F, 1, 1f, 0f, 2, 0)));
+        Assert.False(zeusLink.RunAtStartup);
+    }
+
+    [Fact]
     public async Task SaeVehicle_WithoutAnOemVehicle_ChecksThePidAsGiven()
     {
         await zeus.OpenBlockCAN(true);

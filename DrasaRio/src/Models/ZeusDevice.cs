@@ -845,6 +845,7 @@ namespace DrasaRio.Models
 			catch (Exception ex)
 			{
 				_bleCentral.StatusMessage = ex.Message;
+				throw;
 			}
 		}
 
@@ -1001,6 +1002,8 @@ namespace DrasaRio.Models
 				while (retries-- > 0)
 				{
 					bool waiting = true;
+					// Each try starts over, so a good reply is not appended to the last try's error.
+					returnMessage = null;
 					// Returning 0 from this callback keeps the receive open for more data, and -1
 					// ends it; a reply whose bytes lacked CR/LF is taken as partial and later
 					// pieces are appended to it.

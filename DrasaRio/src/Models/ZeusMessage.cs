@@ -494,6 +494,12 @@ namespace DrasaRio.Models
                 // The list is shared with the source message, not copied.
                 FieldDataList = message.FieldDataList;
                 OriginalBytesHadCRLF = message.OriginalBytesHadCRLF;
+                // An error line keeps its text as the Error, which the rest of the line appended
+                // after it does not clear.
+                if (!string.IsNullOrEmpty(message.Error))
+                {
+                    Error = message.Error;
+                }
             }
             catch (Exception e)
             {
@@ -513,7 +519,13 @@ namespace DrasaRio.Models
                 Error = valueMessage.Error;
                 return;
             }
-            var message = Parse(valueMessage.Data);
+            var data = valueMessage.Data;
+            // As in the Data setter, the leading '$' is removed first.
+            if (data != null && data.Length > 0 && data[0] == ZeusMessage.MessageStart)
+            {
+                data = data[1..];
+            }
+            var message = Parse(data);
             CopyFrom(message);
         }
 
