@@ -95,6 +95,24 @@ public class RawCanJobTests
     }
 
     [Fact]
+    public void AStepLeftUnansweredEndsTheRelearnWithoutSayingItWasLearned()
+    {
+        using var host = StartBrakePedalRelearn(800);
+        host.Expect("Do NOT Press Brake Pedal. Calibration Will Begin After Pressing OK.");
+        host.Send("tap OK");
+        host.Expect("Calibration in Progress. Do NOT Press Brake Pedal.");
+        // With the key off the vehicle answers none of the calibration's reads.
+        host.Send("key off");
+        host.Send("tap OK");
+        // The read waits out its 5 s timeout; the relearn then ends, back on its start panel.
+        host.Send("wait 7");
+        host.Send("show");
+        var screen = host.Expect("CALIBRATION will begin after pressing");
+        Assert.DoesNotContain("(busy)", screen);
+        Assert.DoesNotContain("Successfully", screen, StringComparison.OrdinalIgnoreCase);
+    }
+
+    [Fact]
     public void WithTheEngineOffTheRelearnRefusesAndKeepsItsStartPanel()
     {
         using var host = StartBrakePedalRelearn(0);

@@ -96,35 +96,62 @@ namespace Parallax.ViewModels
                                         await MainPageViewModel.Instance.MessageBoxAsync("Busy", "Calibration in Progress. Do NOT Press Brake Pedal.", "", "OK", 0);
                                         MainPageViewModel.Instance.BusyIndicator = true;
 
-                                        // From this point no step checks the success flag it gets.
-                                        // A failed or timed-out request still moves on to the next
-                                        // step, and the chain ends on the success message either
-                                        // way.
+                                        // From this point a failed or timed-out step ends the
+                                        // sequence, as the steps before the prompts do; only the
+                                        // last step's success shows the success message.
                                         SendData2Message(data2MessageSuccess =>
                                         {
+                                            if (!data2MessageSuccess)
+                                            {
+                                                StopPeriodicMessage();
+                                                InitializingIsVisible = false;
+                                                return;
+                                            }
                                             // Fixed waits set the pacing between steps, 4500 ms
                                             // after the second read, 5000 ms after the routine
-                                            // request and 150 ms between the last reads. Each wait
-                                            // runs whatever the previous step reported, because
-                                            // its success flag is never checked.
+                                            // request and 150 ms between the last reads.
                                             Task.Delay(4500)
                                                 .ContinueWith((taskData2) =>
                                                     SendRoutine1Message(routine1MessageSuccess =>
                                                     {
+                                                        if (!routine1MessageSuccess)
+                                                        {
+                                                            StopPeriodicMessage();
+                                                            InitializingIsVisible = false;
+                                                            return;
+                                                        }
                                                         Task.Delay(5000)
                                                             .ContinueWith((taskRoutine1) =>
                                                                 SendData3Message(data3MessageSuccess =>
                                                                 {
+                                                                    if (!data3MessageSuccess)
+                                                                    {
+                                                                        StopPeriodicMessage();
+                                                                        InitializingIsVisible = false;
+                                                                        return;
+                                                                    }
                                                                     Task.Delay(150)
                                                                         .ContinueWith((taskData3) =>
                                                                             SendData4Message(data4MessageSuccess =>
                                                                             {
+                                                                                if (!data4MessageSuccess)
+                                                                                {
+                                                                                    StopPeriodicMessage();
+                                                                                    InitializingIsVisible = false;
+                                                                                    return;
+                                                                                }
                                                                                 Task.Delay(150)
                                                                                     .ContinueWith(
                                                                                         (taskData4) =>
                                                                                             SendData5Message(
                                                                                                 data5MessageSuccess =>
                                                                                                 {
+                                                                                                    if (!data5MessageSuccess)
+                                                                                                    {
+                                                                                                        StopPeriodicMessage();
+                                                                                                        InitializingIsVisible = false;
+                                                                                                        return;
+                                                                                                    }
                                                                                                     Task.Delay(150)
                                                                                                         .ContinueWith(
                                                                                                             (taskData5) =>
@@ -137,6 +164,11 @@ namespace Parallax.ViewModels
                                                                                                                         // message started before the engine check stays
                                                                                                                         // queued.
                                                                                                                         StopPeriodicMessage();
+                                                                                                                        if (!data6MessageSuccess)
+                                                                                                                        {
+                                                                                                                            InitializingIsVisible = false;
+                                                                                                                            return;
+                                                                                                                        }
 
                                                                                                                         MainPageViewModel.Instance.BusyIndicator = false;
                                                                                                                         await MainPageViewModel.Instance.MessageBoxAsync(
@@ -153,12 +185,14 @@ namespace Parallax.ViewModels
                                     else
                                     {
                                         StopPeriodicMessage();
+                                        InitializingIsVisible = false;
                                     }
                                 });
                             }
                             else
                             {
                                 StopPeriodicMessage();
+                                InitializingIsVisible = false;
                             }
                         });
                     }
