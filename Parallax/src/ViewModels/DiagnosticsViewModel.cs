@@ -872,9 +872,15 @@ namespace Parallax.ViewModels
                                 else if (numberOfDTCsInReplyMessage > 1)
                                 {
                                     // With more than one code, a second code is taken from this
-                                    // frame and the rest are expected in consecutive frames.
+                                    // frame. A single frame ends there; after a first frame the rest
+                                    // are expected in consecutive frames.
                                     _dtcList2Bytes[index++] = canMessage.Data[(int)replyMessageIndex + 2];
                                     _dtcList2Bytes[index++] = canMessage.Data[(int)replyMessageIndex + 3];
+                                    if ((canMessage.Data[0] & 0xF0) == 0x00)
+                                    {
+                                        internalCallback(true);
+                                        return -1; // Stop waiting and return to callback
+                                    }
 
                                     return 0; // Caller will call WaitFirstMessageAfterTimeout() again
                                 }
@@ -893,10 +899,9 @@ namespace Parallax.ViewModels
                                 _dtcList2Bytes[index++] = canMessage.Data[6];
                                 _dtcList2Bytes[index++] = canMessage.Data[7];
 
-                                // index / 2 counts the codes stored so far against the count from
-                                // the first frame. numberOfDTCsInReplyMessage is a local of this
-                                // call, shared by all frames of one exchange.
-                                if (index / 2 >= numberOfDTCsInReplyMessage)
+                                // index / 2 counts every code stored so far, earlier ECUs' too, so it
+                                // is checked against the total that includes this reply's count.
+                                if (index / 2 >= _dtcCount2Bytes)
                                 {
                                     internalCallback(true);  // Stop waiting and return to callback
                                     return -1;
@@ -1065,9 +1070,9 @@ namespace Parallax.ViewModels
                                 _dtcList3Bytes[index++] = canMessage.Data[6];
                                 _dtcList3Bytes[index++] = canMessage.Data[7];
 
-                                // index / 3 counts the stored records against the count from the
-                                // first frame of this exchange.
-                                if (index / 3 >= numberOfDTCsInReplyMessage)
+                                // index / 3 counts every record stored so far, earlier ECUs' too, so
+                                // it is checked against the total that includes this reply's count.
+                                if (index / 3 >= _dtcCount3Bytes)
                                 {
                                     internalCallback(true); // Stop waiting and return to callback
                                     return -1;
@@ -1278,9 +1283,9 @@ namespace Parallax.ViewModels
                             _dtcList4Bytes[index++] = canMessage.Data[6];
                             _dtcList4Bytes[index++] = canMessage.Data[7];
 
-                            // index / 4 counts the stored records against the count from the first
-                            // frame of this exchange.
-                            if (index / 4 >= numberOfDTCsInReplyMessage)
+                            // index / 4 counts every record stored so far, earlier ECUs' too, so it
+                            // is checked against the total that includes this reply's count.
+                            if (index / 4 >= _dtcCount4Bytes)
                             {
                                 internalCallback(true); // Stop waiting and return to callback
                                 return -1;
