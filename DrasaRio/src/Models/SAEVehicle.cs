@@ -286,9 +286,7 @@ namespace DrasaRio.Models
                     {
                         errorList = ErrorHandler(fromDeviceMessage.Data);
                     }
-                    // fromDeviceMessage.Error is read even when fromDeviceMessage is null, which
-                    // throws.
-                    if (errorList != null || !string.IsNullOrEmpty(fromDeviceMessage.Error))
+                    if (errorList != null || !string.IsNullOrEmpty(fromDeviceMessage?.Error))
                     {
                         if (ErrorCallback != null)
                         {

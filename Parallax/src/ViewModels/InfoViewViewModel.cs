@@ -253,7 +253,7 @@ namespace Parallax.ViewModels
             get
             {
                 // A second DeviceInfo entry is taken to be the auxiliary module.
-                return (BaseViewModel.Parallax.DeviceInfo != null) && (BaseViewModel.Parallax.DeviceInfo.Count > 1);
+                return (BaseViewModel.Parallax?.DeviceInfo != null) && (BaseViewModel.Parallax.DeviceInfo.Count > 1);
             }
         }
 
@@ -263,7 +263,7 @@ namespace Parallax.ViewModels
             {
                 // The device's list is empty until the first GetDeviceInformation, and the info
                 // view binds this before any device is connected.
-                return (BaseViewModel.Parallax.DeviceInfo != null) && (BaseViewModel.Parallax.DeviceInfo.Count > 0) && ((BaseViewModel.Parallax.DeviceInfo[0].HasDSPIC1 || BaseViewModel.Parallax.DeviceInfo[0].HasDSPIC2));
+                return (BaseViewModel.Parallax?.DeviceInfo != null) && (BaseViewModel.Parallax.DeviceInfo.Count > 0) && ((BaseViewModel.Parallax.DeviceInfo[0].HasDSPIC1 || BaseViewModel.Parallax.DeviceInfo[0].HasDSPIC2));
             }
         }
 
