@@ -689,6 +689,7 @@ namespace PhaserBootloaderLibrary
 								}
 							}
 
+							retries--;
 							ret = false;
 							break;
 						}
@@ -852,12 +853,12 @@ namespace PhaserBootloaderLibrary
             return CANDevice.SetMTA(Phaser_Types.ext.EEPROM, 0);
         }
 
-		public Task<bool> ResetFPGA()
+		public async Task<bool> ResetFPGA()
 		{
-			Task<bool> res = CANDevice.SetMTA(Phaser_Types.ext.EEPROM, 0);
-			if(res.Result)
+			bool res = await CANDevice.SetMTA(Phaser_Types.ext.EEPROM, 0);
+			if(res)
 			{
-				res = ProgramReset();
+				res = await ProgramReset();
 			}
 
 			return res;

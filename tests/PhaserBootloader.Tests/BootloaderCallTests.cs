@@ -84,6 +84,24 @@ public class BootloaderCallTests : IDisposable
     }
 
     [Fact]
+    public async Task ResetFPGA_CalledOnTheUiThread_LeavesItFreeToRunTheReply()
+    {
+        var bootloader = await Connect();
+        bool reset = false;
+        var ui = new Thread(() =>
+        {
+            Platform.StandIns.Install(Path.GetTempPath(), Path.GetTempPath());
+            var task = bootloader.ResetFPGA();
+            reset = Platform.StandIns.Ui.RunUntil(() => task.IsCompleted, TimeSpan.FromSeconds(10)) && task.Result;
+        }) { IsBackground = true };
+        ui.Start();
+
+        Assert.True(ui.Join(TimeSpan.FromSeconds(15)));
+        Assert.True(reset);
+        Assert.False(plx.Module.Main.InBootloader);
+    }
+
+    [Fact]
     public async Task XmcReadBack_StopsAtTheSectorHoldingTheHeaderLength()
     {
         var bootloader = await Connect();
