@@ -167,5 +167,5 @@ plx.Module.IgnitionOn = true;
 console.WriteLine("Key on");
 await reboot;
 console.WriteLine($"WaitForReboot returned after {(DateTime.UtcNow - started).TotalSeconds:0.0} s");
-console.WriteLine($"ResetFPGA: {await Task.Run(bootloader.ResetFPGA)}");
+console.WriteLine($"ResetFPGA: {await bootloader.ResetFPGA()}");
 plxCentral.Disconnect(true);

@@ -79,7 +79,7 @@ public class BootloaderCallTests : IDisposable
         plx.Module.IgnitionOn = true;
         Assert.Same(reboot, await Task.WhenAny(reboot, Task.Delay(5000)));
 
-        Assert.True(await Task.Run(bootloader.ResetFPGA));
+        Assert.True(await bootloader.ResetFPGA());
         Assert.False(plx.Module.Main.InBootloader);
     }
 
