@@ -315,84 +315,95 @@ namespace DrasaRio
                         // call itself again on a CRC mismatch.
                         retryAction = () =>
                         {
-                            // When resuming, no create request is sent and the retry action does
-                            // nothing further.
-                            if (!resumeSendingInitPacket)
+                            // When resuming, the command object is already on the device: no
+                            // create request is sent, and the rest of the init packet is written
+                            // to it.
+                            Action sendInitPacket = () =>
                             {
-                                StatusMessage = "Creating Init packet object (Op Code = 1, Type = 1, Size = " + datFileBytes.Size + ")";
-                                WriteCreateRequest(OBJECT_COMMAND, datFileBytes.Size, () =>
+                                StatusMessage = "Command object created";
+                                try
                                 {
-                                    StatusMessage = "Command object created";
-                                    try
+                                    StatusMessage = "Sending " + datFileBytes.Size + " bytes of init packet...";
+                                    // A resumed object keeps the mark at its start, so the checksum
+                                    // covers the bytes the device already holds as well.
+                                    if (!resumeSendingInitPacket)
                                     {
-                                        StatusMessage = "Sending " + datFileBytes.Size + " bytes of init packet...";
                                         datFileBytes.Mark();
+                                    }
 
-                                        WriteData(DFUPacketCharacteristic, datFileBytes, info, () =>
+                                    WriteData(DFUPacketCharacteristic, datFileBytes, info, () =>
+                                    {
+                                        // The local CRC covers the bytes from the mark taken
+                                        // before sending, which should match the device's
+                                        // Calculate Checksum result for the object.
+                                        int crc = (int)datFileBytes.ChecksumFromMark(datFileBytes.Bytes.Length);
+                                        StatusMessage = string.Format("Command object sent (CRC = {0:X})", crc);
+
+                                        StatusMessage = "Sending Calculate Checksum command (Op Code = 3)";
+                                        ReadChecksum(checksum =>
                                         {
-                                            // The local CRC covers the bytes from the mark taken
-                                            // before sending, which should match the device's
-                                            // Calculate Checksum result for the object.
-                                            int crc = (int)datFileBytes.ChecksumFromMark(datFileBytes.Bytes.Length);
-                                            StatusMessage = string.Format("Command object sent (CRC = {0:X})", crc);
+                                            StatusMessage = string.Format("Checksum received (Offset = {0}, CRC = {1:X})", checksum.offset, checksum.CRC32);
 
-                                            StatusMessage = "Sending Calculate Checksum command (Op Code = 3)";
-                                            ReadChecksum(checksum =>
+                                            if (crc == checksum.CRC32)
                                             {
-                                                StatusMessage = string.Format("Checksum received (Offset = {0}, CRC = {1:X})", checksum.offset, checksum.CRC32);
-
-                                                if (crc == checksum.CRC32)
+                                                StatusMessage = "Executing init packet (Op Code = 4)";
+                                                WriteExecute((success, error_code, extended_error_code) =>
                                                 {
-                                                    StatusMessage = "Executing init packet (Op Code = 4)";
-                                                    WriteExecute((success, error_code, extended_error_code) =>
+                                                    if (callback != null) callback(success, error_code, extended_error_code);
+                                                });
+                                            }
+                                            else
+                                            {
+                                                // The post-increment allows up to MAX_ATTEMPTS sends
+                                                // in total: attempts 1 to 5 retry, and the sixth
+                                                // mismatch gives up.
+                                                if (attempt++ < MAX_ATTEMPTS)
+                                                {
+                                                    StatusMessage = "CRC does not match! Retrying...(" + attempt + "/" + MAX_ATTEMPTS + ")";
+                                                    try
                                                     {
-                                                        if (callback != null) callback(success, error_code, extended_error_code);
-                                                    });
+                                                        resumeSendingInitPacket = false;
+                                                        // The whole init packet is resent from the start, so
+                                                        // the offset, CRC and stream position are all
+                                                        // cleared before the retry.
+                                                        info.offset = 0;
+                                                        info.CRC32 = 0;
+                                                        datFileBytes.Reset();
+                                                        crc32.Reset();
+
+                                                        WaitFor(0.01f, () =>
+                                                        {
+                                                            retryAction.Invoke();
+                                                        });
+                                                    }
+                                                    catch (IOException e)
+                                                    {
+                                                        StatusMessage = "Error while resetting the init packet stream" + e.Message;
+                                                    }
                                                 }
                                                 else
                                                 {
-                                                    // The post-increment allows up to MAX_ATTEMPTS sends
-                                                    // in total: attempts 1 to 5 retry, and the sixth
-                                                    // mismatch gives up.
-                                                    if (attempt++ < MAX_ATTEMPTS)
-                                                    {
-                                                        StatusMessage = "CRC does not match! Retrying...(" + attempt + "/" + MAX_ATTEMPTS + ")";
-                                                        try
-                                                        {
-                                                            resumeSendingInitPacket = false;
-                                                            // The whole init packet is resent from the start, so
-                                                            // the offset, CRC and stream position are all
-                                                            // cleared before the retry.
-                                                            info.offset = 0;
-                                                            info.CRC32 = 0;
-                                                            datFileBytes.Reset();
-                                                            crc32.Reset();
-
-                                                            WaitFor(0.01f, () =>
-                                                            {
-                                                                retryAction.Invoke();
-                                                            });
-                                                        }
-                                                        catch (IOException e)
-                                                        {
-                                                            StatusMessage = "Error while resetting the init packet stream" + e.Message;
-                                                        }
-                                                    }
-                                                    else
-                                                    {
-                                                        StatusMessage = "CRC does not match! Max retries exceeded.";
-                                                        if (callback != null) callback(false, 0, 0);
-                                                    }
+                                                    StatusMessage = "CRC does not match! Max retries exceeded.";
+                                                    if (callback != null) callback(false, 0, 0);
                                                 }
-                                            });
-                                        }, datFileBytes.Size, false);
-                                    }
-                                    catch (Exception e)
-                                    {
-                                        StatusMessage = "Disconnected while sending init packet";
-                                        HandleError = e.Message;
-                                    }
-                                });
+                                            }
+                                        });
+                                    }, datFileBytes.Size, false);
+                                }
+                                catch (Exception e)
+                                {
+                                    StatusMessage = "Disconnected while sending init packet";
+                                    HandleError = e.Message;
+                                }
+                            };
+                            if (!resumeSendingInitPacket)
+                            {
+                                StatusMessage = "Creating Init packet object (Op Code = 1, Type = 1, Size = " + datFileBytes.Size + ")";
+                                WriteCreateRequest(OBJECT_COMMAND, datFileBytes.Size, sendInitPacket);
+                            }
+                            else
+                            {
+                                sendInitPacket();
                             }
                         };
                         WaitFor(0.01f, () =>
